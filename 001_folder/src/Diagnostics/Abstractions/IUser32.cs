@@ -1,0 +1,7 @@
+namespace Diagnostics.Abstractions
+{
+    public interface IUser32
+    {
+        bool GetSystemMetrics(int index);
+    }
+}

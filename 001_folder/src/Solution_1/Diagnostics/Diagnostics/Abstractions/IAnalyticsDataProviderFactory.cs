@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Diagnostics.Abstractions
+{
+    public interface IAnalyticsDataProviderFactory
+    {
+        IEnumerable<IAnalyticsDataProvider> GetAnalyticsDataProviders();
+    }
+}

@@ -1,0 +1,9 @@
+using Diagnostics.Enums;
+
+namespace Diagnostics.Abstractions
+{
+    public interface IRegistryAdapter
+    {
+        string GetRegistryValue(RegistryRootFolder rootFolder, string subKey, string key);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Diagnostics.Abstractions
+{
+    public interface IWindowsManagementAdapter
+    {
+        string GetManagementValue(string key);
+    }
+}

@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Diagnostics.Abstractions;
+
+namespace Diagnostics.Providers
+{
+    public class CardServiceAnalyticsDataProvider : IAnalyticsDataProvider
+    {
+
+        public string Category => "Entrust_Card_Service";
+
+        public async Task<Dictionary<string, object>> GetData()
+        {
+            var CardService = new Dictionary<string, object>();
+            var entrustCardDetials = await InstalledSoftware.GetSoftwareDetails("Entrust");
+            CardService.Add("Is_Installed", entrustCardDetials.Values.First());
+            return CardService;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ExternalServices
+{
+    public interface IPrinterServiceProviderFactory
+    {
+        PrinterServiceProvider CreatePrinterServiceProvider();
+    }
+}

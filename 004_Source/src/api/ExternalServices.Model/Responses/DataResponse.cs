@@ -1,0 +1,7 @@
+namespace ExternalServices.Model.Responses
+{
+    public class DataResponse<T> : Response
+    {
+        public T Data { get; set; }
+    }
+}

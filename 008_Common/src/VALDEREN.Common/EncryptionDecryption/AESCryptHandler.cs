@@ -1,0 +1,75 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using VALDEREN.Common;
+
+namespace VALDEREN.Common.EncryptionDecryption;
+
+public sealed class AESCryptHandler : ICryptHandler
+{
+	private readonly byte[] encryptionKey;
+
+	private readonly byte[] ivKey;
+
+	private static readonly object instanceLock = new object();
+
+	private static AESCryptHandler instance = null;
+
+	public static AESCryptHandler GetInstance
+	{
+		get
+		{
+			lock (instanceLock)
+			{
+				if (instance == null)
+				{
+					instance = new AESCryptHandler();
+				}
+				return instance;
+			}
+		}
+	}
+
+	public byte[] EncryptionKey => encryptionKey;
+
+	public byte[] IVKey => ivKey;
+
+	private AESCryptHandler()
+	{
+		string s = Environment.MachineName.PadRight(16, '*').Substring(0, 16);
+		encryptionKey = Encoding.UTF8.GetBytes(s);
+		ivKey = Encoding.UTF8.GetBytes(Resource.IVKey);
+	}
+
+	public byte[] Encrypt(byte[] plainText, byte[] IV, byte[] key, bool isPaddingModeEnabled = false, PaddingMode paddingMode = PaddingMode.None)
+	{
+		if (Convert.ToBoolean(Resource.IsEncryptionEnabled))
+		{
+			int length = ((plainText == null) ? 0 : plainText.Length);
+			return CreateAES(IV, key, isPaddingModeEnabled, paddingMode).CreateEncryptor().TransformFinalBlock(plainText, 0, length);
+		}
+		return plainText;
+	}
+
+	public byte[] Decrypt(byte[] cipherString, byte[] IV, byte[] key, bool isPaddingModeEnabled = false, PaddingMode paddingMode = PaddingMode.None)
+	{
+		if (Convert.ToBoolean(Resource.IsEncryptionEnabled))
+		{
+			int length = ((cipherString == null) ? 0 : cipherString.Length);
+			return CreateAES(IV, key, isPaddingModeEnabled, paddingMode).CreateDecryptor().TransformFinalBlock(cipherString, 0, length);
+		}
+		return cipherString;
+	}
+
+	private Aes CreateAES(byte[] IV, byte[] key, bool isPaddingModeEnabled = false, PaddingMode paddingMode = PaddingMode.None)
+	{
+		Aes aes = Aes.Create();
+		aes.Key = key;
+		aes.IV = IV;
+		if (isPaddingModeEnabled)
+		{
+			aes.Padding = paddingMode;
+		}
+		return aes;
+	}
+}

@@ -1,0 +1,10 @@
+using System.Security.Cryptography;
+
+namespace VALDEREN.Common.EncryptionDecryption;
+
+internal interface ICryptHandler
+{
+	byte[] Encrypt(byte[] plainText, byte[] IV, byte[] key, bool isPaddingModeEnabled = false, PaddingMode paddingMode = PaddingMode.None);
+
+	byte[] Decrypt(byte[] cipherString, byte[] IV, byte[] key, bool isPaddingModeEnabled = false, PaddingMode paddingMode = PaddingMode.None);
+}

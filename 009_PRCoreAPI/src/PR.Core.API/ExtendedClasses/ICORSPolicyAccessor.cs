@@ -1,0 +1,10 @@
+using Microsoft.AspNetCore.Cors.Infrastructure;
+
+namespace VALDEREN.PR.Api
+{
+    public interface ICORSPolicyAccessor
+    {
+        CorsPolicy GetPolicy();
+        void AddOrigin(string PolicyName, string[] Origin);
+    }
+}

@@ -1,0 +1,9 @@
+using ExternalServices.Model.Responses;
+
+namespace ElbeMex.CMS.RequestValidation
+{
+    public interface IBaseRequestValidator
+    {
+        Response Validate();
+    }
+}

@@ -1,0 +1,19 @@
+using ExternalServices.Model.Responses;
+using ElbeMex.CMS.ServiceProvider;
+
+namespace ElbeMex.CMS.ServiceProviderValidation
+{
+    public interface IBaseServiceProviderValidator
+    {
+        IBaseServiceProvider CmsProcessServiceProvider { get; set; }
+        Response Validate();
+    }
+
+    public abstract class BaseServiceProviderValidator : IBaseServiceProviderValidator
+    {
+        protected IServiceProviderValidatorHelper _serviceProviderValidatorHelper;
+        public IBaseServiceProvider CmsProcessServiceProvider { get; set; }
+        public abstract Response Validate();
+    }
+
+}

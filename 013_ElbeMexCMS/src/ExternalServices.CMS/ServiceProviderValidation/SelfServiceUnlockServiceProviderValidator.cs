@@ -1,0 +1,67 @@
+using ExternalServices.Model.Constants;
+using ExternalServices.Model.Responses;
+using ElbeMex.CMS.ServiceProvider;
+using NLog;
+
+namespace ElbeMex.CMS.ServiceProviderValidation;
+
+/// <summary>
+///     Performs specific validation checks that have to pass for RA and subject cards to be used in the
+///     SelfServiceUnlock endpoint.
+/// </summary>
+public class SelfServiceUnlockServiceProviderValidator : BaseServiceProviderValidator {
+    protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
+    private SubjectServiceProvider _serviceProvider;
+
+    public SelfServiceUnlockServiceProviderValidator(IServiceProviderValidatorHelper serviceProviderValidatorHelper) {
+        _serviceProviderValidatorHelper = serviceProviderValidatorHelper;
+    }
+
+    public override Response Validate() {
+        Logger.Debug("Starting validation checks for RA and subject cards.");
+        var response = new Response
+        {
+            IsSuccess = true
+        };
+
+        _serviceProvider = (SubjectServiceProvider) CmsProcessServiceProvider;
+        var checkOneCardResponse = _serviceProviderValidatorHelper.CheckOneCardPresent(_serviceProvider);
+        if (!checkOneCardResponse.IsSuccess) return checkOneCardResponse;
+
+        Logger.Debug("Correct number of cards");
+
+        var subjectCardResponse = CheckSubjectCard();
+        if (!subjectCardResponse.IsSuccess) return subjectCardResponse;
+
+        Logger.Debug("Subject card checked");
+
+        return response;
+    }
+
+    private Response CheckSubjectCard() {
+        var response = new Response()
+        {
+            IsSuccess = true
+        };
+
+        var subjectCardService = _serviceProvider.GetSubjectCardService();
+        if (subjectCardService == null) {
+            Logger.Info("Card validation failed: No Subject card present");
+            response.IsSuccess = false;
+            response.ErrorMessage = ConstantStrings.ERR5001_MESSAGE;
+            return response;
+        }
+
+        if (subjectCardService.Card.SerialNumber !=
+            CentralData.CentralData.Request.SubjectCardSerialNo) {
+            Logger.Info(
+                "Card validation failed: Subject card serial number doesn't match that passed in from the UI.");
+            response.IsSuccess = false;
+            response.ErrorMessage = ConstantStrings.ERR1008;
+            return response;
+        }
+
+        return response;
+    }
+}

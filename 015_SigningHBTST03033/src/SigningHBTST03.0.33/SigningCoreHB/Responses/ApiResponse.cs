@@ -1,0 +1,15 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace ElbeMex.Signing.Responses
+{
+    public abstract class ApiResponse
+    {
+        public bool IsSuccess { get; set; }
+
+        public string ErrorDescription { get; set; }
+
+        public uint ErrorCode { get; set; }
+
+       
+    }
+}

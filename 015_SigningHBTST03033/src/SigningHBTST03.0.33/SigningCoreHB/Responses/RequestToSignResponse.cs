@@ -1,0 +1,68 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
+
+namespace ElbeMex.Signing.Responses
+{
+    public class RequestToSignResponse
+    {
+        public RequestToSignResponse()
+        {
+            Signatures = null;
+            FailedSignatures = null;
+            SigningCertificate = string.Empty;
+            StatusCode = 0;
+            StatusString = string.Empty;
+            Message = string.Empty;
+            Timestamp = string.Empty;
+        }
+
+        [JsonProperty("certificate")]
+        public string SigningCertificate { get; set; }
+
+        [JsonProperty("signatures")]
+        public List<SuccessfulSigningResult> Signatures { get; set; }
+
+        [JsonProperty("failed_signatures")]
+        public List<FailedSigningResult> FailedSignatures { get; set; }
+
+        [JsonProperty("status_code")]
+        public int StatusCode { get; set; }
+
+        [JsonProperty("status_string")]
+        public string StatusString { get; set; }
+
+        [JsonProperty("message")]
+        public string Message { get; set; }
+
+        [JsonProperty("timestamp")]
+        public string Timestamp { get; set; }
+
+    }
+
+    public class SuccessfulSigningResult
+    {
+        [JsonProperty("id")]
+        public string ID { get; set; }
+
+        [JsonProperty("payload")]
+        public string Payload { get; set; }
+
+        [JsonProperty("signature")]
+        public string DigitalSignature { get; set; }
+    }
+
+    public class FailedSigningResult
+    {
+        [JsonProperty("id")]
+        public string ID { get; set; }
+
+        [JsonProperty("payload")]
+        public string Payload { get; set; }
+
+        [JsonProperty("error_code")]
+        public int ErrorCode { get; set; }
+
+        [JsonProperty("error")]
+        public string ErrorMessage { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace ElbeMex.TicketAPI.Responses
+{
+    public class DestroyTicketResponse : ApiResponse
+    {
+    }
+}

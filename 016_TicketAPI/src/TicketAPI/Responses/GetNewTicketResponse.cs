@@ -1,0 +1,7 @@
+namespace ElbeMex.TicketAPI.Responses
+{
+    public class GetNewTicketResponse : ApiResponse
+    {
+        public string Token { get; set; }
+    }
+}

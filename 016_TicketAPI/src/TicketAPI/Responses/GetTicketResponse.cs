@@ -1,0 +1,7 @@
+namespace ElbeMex.TicketAPI.Responses
+{
+    public class GetTicketResponse : ApiResponse
+    {
+        public string Token { get; set; }
+    }
+}

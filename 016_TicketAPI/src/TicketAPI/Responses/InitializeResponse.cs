@@ -1,0 +1,7 @@
+namespace ElbeMex.TicketAPI.Responses
+{
+    public class InitializeResponse : ApiResponse
+    {
+        public uint Handle { get; set; }
+    }
+}

@@ -1,0 +1,175 @@
+using ElbeMex.PR.Client;
+using NLog;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ElbeMex.Whitelist
+{
+    public class CorsWhitelist : ICorsWhitelist
+    {
+        private static readonly object _domainListLock = new object();
+        private static bool _isAllowAllOrigin = false;
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        private static TrustedDomain _inMemoryDomainList;
+        public CorsWhitelist()
+        {
+            if (_inMemoryDomainList == null)
+            {
+                UpdateActiveDomainLists();
+            }
+        }
+
+        public List<string> Whitelist
+        {
+            get
+            {
+                return GetActiveDomainListFromCache(Resource.DomainKeyforTicketApi);
+            }
+        }
+
+        public List<string> CmsWhitelist
+        {
+            get
+            {
+                return GetActiveDomainListFromCache(Resource.DomainKeyforCMS);
+            }
+        }
+
+        public List<string> SigningWhitelist
+        {
+            get
+            {
+                return GetActiveDomainListFromCache(Resource.DomainKeyforSigning);
+            }
+        }
+
+        public List<string> InternetIAWhitelist
+        {
+            get
+            {
+                return GetActiveDomainListFromCache(Resource.DomainKeyforInternetIA);
+            }
+        }
+
+        public bool IsAllowAllOrigin
+        {
+            get
+            {
+                return _isAllowAllOrigin;
+            }
+        }
+
+        private List<string> GetActiveDomainListFromCache(string key)
+        {
+            if (CacheManager.IsKeyExist(key))
+            {
+                return CacheManager.Get<List<string>>(key);
+            }
+            else
+            {
+                lock (_domainListLock)
+                {
+                    // double-checking lock on the same property, not one of the common cases 
+                    // of multiple accessors
+                    if (!CacheManager.IsKeyExist(key))
+                    {
+                        UpdateActiveDomainLists();
+                    }
+                    return CacheManager.Get<List<string>>(key);
+                }
+            }
+        }
+
+        private void UpdateActiveDomainLists()
+        {
+            try
+            {
+                _inMemoryDomainList = ProxyClient.GetActiveDomainList();
+            }
+            catch (Exception e)
+            {
+                Logger.Error($"Getting Trusted Domain List from GARRADEX Port Service failed.  Error description is: {e?.Message}.");
+            }
+
+            try
+            {
+                _isAllowAllOrigin = Convert.ToBoolean(_inMemoryDomainList?.IsAllowOrigin);
+
+                UpdateAllDomainListsInCache(_inMemoryDomainList?.IMApplications);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"Failed to update the lists in the cache.  Error description is: {ex?.Message}.");
+            }
+        }
+
+        private void UpdateAllDomainListsInCache(List<IMApplication> _applications)
+        {
+            if (_applications != null)
+            {
+                UpdateDomainListInCache(Resource.DomainKeyforCMS, _applications);
+                UpdateDomainListInCache(Resource.DomainKeyforTicketApi, _applications);
+                UpdateDomainListInCache(Resource.DomainKeyforSigning, _applications);
+                UpdateDomainListInCache(Resource.DomainKeyforInternetIA, _applications);
+            }
+        }
+
+        private void UpdateDomainListInCache(string key, List<IMApplication> _applications)
+        {
+            if (CacheManager.IsKeyExist(key))
+            {
+                CacheManager.Remove(key);
+            }
+
+            var domainList = FilterDomainList(_applications, key);
+
+            if (domainList == null)
+            {
+                domainList = new List<string>();
+            }
+
+            CacheManager.Add(key, domainList);
+        }
+
+        private static List<string> FilterDomainList(List<IMApplication> _applications, string key)
+        {
+            if (_applications == null)
+            {
+                return null;
+            }
+
+            var applications = _applications.Where(application => application?.ID.ToLower() == key.ToLower());
+            if (applications == null)
+            {
+                return null;
+            }
+
+            var application = applications.FirstOrDefault();
+            if (application == null)
+            {
+                return null;
+            }
+
+            var domainList = application.Domains;
+            if (domainList == null)
+            {
+                return null;
+            }
+
+            var activeDomains = domainList.Where(domains => domains?.IsActive == true);
+            if (activeDomains == null)
+            {
+                return null;
+            }
+
+            var activeDomainsUrl = activeDomains.Select(domain => domain?.URL);
+            if (activeDomainsUrl == null)
+            {
+                return null;
+            }
+
+            return activeDomainsUrl.ToList<string>();
+        }
+    }
+}
