@@ -1,0 +1,9 @@
+namespace ElbeMex.Hub
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+        }
+    }
+}

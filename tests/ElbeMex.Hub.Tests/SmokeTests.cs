@@ -1,0 +1,10 @@
+using Xunit;
+
+namespace ElbeMex.Hub.Tests
+{
+    public class SmokeTests
+    {
+        [Fact]
+        public void HostAssemblyLoads() => Assert.NotNull(typeof(ElbeMex.Hub.Program).Assembly);
+    }
+}
