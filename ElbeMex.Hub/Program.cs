@@ -1,9 +1,47 @@
+using System;
+using System.Configuration;
+using System.Threading;
+using Microsoft.AspNet.SignalR;
+using Microsoft.Owin.Hosting;
+using NLog;
+using Owin;
+using Unity;
+
 namespace ElbeMex.Hub
 {
     public static class Program
     {
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
         public static void Main(string[] args)
         {
+            string url = args.Length > 0 ? args[0] : ConfigurationManager.AppSettings["HubUrl"];
+            using (Start(url))
+            {
+                var stop = new ManualResetEventSlim();
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+                Console.WriteLine($"ElbeMex.Hub listening on {url}signalr/{{hub}}/{{method}}; Ctrl+C stops it.");
+                stop.Wait();
+            }
+            Logger.Info("Hub host stopped");
+        }
+
+        /// <summary>Configures logging, the container and the resolver, then serves the hubs on <paramref name="url"/>.</summary>
+        public static IDisposable Start(string url)
+        {
+            if (LogManager.Configuration == null)
+                LogManager.Setup().LoadConfigurationFromFile(AppDomain.CurrentDomain.BaseDirectory + "NLog.config");
+            var container = BuildContainer();
+            GlobalHost.DependencyResolver = new UnityHubResolver(container);
+            var host = WebApp.Start(url, app => app.MapSignalR());
+            Logger.Info($"Hub host listening on {url}; log file {VALDEREN.Common.Log.LogPath}");
+            return host;
+        }
+
+        internal static IUnityContainer BuildContainer()
+        {
+            var container = new UnityContainer();
+            return container;
         }
     }
 }
