@@ -7,7 +7,7 @@ using NLog;
 using Owin;
 using Unity;
 
-namespace ElbeMex.Hub
+namespace ElbeMex.HubHost
 {
     public static class Program
     {

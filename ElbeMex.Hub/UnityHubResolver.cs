@@ -2,7 +2,7 @@ using System;
 using Microsoft.AspNet.SignalR;
 using Unity;
 
-namespace ElbeMex.Hub
+namespace ElbeMex.HubHost
 {
     /// <summary>SignalR's resolver over Unity: registered types and concrete classes (hubs, handlers) come from the
     /// container; any other type falls back to the SignalR base (null when not registered there).</summary>

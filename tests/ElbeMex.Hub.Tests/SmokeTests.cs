@@ -5,6 +5,6 @@ namespace ElbeMex.Hub.Tests
     public class SmokeTests
     {
         [Fact]
-        public void HostAssemblyLoads() => Assert.NotNull(typeof(ElbeMex.Hub.Program).Assembly);
+        public void HostAssemblyLoads() => Assert.NotNull(typeof(ElbeMex.HubHost.Program).Assembly);
     }
 }
