@@ -41,6 +41,7 @@ namespace ElbeMex.HubHost
         internal static IUnityContainer BuildContainer()
         {
             var container = new UnityContainer();
+            container.RegisterType<ElbeMex.TicketAPI.Interfaces.ITicketApiWrapper, ElbeMex.TicketAPI.TicketApiWrapper>();
             return container;
         }
     }

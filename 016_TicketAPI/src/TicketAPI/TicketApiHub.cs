@@ -27,6 +27,7 @@ namespace ElbeMex.TicketAPI
         public TicketApiHub(ITicketApiWrapper wrapper)
         {
             _wrapper = wrapper;
+            _AESMngr = new AESUtils(Key);
         }
 
         public InitializeResponse Initialize()
