@@ -30,7 +30,7 @@ namespace ExternalServices
 
             List<CardReader> cardReaders = _winscardAdapter.GetCardReaders();
 
-            foreach (CardReader cardReader in cardReaders)
+            foreach (CardReader cardReader in cardReaders ?? new List<CardReader>())
             {
                 Logger.Info($"Looking for card in reader: {cardReader.Name}");
 
@@ -52,7 +52,7 @@ namespace ExternalServices
 
                         Logger.Info($"Card type is: {card.Type}");
 
-                        if (card.Type != Types.CardType.INVALID)
+                        if (card.Type != Model.Types.CardType.Unknown)
                         {
                             CardService cardService = new CardService(card, smartCardAdapter);
 
@@ -67,7 +67,7 @@ namespace ExternalServices
                                 continue;
                             }
 
-                            if (card.Type == Types.CardType.PIV)
+                            if (card.Type == Model.Types.CardType.PIV)
                             {
                                 DataResponse<byte[]> contextResponse = cardService.GetPivCardContext();
 

@@ -19,8 +19,8 @@ namespace ExternalServices.Helper
         {
             _certificateKeyDetailsMap = new Dictionary<CertificateType, KeyDetails>();
             _smartCardAdapter = adapter;
-            AddKeyDetails(CertificateType.CC, new CcCaCardCnFormatter(), ConstantStrings.CCCA_LOWER, ConstantStrings.CCCA_LOWER, ConstantStrings.CCCA);
-            AddKeyDetails(CertificateType.AUTH, new AuthCaCardCnFormatter(), ConstantStrings.AUTH_LOWER, ConstantStrings.AUTHCA_LOWER, ConstantStrings.AUTHCA);
+            AddKeyDetails(CertificateType.CCCA, new CcCaCardCnFormatter(), ConstantStrings.CCCA_LOWER, ConstantStrings.CCCA_LOWER, ConstantStrings.CCCA);
+            AddKeyDetails(CertificateType.AUTHCA, new AuthCaCardCnFormatter(), ConstantStrings.AUTH_LOWER, ConstantStrings.AUTHCA_LOWER, ConstantStrings.AUTHCA);
         }
 
         public DataResponse<CsrWrapper> CreateCsr(CertificateType certificateType, AppletType appletType, string subjectUuid, string firstName, string lastName, string userPin, uint keySize, bool renewal)

@@ -20,7 +20,7 @@ namespace ExternalServices.Adapters.WinSCard
             try
             {
                 // Get a list of supported smart card readers which also have a card in them.
-                rv = WinSCard.GetListOfSupportedSmartCardReaders(ref readers, true);
+                rv = HSWinSCard.WinSCard.GetListOfSupportedSmartCardReaders(ref readers, true);
                 if (rv == SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
                     foreach (KeyValuePair<string, SCardReaderAttribs> kvp in readers)

@@ -75,6 +75,31 @@ namespace ExternalServices.Adapters
         }
 
 
+        /// <summary>   Feeds a card from the hopper into the printer. </summary>
+        ///
+        /// <param name="printerName">  Name of the printer. </param>
+        ///
+        /// <returns>   A Response. </returns>
+        public Response FeedCardToPrinter(string printerName)
+        {
+            Response response = new Response();
+            response.IsSuccess = true;
+
+            CommonReturnCode returnCode = _cmsPrinterDll.FeedCard(printerName, _logPath);
+            if (returnCode != CommonReturnCode.SUCCESS)
+            {
+                Logger.Info(string.Format("Failed to feed card to printer {0}.  Error code: {1}", printerName, returnCode));
+                response.IsSuccess = false;
+            }
+            else
+            {
+                Logger.Info("FeedCard success.");
+            }
+
+            return response;
+        }
+
+
         /// <summary>   Print and eject card. </summary>
         ///
         /// <param name="printerName">          Name of the printer. </param>

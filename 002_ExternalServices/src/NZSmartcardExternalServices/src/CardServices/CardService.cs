@@ -63,7 +63,7 @@ namespace ExternalServices.CardServices
 
             try
             {
-                authCertificateResponse = _cardAdapter.GetAuthCertificate( "O=nhs, OU=People");
+                authCertificateResponse = _cardAdapter.GetAuthCertificate( "O=garradex, OU=People");
             }
             catch (System.Exception ex)
             {

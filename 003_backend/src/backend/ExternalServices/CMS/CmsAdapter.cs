@@ -51,7 +51,7 @@ namespace ExternalServices.CMS
         public void SetupCmsData(BackEndOpType backEndOpType)
         {
             // set up the data that always remains constant when talking to the CMS
-            if ( backEndOpType == BackEndOpType.SelfServiceUnlock )
+            if ( backEndOpType == BackEndOpType.SelfUnlock )
             {
                 _cms.SelfServiceUnlock = true;
                 _cms.CodeBase = CentralData.CentralData.Request.CodeBase;
@@ -104,7 +104,7 @@ namespace ExternalServices.CMS
                         { ConstantStrings.ISSUE_SMARTCARD, CentralData.CentralData.Request.SubjectUuid }
                     };
                 }
-                else if ( backEndOpType == BackEndOpType.RetrieveUserPin )
+                else if ( backEndOpType == BackEndOpType.RaUnlock )
                 {
                     _contextInfo.EventData = new Dictionary<string, string>
                     {
@@ -389,7 +389,7 @@ namespace ExternalServices.CMS
             var csrBytes = Encoding.Default.GetBytes(csrWrapper.Csr);
 
             string appletType = null;
-            if(csrWrapper.AppletType != AppletType.NONE.ToString())
+            if(csrWrapper.AppletType != AppletType.Unknown.ToString())
             {
                 appletType = csrWrapper.AppletType.ToUpper(CultureInfo.InvariantCulture);
             }

@@ -17,6 +17,14 @@ namespace ExternalServices.Model.Types
         /// <summary>
         /// ChangePin
         /// </summary>
-        ChangePin = 3
+        ChangePin = 3,
+        /// <summary>
+        /// IssuanceCard
+        /// </summary>
+        IssuanceCard = 4,
+        /// <summary>
+        /// CancelCard
+        /// </summary>
+        CancelCard = 5
     }     
 }
