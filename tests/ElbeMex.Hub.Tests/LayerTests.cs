@@ -14,6 +14,7 @@ using ExternalServices.Model.Certificates;
 using ExternalServices.Model.Constants;
 using ExternalServices.Model.Types;
 using ExternalServices.PlatformServices;
+using ExternalServices.Utility;
 using Microsoft.AspNet.SignalR;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Asn1.X509;
@@ -252,8 +253,16 @@ namespace ElbeMex.Hub.Tests
                 Printer(folder, "SP35 Desk", "SP35", "READY", 1);
                 Printer(folder, "SP35 Off", "SP35", "OFFLINE", 5);
                 Printer(folder, "Rio Pro", "Magicard", "READY", 1);
-                string image = Path.Combine(folder.Root, "photo.png");
-                File.WriteAllBytes(image, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+                var layout = CardLayoutLookup.FindCardLayoutDetails("GARRADEX");
+                string photo;
+                using (var bitmap = new System.Drawing.Bitmap(40, 50))
+                using (var png = new MemoryStream())
+                {
+                    bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                    photo = "data:image/png;base64," + Convert.ToBase64String(png.ToArray());
+                }
+                string image = ImageUtility.WriteImageToFile(ImageUtility.ProcessImage(photo, layout).Data, "png", Path.Combine(folder.Root, "Images")).Data;
+                Assert.Equal(Path.Combine(folder.Root, "Images"), Path.GetDirectoryName(image));
 
                 var provider = Printers();
 
@@ -261,11 +270,11 @@ namespace ElbeMex.Hub.Tests
                 var printer = provider.GetPrinterServiceFor("Rio Pro [Contactless]");
                 Assert.True(printer.CheckPrinterStatus().IsSuccess);
                 Assert.True(printer.FeedCardToPrinter().IsSuccess);
-                Assert.True(printer.PrintAndEjectCard(image, "Ann Lee", "555000111222", CardLayoutLookup.FindCardLayoutDetails("GARRADEX")).IsSuccess);
+                Assert.True(printer.PrintAndEjectCard(image, "Ann Lee", "555000111222", layout).IsSuccess);
 
                 var printed = JObject.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(folder.Root, "printers", "Rio Pro", "printed")).Single()));
                 Assert.Equal(new[] { "555000111222", "Ann Lee", null }, printed["strings"].Select(s => (string)s["stringText"]));
-                Assert.Equal("iVBORw==", (string)printed["image"]["data"]);
+                Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(image)), (string)printed["image"]["data"]);
                 Assert.False(printer.EjectCardFromPrinter().IsSuccess);   // ejected with the print; the hopper is empty
                 Assert.False(printer.FeedCardToPrinter().IsSuccess);
             }

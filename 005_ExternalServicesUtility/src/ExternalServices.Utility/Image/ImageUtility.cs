@@ -85,7 +85,7 @@ namespace ExternalServices.Utility
                 DirectoryInfo tempOutputDirectory = Directory.CreateDirectory(outputFilePath);
 
                 long millis = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-                string imagePath = $"{tempOutputDirectory.FullName}\\tempImage{millis}.{imageType}";
+                string imagePath = Path.Combine(tempOutputDirectory.FullName, $"tempImage{millis}.{imageType}");
                 ImageFormat imageFormat = GetImageFormat(imageType);
 
                 image.Save(imagePath, imageFormat);
