@@ -19,6 +19,7 @@ namespace CmsBackend
 
         private readonly HttpListener _listener = new HttpListener();
         private Thread _thread;
+        private bool _stopped;
 
         /// <param name="seedFile">JSON file of devices and certificates (CmsStore); null or missing = empty</param>
         /// <param name="persist">write the records back to the seed file after each call</param>
@@ -45,9 +46,15 @@ namespace CmsBackend
 
         public void Stop()
         {
-            if (_listener.IsListening)
-                _listener.Stop();
-            _listener.Close();
+            lock (_listener)
+            {
+                if (_stopped)
+                    return;
+                _stopped = true;
+                if (_listener.IsListening)
+                    _listener.Stop();
+                _listener.Close();
+            }
         }
 
         public void Dispose() => Stop();
