@@ -5,10 +5,12 @@
 //   { "devices": [ { "serialNumber": "...", "uuId": "0" (or the owner's uuid), "statusId": 1,
 //                    "initialSoPin": "<factory SO PIN, clear; PIV: base64 admin key>",
 //                    "soPin": "<SO PIN the CMS set on the card, clear; null = still the factory one>",
-//                    "smartCardDevicesId": 1, "smartCardType": "...", "atrResponse": "...", "printStatus": null, ... } ],
+//                    "smartCardDevicesId": 1, "smartCardType": "...", "atrResponse": "...", "printStatus": null,
+//                    "printedForUuId": "<whom the card was printed for>", ... any other CardDetails member } ],
 //     "certificates": [ { "certSerialNo": "<lowercase hex>", "caName": "authca"|"ccca", "deviceSerialNo": "...",
 //                         "uuid": "...", "containerName": "...", "appletType": "...", "collectedStatus": 2,
-//                         "keyContainerStatus": 0, "csrSequenceNo": 1, "certificateStr": "<base64 DER>" } ] }
+//                         "keyContainerStatus": 0, "csrSequenceNo": 1, "certificateStr": "<base64 DER>",
+//                         "revoked": true (after submitRemoteCancel) } ] }
 // Only devices listed there are known (a real CMS knows cards from the maker's import): an unknown serial number
 // is "not in the database". SO PINs leave the store only encrypted with the RSA public key of the request
 // (RSA XML public key, PKCS#1 v1.5 over the UTF-8 bytes, base64), except initialSoPin, which the client takes in clear.
