@@ -38,9 +38,9 @@ namespace VALDEREN.PR.Api
                 string? url = string.Format(Resource.BaseURL, Convert.ToString(portNumber));
                 Logger.Info($"Setting up the webhost builder");
                 var webHost = new WebHostBuilder()
-                    .UseHttpSys()
+                    .UseHttpSysOrKestrel()
                     .UseStartup<Startup>()
-                    .UseHttpSys(options =>
+                    .UseHttpSysOrKestrel(options =>
                     {
                         options.Authentication.Schemes = AuthenticationSchemes.NTLM | AuthenticationSchemes.Negotiate;
                         options.Authentication.AllowAnonymous = false;
@@ -52,12 +52,16 @@ namespace VALDEREN.PR.Api
                 .Build();
 
                 Logger.Info($"Setting up the hosting service");
-                var hostingService = new HostingService(webHost);
+                // ServiceBase exists only on Windows; the console run goes without it.
+                var hostingService = isService ? new HostingService(webHost) : null;
+                if (isService)
+                {
                 hostingService.Starting += _serviceEvent.CreatePipeIPCServer;
                 hostingService.Started += _serviceEvent.ServiceStarted;
                 hostingService.Started += _startUpEventsHelper.ServiceStarted;
                 hostingService.Stopping += _serviceEvent.ServiceStopping;
                 hostingService.Stopped += _serviceEvent.ServiceStopped;
+                }
                 CORSPolicyAccessor.serviceCollection = webHost.Services;
 
                 if (isService)
@@ -73,6 +77,8 @@ namespace VALDEREN.PR.Api
                     PipeInitializer.SeedCancellationToken(ref _cancelToken);
                     _serviceEvent.CreatePipeIPCServer(webHost);
                     webHost.RunAsync(_cancelToken.Token).GetAwaiter().GetResult();
+                    _serviceEvent.ServiceStopping(webHost);
+                    _serviceEvent.ServiceStopped(webHost);
                     Logger.Info($"console terminated.");
                 }
             }

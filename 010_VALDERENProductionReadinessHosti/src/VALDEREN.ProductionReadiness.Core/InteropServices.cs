@@ -17,7 +17,7 @@ using System.Diagnostics;
 namespace VALDEREN.PR.Core
 {
     [ExcludeFromCodeCoverage]
-    public static class InteropServices
+    public static partial class InteropServices
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
@@ -175,7 +175,7 @@ namespace VALDEREN.PR.Core
         [DllImport("wtsapi32.dll")]
         private static extern void WTSFreeMemory(IntPtr pMemory);
 
-        [DllImport("Wtsapi32.dll")]
+        [DllImport("wtsapi32.dll")]
         private static extern bool WTSQuerySessionInformation(
           System.IntPtr hServer, int sessionId, WTS_INFO_CLASS wtsInfoClass, out System.IntPtr ppBuffer, out uint pBytesReturned);
 
@@ -224,7 +224,7 @@ namespace VALDEREN.PR.Core
             if (isPortUsed)
             {
                 int processId = GetProcessIdByPortNumber(portNumber);
-                var processName = Process.GetProcessById(Convert.ToInt32(processId)).ProcessName;
+                var processName = GetProcessName(processId);
                 Logger.Info(string.Format(InfoMessages.AnotherProcessUsed, Convert.ToString(processId), processName, Convert.ToString(portNumber)));
             }
             return isPortUsed;
@@ -299,6 +299,8 @@ namespace VALDEREN.PR.Core
         {
             MIB_TCPRow_Owner_PID[] tableRows;
             int buffSize = 0;
+            if (ipVersion == AF_INET6)
+                return Convert.ToInt32(GetAllTCPv6Connections().FirstOrDefault(x => x.LocalPort == portNumber).ProcessId);
 
             // how much memory do we need?
             var ret = GetExtendedTcpTable(IntPtr.Zero, ref buffSize, true, ipVersion, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);

@@ -10,7 +10,10 @@ namespace HSIPCAPI
         UNKNOWN =       0,
         SESSION_CONTINUE= 1 << 0,
         SESSION_END =   1 << 1,
-        SERVER_END =    1 << 2
+        SERVER_END =    1 << 2,
+        READING =       1 << 3,
+        SHUTDOWN =      1 << 4,
+        ERROR =         1 << 5
 
     }
 

@@ -110,9 +110,14 @@ namespace HSIPCAPI
 
                     // The following demonstrates how to create a security entity that will allow anyone to
                     // open a connection to the named pipe server.
-                    PipeSecurity ps = new PipeSecurity();
+                    // Pipe ACLs and message mode exist only on Windows: elsewhere the pipe is a byte stream without ACL.
+                    PipeSecurity ps = null;
+                    if (OperatingSystem.IsWindows())
+                    {
+                    ps = new PipeSecurity();
                     PipeAccessRule par = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
                     ps.AddAccessRule(par);
+                    }
 
 
 
@@ -120,7 +125,7 @@ namespace HSIPCAPI
                     _npssObj = NamedPipeServerStreamConstructors.New(_pipeName, 
                                     PipeDirection.InOut, 
                                     _numThreads,
-                                    PipeTransmissionMode.Message, 
+                                    OperatingSystem.IsWindows() ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte, 
                                     PipeOptions.Asynchronous,
                                     _readBufferSize, 
                                     _writeBufferSize, 

@@ -6,8 +6,8 @@ using System.Threading;
 
 namespace HSIPCAPI
 {
-    public delegate void OnServerWaitCompletedDelegate(PipeServerMngr pSrvMngr, int numOfThreads);
-    public delegate PipeAPIResultCode OnCreatePipeServerInstanceDelegate(string pipeName, int numThreads, out PipeServer outPipeServer);
+    public delegate void OnServerWaitCompletedDelegate(in PipeServerMngr pSrvMngr, int numOfThreads);
+    public delegate PipeAPIResultCode OnCreatePipeServerInstanceDelegate(in string pipeName, int numThreads, out PipeServer outPipeServer);
 
 
     public class PipeServerMngr

@@ -7,9 +7,9 @@ using System.Threading;
 namespace HSIPCAPI
 {
     public delegate PipeAPIResultCode OnCreatePipeServerSessionInstanceDelegate(NamedPipeServerStream inSrvStream, out PipeSession outPipeSession);
-    public delegate PipeAPIResultCode OnProcessSessionDelegate(PipeServer server, PipeSession inSession);
-    public delegate PipeAPIResultCode OnBeforePipeServerShutdownDelegate(PipeServer server);
-    public delegate PipeAPIResultCode OnAfterPipeServerShutdownDelegate(PipeServer server);
+    public delegate PipeAPIResultCode OnProcessSessionDelegate(in PipeServer server, in PipeSession inSession);
+    public delegate PipeAPIResultCode OnBeforePipeServerShutdownDelegate(in PipeServer server);
+    public delegate PipeAPIResultCode OnAfterPipeServerShutdownDelegate(in PipeServer server);
 
     /// <summary>
     /// Description of PipeSession.
@@ -152,7 +152,7 @@ namespace HSIPCAPI
                         LogManager.GetCurrentClassLogger()?.Error(String.Format("OnReceived failed. Error Code: {0}", res));
                     }
 
-                    if (psa.flags.HasFlag(PipeSessionState.SESSION_END))
+                    if (psa.flags.HasFlag(PipeSessionState.SESSION_END) || psa.flags.HasFlag(PipeSessionState.SHUTDOWN) || psa.flags.HasFlag(PipeSessionState.ERROR))
                     {
                         LogManager.GetCurrentClassLogger()?.Warn(String.Format("Marking session for termination. State Flag {0}", PipeSessionState.SESSION_END));
                         this._isRunning = false;
@@ -169,6 +169,7 @@ namespace HSIPCAPI
                 else
                 {
                     LogManager.GetCurrentClassLogger()?.Warn("0 byte read from client encountered.");
+                    this._isRunning = false;
                 }
                 
             }
