@@ -21,18 +21,14 @@ namespace VALDEREN.PR.Core
                 var sessionIds = InteropServices.GetSessionIdsOfUser(userName);
                 Logger.Info($"Sessions of user '{userName}': {string.Join(",", sessionIds)}.");
 
-                foreach (int sessionId in sessionIds)
+                var processes = Process.GetProcesses();
+                try
                 {
-                    var processes = Process.GetProcesses();
-                    try
+                    foreach (int sessionId in sessionIds)
                     {
-                        foreach (var process in processes.Where(p => SessionOf(p) == sessionId))
+                        foreach (var process in processes.Where(p => SessionOf(p) == sessionId
+                            && string.Equals(InteropServices.GetProcessName(p.Id), Resource.CredentialsManagerProcessName, StringComparison.OrdinalIgnoreCase)))
                         {
-                            if (!string.Equals(InteropServices.GetProcessName(process.Id), Resource.CredentialsManagerProcessName, StringComparison.OrdinalIgnoreCase))
-                            {
-                                continue;
-                            }
-
                             int port = InteropServices.GetListeningPorts(process.Id).FirstOrDefault();
                             if (port != 0)
                             {
@@ -41,12 +37,12 @@ namespace VALDEREN.PR.Core
                             }
                         }
                     }
-                    finally
+                }
+                finally
+                {
+                    foreach (var process in processes)
                     {
-                        foreach (var process in processes)
-                        {
-                            process.Dispose();
-                        }
+                        process.Dispose();
                     }
                 }
 
