@@ -30,6 +30,7 @@ namespace CydaNix
 		/// Max value.
 		/// </summary>
 		MAX_VALUE,
+		SHA1 = RSASSA_PKCS1_v1_5_SHA_1, SHA256 = RSASSA_PKCS1_v1_5_SHA_256, Unknown = UNKNOWN,
 	};
 
 	/// <summary>
@@ -193,7 +194,18 @@ namespace CydaNix
 		/// The supplied value is not a common return code.
 		/// </summary>
 		[StringValue("The supplied value is not a common return code")]
-		UNSUPPORTED = 0x53494715
+		UNSUPPORTED = 0x53494715,
+		// the names the signing hub (015) uses
+		[StringValue("Success")] SigErr_NoError = SUCCESS,
+		[StringValue("UI State not known")] SigErr_Unknown = UNKNOWN,
+		[StringValue("Content Type not supported")] SigErr_UnsupportedContentType = UNSUPPORTED_CONTENT,
+		[StringValue("Data content format is invalid or failed during processing")] SigErr_JSON_Invalid = CONTENT_FORMATTING,
+		[StringValue("Signing request data is invalid")] SigErr_UnsupportedRequestVersion = REQUEST_DATA_INVALID,
+		[StringValue("Signing request data is invalid")] SigErr_UnsupportedRequestType = REQUEST_DATA_INVALID,
+		[StringValue("Signing request data is invalid")] SigErr_JWT_Invalid = REQUEST_DATA_INVALID,
+		[StringValue("Failed during obtaining request validation component")] SigErr_JWK_Invalid = OBTAIN_VALIDATION_COMPONENT_FAIL,
+		[StringValue("Failed to verify source data integrity")] SigErr_JWT_SignatureVerificationFailed = REQUEST_VALIDATION_FAIL,
+		[StringValue("Digital Signing operation cancelled by the user")] SigErr_UserCancelled = CANCELLED
 	}
 
 	/// <summary>

@@ -6,5 +6,7 @@ namespace CydaNix
     public abstract class SigningContentType
     {
         public abstract int GetContentType();
+
+        public static class ContentTypes { public const int Basic = 1, JSON = 2, JWT = 3; }
     }
 }
