@@ -15,7 +15,7 @@ namespace HSUtils
                 .Where(f => Equals(f.GetValue(null), value))
                 .Select(f => f.GetCustomAttribute<StringValueAttribute>())
                 .FirstOrDefault(a => a != null);
-            return attribute?.StringValue ?? value.ToString();
+            return attribute?.Value ?? value.ToString();
         }
     }
 }
