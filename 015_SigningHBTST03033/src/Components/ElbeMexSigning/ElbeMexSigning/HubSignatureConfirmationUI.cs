@@ -228,9 +228,9 @@ namespace ElbeMex.Signing
             }
             catch (Exception ex)
             {
-                if (ex.GetType() == typeof(CydaNix.SignatureConfirmationUIException))
+                if ((ex as CydaNix.SignatureConfirmationUIException ?? ex.InnerException as CydaNix.SignatureConfirmationUIException) is CydaNix.SignatureConfirmationUIException sigEx)
                 {
-                    errCode = (ex as CydaNix.SignatureConfirmationUIException).ErrorCode;
+                    errCode = sigEx.ErrorCode;
                 }
 
                 if (errCode == SigUIErrors.SigErr_NoError || errCode == SigUIErrors.SigErr_JSON_Invalid)
