@@ -33,6 +33,7 @@ namespace ElbeMex.HubHost
                 LogManager.Setup().LoadConfigurationFromFile(AppDomain.CurrentDomain.BaseDirectory + "NLog.config");
             var container = BuildContainer();
             GlobalHost.DependencyResolver = new UnityHubResolver(container);
+            CentralData.CentralData.AnalyticsData = Diagnostics.AnalyticsDataMapper.ToAnalyticsData(new Diagnostics.Analytics(new Diagnostics.DefaultAnalyticsDataProviderFactory()).GetData().GetAwaiter().GetResult());
             var host = WebApp.Start(url, app => app.MapSignalR());
             Logger.Info($"Hub host listening on {url}; log file {VALDEREN.Common.Log.LogPath}");
             return host;
@@ -41,6 +42,7 @@ namespace ElbeMex.HubHost
         internal static IUnityContainer BuildContainer()
         {
             var container = new UnityContainer();
+            container.RegisterType<ElbeMex.TicketAPI.Interfaces.ITicketApiWrapper, ElbeMex.TicketAPI.TicketApiWrapper>();
             return container;
         }
     }
