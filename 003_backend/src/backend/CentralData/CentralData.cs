@@ -11,5 +11,8 @@ namespace CentralData
 
         /// <summary>What was found of the platform's middlewares.</summary>
         public static PlatformData PlatformData { get; set; } = new PlatformData();
+
+        /// <summary>What Diagnostics found of the machine at start; sent with each signed IA challenge.</summary>
+        public static Diagnostics.Models.AnalyticsData AnalyticsData { get; set; }
     }
 }
