@@ -129,6 +129,7 @@ namespace CydaNix
         {
             base.OnLoad(e);
             FindCard();
+            ActiveControl = pinTextBox;
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
