@@ -57,7 +57,7 @@ namespace ElbeMex.CMS.Handlers
             _subjectCardService = _serviceProvider.GetSubjectCardService();
 
             var cardDetailsResponse = _cmsService.GetSmartCardDevice(_subjectCardService.Card.Uuid,
-                _subjectCardService.Card.SerialNumber, _subjectCardService.Card.ATR, true);
+                _subjectCardService.Card.SerialNumber, _subjectCardService.Card.ATR, true, null);
             if (!cardDetailsResponse?.IsSuccess ?? true)
             {
                 Logger.Info("Subject card database check when trying to get SoPin failed");

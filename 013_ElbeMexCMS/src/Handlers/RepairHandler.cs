@@ -8,7 +8,6 @@ using ExternalServices.Model.Exceptions;
 using ExternalServices.Model.Responses;
 using ExternalServices.Model.Types;
 using ExternalServices.Utility;
-using ElbeMex.CMS.Extensions;
 using ElbeMex.CMS.RequestValidation;
 using ElbeMex.CMS.ServiceProvider;
 using ElbeMex.CMS.ServiceProviderValidation;
@@ -75,7 +74,7 @@ namespace ElbeMex.CMS.Handlers
             // We need to make one more request for CardDetails as the card repair requirement doesn't have sopin in
             // the payload
             var cardDetailsResponse = _cmsService.GetSmartCardDevice(null, _subjectCardService.Card.SerialNumber,
-                _subjectCardService.Card.ATR, true);
+                _subjectCardService.Card.ATR, true, null);
 
             if (!cardDetailsResponse?.IsSuccess ?? true)
             {
@@ -135,7 +134,7 @@ namespace ElbeMex.CMS.Handlers
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.Error, ConstantStrings.ERR5023_MESSAGE));
             }
 
-            var cmsCertDetailsResponse = _cmsService.GetCertificateDetails(_subjectCardService.Card.SerialNumber, CentralData.CentralData.Request.SubjectUuid);
+            var cmsCertDetailsResponse = _cmsService.GetCertificateDetails(_subjectCardService.Card.SerialNumber, CentralData.CentralData.Request.SubjectUuid, null);
             if (!cmsCertDetailsResponse?.IsSuccess ?? true)
             {
                 Logger.Info("GetCertificateDetails method call failed.  Continue with the repair process");

@@ -1,5 +1,6 @@
 using NLog;
 using ExternalServices;
+using ExternalServices.CardServices;
 using ExternalServices.CMS;
 using ExternalServices.Model.Constants;
 using ExternalServices.Model.Exceptions;

@@ -2,7 +2,6 @@ using CentralData;
 using ExternalServices;
 using ExternalServices.CardServices;
 using ExternalServices.CMS;
-using ExternalServices.HelperServices;
 using ExternalServices.Model.CmsData;
 using ExternalServices.Model.Constants;
 using ExternalServices.Model.Device;
@@ -78,7 +77,7 @@ namespace ElbeMex.CMS.Handlers
 
             _subjectCardService = raAndSubjectServiceProvider.GetSubjectCardService();
 
-            var cardDetailsResponse = _cmsService.GetSmartCardDevice((string)null,_subjectCardService.Card.SerialNumber, _subjectCardService.Card.ATR, true);
+            var cardDetailsResponse = _cmsService.GetSmartCardDevice((string)null,_subjectCardService.Card.SerialNumber, _subjectCardService.Card.ATR, true, null);
 
             if (!(cardDetailsResponse?.IsSuccess ?? false))
             {
@@ -141,7 +140,7 @@ namespace ElbeMex.CMS.Handlers
             else //Nexus cards
             {
                 //factory userPin
-                userPin = ((NexusCardService)_subjectCardService).factory_user_pin;
+                userPin = _subjectCardService.Card.factory_user_pin;
             }
 
             Logger.Info("About to set SO Pin on subject card.");
@@ -213,7 +212,7 @@ namespace ElbeMex.CMS.Handlers
 
             Logger.Info("About to delete all objects from smartcard.");
 
-            if (!(_subjectCardService.DeleteAllObjects(userPin)?.IsSuccess ?? false))
+            if (!(_subjectCardService.FormatCard(userPin)?.IsSuccess ?? false))
             {
                 Logger.Info("Deleting all objects from the card failed");
 
@@ -227,7 +226,7 @@ namespace ElbeMex.CMS.Handlers
             _callbackWrapper.ClientUpdate(deleteSmartCard);
 
 
-            var getCertDetailsResponse = _cmsService.GetCertificateDetails(_subjectCardService.Card.SerialNumber);
+            var getCertDetailsResponse = _cmsService.GetCertificateDetails(_subjectCardService.Card.SerialNumber, CentralData.CentralData.Request.SubjectUuid, null);
 
             if (!(getCertDetailsResponse?.IsSuccess ?? false))
             {

@@ -5,6 +5,7 @@ using ExternalServices.Utility;
 using NLog;
 using System.IO;
 using CrossCutter;
+using VALDEREN.Common;
 using System.Threading;
 using ExternalServices.Model.Device;
 using ExternalServices;

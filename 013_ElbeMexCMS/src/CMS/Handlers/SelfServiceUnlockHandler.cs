@@ -108,7 +108,7 @@ namespace ElbeMex.CMS.Handlers
 
             // Check subject card is in database
             // and has proper SoPin to use for PUK unblock
-            DataResponse<CardDetails> cardDetailsResponse = _cmsService.GetSmartCardDevice(_subjectCardService.Card.Uuid, _subjectCardService.Card.SerialNumber, _subjectCardService.Card.ATR, true);
+            DataResponse<CardDetails> cardDetailsResponse = _cmsService.GetSmartCardDevice(_subjectCardService.Card.Uuid, _subjectCardService.Card.SerialNumber, _subjectCardService.Card.ATR, true, null);
 
             if (!cardDetailsResponse?.IsSuccess ?? true)
             {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using CentralData;
 using CrossCutter;
+using VALDEREN.Common;
 using ExternalServices;
 using ExternalServices.CardServices;
 using ExternalServices.CMS;
@@ -84,7 +85,7 @@ namespace ElbeMex.CMS.Handlers
 
                 Logger.Info($"Message being sent to server side logs is: {message}");
 
-                _cmsService?.LogClientMessage(CentralData.CentralData.Request.LifeCycleId, serialNumber, message);
+                _cmsService?.LogClientMessage(CentralData.CentralData.Request.LifeCycleId, serialNumber, message, Constants.CLIENT_INFO);
             }
             catch (Exception e)
             {

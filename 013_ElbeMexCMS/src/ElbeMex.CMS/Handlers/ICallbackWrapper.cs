@@ -12,7 +12,7 @@ namespace ElbeMex.CMS.Handlers
         void FeedSmartCardInPrinterUpdate(string message);
         void SubjectCardDetailsUpdate(string message);
         void SubjectCardDataForManageSmartcard(string message);
-        void SelfServiceClientUpdate(CmsProcessStatus status, string certificate);
+        void SelfServiceClientUpdate(CmsProcessStatus status, string certificate = "");
         void ValidateForRenewUpdate(string message);
         void Attach(CmsHub hub);
 	}

@@ -3,12 +3,6 @@ using ElbeMex.CMS.ServiceProvider;
 
 namespace ElbeMex.CMS.ServiceProviderValidation
 {
-    public interface IBaseServiceProviderValidator
-    {
-        IBaseServiceProvider CmsProcessServiceProvider { get; set; }
-        Response Validate();
-    }
-
     public abstract class BaseServiceProviderValidator : IBaseServiceProviderValidator
     {
         protected IServiceProviderValidatorHelper _serviceProviderValidatorHelper;

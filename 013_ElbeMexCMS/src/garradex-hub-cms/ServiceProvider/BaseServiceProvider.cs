@@ -1,6 +1,6 @@
 using System.Collections.Generic;
+using ExternalServices;
 using ExternalServices.CardServices;
-using ExternalServices.CurrentSessionDetailsServices;
 
 namespace ElbeMex.CMS.ServiceProvider
 {

@@ -1,6 +1,5 @@
 using CentralData;
 using ExternalServices.CardServices;
-using ExternalServices.CurrentSessionDetailsServices;
 using ExternalServices.Model.Constants;
 
 namespace ElbeMex.CMS.ServiceProvider

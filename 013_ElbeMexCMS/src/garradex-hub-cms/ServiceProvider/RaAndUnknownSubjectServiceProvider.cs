@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CentralData;
 using ExternalServices.CardServices;
-using ExternalServices.CurrentSessionDetailsServices;
 using NLog;
 
 namespace ElbeMex.CMS.ServiceProvider

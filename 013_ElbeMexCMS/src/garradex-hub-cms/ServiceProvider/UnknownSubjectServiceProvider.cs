@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ExternalServices.CardServices;
-using ExternalServices.CurrentSessionDetailsServices;
 using ExternalServices.Model.Constants;
 using NLog;
 

@@ -7,6 +7,7 @@ using ElbeMex.CMS.Handlers;
 using ElbeMex.CMS.Utility;
 using NLog;
 using ExternalServices.Model;
+using Types = ExternalServices.Model.Types;
 using ExternalServices.Model.Exceptions;
 using ExternalServices.Model.Requests;
 using ExternalServices.Model.Responses;

@@ -1,5 +1,4 @@
 using NLog;
-using ElbeMex.CMS.AuthorizationValidation;
 using ElbeMex.CMS.RequestValidation;
 using ElbeMex.CMS.ServiceProvider;
 using ElbeMex.CMS.ServiceProviderValidation;
@@ -7,9 +6,7 @@ using ExternalServices.CardServices;
 using ExternalServices.CMS;
 using ExternalServices.Model;
 using ExternalServices.Model.CmsData;
-using ExternalServices.Model.ComponentData;
 using ExternalServices.Model.Constants;
-using ExternalServices.Model.Enums;
 using ExternalServices.Model.Exceptions;
 using ExternalServices.Model.Responses;
 using ExternalServices.Model.Types;
@@ -325,7 +322,7 @@ namespace ElbeMex.CMS.Handlers
             cardDetailsRequest.Uuid = CentralData.CentralData.Request.SubjectUuid;
 
             //Update the Smart Card Devices Table with Subject UUID
-            DataResponse<int> smartCardUpdateResponse = _cmsService.UpdateSmartCardDeviceOne(cardDetailsRequest);
+            Response smartCardUpdateResponse = _cmsService.UpdateSmartCardDeviceOne(cardDetailsRequest);
             if (!smartCardUpdateResponse?.IsSuccess  ?? true)
             {
                 Logger.Info("Failed to update UUID for blank card in the database.");
@@ -358,7 +355,7 @@ namespace ElbeMex.CMS.Handlers
                 var status = new CmsProcessStatus(ConstantStrings.GENERATING_KEYS, StatusType.IN_PROGRESS, genCsrMessage);
                 _callbackWrapper.ClientUpdate(status);
 
-                var resp = _blankCardService.GenerateCsr(CentralData.CentralData.Request.SubjectUuid, CentralData.CentralData.Request.FirstName, CentralData.CentralData.Request.LastName, keySize, CentralData.CentralData.Request.UserPin, appletType, certType);
+                var resp = _blankCardService.GenerateCsr(CentralData.CentralData.Request.SubjectUuid, CentralData.CentralData.Request.FirstName, CentralData.CentralData.Request.LastName, keySize, CentralData.CentralData.Request.UserPin, appletType, certType, false);
                 if (!resp?.IsSuccess ?? true)
                 {
                     throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.GENERATING_KEYS, StatusType.FAIL, ConstantStrings.ERR5008_MESSAGE));
@@ -414,7 +411,7 @@ namespace ElbeMex.CMS.Handlers
                 var writeCertStatus = new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.SUCCESS, certWriteMessage);
                 _callbackWrapper.ClientUpdate(writeCertStatus);
 
-                var res = _blankCardService.WriteCertificate(cert);
+                var res = _blankCardService.WriteCertificate(cert, false);
                 if (!res?.IsSuccess ?? true)
                 {
                     throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.FAIL, ConstantStrings.ERR5010_MESSAGE));

@@ -1,7 +1,6 @@
 using CentralData;
 using ExternalServices;
 using ExternalServices.CardServices;
-using CentralData.Constants;
 using ExternalServices.CMS;
 using ExternalServices.Model.CmsData;
 using ExternalServices.Model.Constants;

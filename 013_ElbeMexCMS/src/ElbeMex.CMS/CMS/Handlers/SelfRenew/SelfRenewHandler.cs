@@ -1,7 +1,6 @@
 using System;
 using CentralData;
 using ExternalServices;
-using CentralData.Constants;
 using ExternalServices.CardServices;
 using ExternalServices.CMS;
 using ExternalServices.Model.CmsData;
