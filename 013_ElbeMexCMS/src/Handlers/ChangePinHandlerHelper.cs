@@ -24,16 +24,16 @@ namespace ElbeMex.CMS.Handlers
 
                 if (dataResponse.ErrorCode == NewConstants.CARD_LOCKED)
                 { 
-                    cmsProcessStatus = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.Error, ConstantStrings.ERR5003_MESSAGE);
+                    cmsProcessStatus = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.ERROR, ConstantStrings.ERR5003_MESSAGE);
                 }
                 else if (dataResponse.ErrorCode == NewConstants.PASSCODE_WRONG)
                 {         
                     string errMsg = ConstantStrings.ERR5002_MESSAGE.Replace(ConstantStrings.PIN_RETRY_COUNT_PARAMETER, dataResponse.Data.ToString());
-                    cmsProcessStatus = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.Error, errMsg);
+                    cmsProcessStatus = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.ERROR, errMsg);
                 }
                 else
                 {             
-                    cmsProcessStatus = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.Error, ConstantStrings.ERR5017_MESSAGE);
+                    cmsProcessStatus = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.ERROR, ConstantStrings.ERR5017_MESSAGE);
                 }
 
                 throw new CmsProcessException(cmsProcessStatus);
@@ -49,7 +49,7 @@ namespace ElbeMex.CMS.Handlers
             if (!response?.IsSuccess ?? true)
             {
                 Logger.Info("ChangeUserPin method call failed");
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.Error, ConstantStrings.ERR5019_MESSAGE));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.ERROR, ConstantStrings.ERR5019_MESSAGE));
             }
             Logger.Info("ChangeUserPin completed successfully");
         }

@@ -20,7 +20,7 @@ namespace ElbeMex.CMS.Handlers
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
             string printerName = _printingHandlerHelper.GetPrinterName();
-            var cmsProcessStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.Info, ConstantStrings.INF1017_MESSAGE);
+            var cmsProcessStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1017_MESSAGE);
             _callbackWrapper.ClientUpdate(cmsProcessStatus);
             PrinterService printerService = _printingHandlerHelper.GetPrinterService(printerName);
 
@@ -29,7 +29,7 @@ namespace ElbeMex.CMS.Handlers
             _printingHandlerHelper.FeedCardToPrinter(printerService);
             var message = ConstantStrings.INF1011_MESSAGE;
 
-            var cmsProcessStatusComplete = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.Success, message);
+            var cmsProcessStatusComplete = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, message);
             return ResponseBuilder.GetResponse(true, cmsProcessStatusComplete);
         }
     }

@@ -34,7 +34,7 @@ namespace ElbeMex.CMS.Handlers
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
             SetupBackEndCmsData(BackEndOpType.ChangePin);
-            var cmsProcessStatus = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.Info, ConstantStrings.PROCESS_START);
+            var cmsProcessStatus = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.INPROGRESS, ConstantStrings.PROCESS_START);
             _callbackWrapper.ClientUpdate(cmsProcessStatus);
             ValidateRequest();
             GetCardInfo(false);
@@ -46,7 +46,7 @@ namespace ElbeMex.CMS.Handlers
             _changePinHandlerHelper.ValidateUserPin(subjectCardService);
             _changePinHandlerHelper.ChangeUserPin(subjectCardService);
 
-            var cmsProcessStatusDone = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.Success, ConstantStrings.INF1009_MESSAGE);
+            var cmsProcessStatusDone = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.SUCCESS, ConstantStrings.INF1009_MESSAGE);
             return ResponseBuilder.GetResponse(true, cmsProcessStatusDone);
         }
     }

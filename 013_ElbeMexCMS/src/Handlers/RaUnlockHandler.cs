@@ -35,9 +35,9 @@ namespace ElbeMex.CMS.Handlers
 
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
-            SetupBackEndCmsData(BackEndOpType.UnblockPin);
+            SetupBackEndCmsData(BackEndOpType.RaUnlock);
 
-            var cmsProcessStatus = new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, StatusType.Info, ConstantStrings.PROCESS_START);
+            var cmsProcessStatus = new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, StatusType.INPROGRESS, ConstantStrings.PROCESS_START);
             _callbackWrapper.ClientUpdate(cmsProcessStatus);
 
             ValidateRequest();
@@ -48,7 +48,7 @@ namespace ElbeMex.CMS.Handlers
 
             Handle();
 
-            var cmsProcessStatusDone = new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, StatusType.Success, ConstantStrings.INF1009_MESSAGE);
+            var cmsProcessStatusDone = new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, StatusType.SUCCESS, ConstantStrings.INF1009_MESSAGE);
             return ResponseBuilder.GetResponse(true, cmsProcessStatusDone);
         }
 
@@ -61,13 +61,13 @@ namespace ElbeMex.CMS.Handlers
             if (!cardDetailsResponse?.IsSuccess ?? true)
             {
                 Logger.Info("Subject card database check when trying to get SoPin failed");
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, StatusType.Error, ConstantStrings.ERR5022_MESSAGE));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE));
             }
 
             if (cardDetailsResponse.Data.SmartCardDevicesId is null || cardDetailsResponse.Data.SmartCardDevicesId == 0)
             {
                 Logger.Info("Subject card database check when trying to get SoPin failed.  SmartCardDevicesId is not valid.");
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, StatusType.Error, ConstantStrings.ERR5022_MESSAGE));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE));
             }
 
             Logger.Info("Data successfully retrieved about subject card from database including SoPin.");
@@ -79,7 +79,7 @@ namespace ElbeMex.CMS.Handlers
             if (string.IsNullOrEmpty(soPin))
             {
                 Logger.Info("SoPin has not been successfullly retrieved from database.");
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, StatusType.Error, ConstantStrings.ERR5022_MESSAGE));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE));
             }
 
             Response response = null;
@@ -98,7 +98,7 @@ namespace ElbeMex.CMS.Handlers
             if (!response?.IsSuccess ?? true)
             {
                 Logger.Info("UnblockUserPin method call failed");
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, StatusType.Error, ConstantStrings.ERR5022_MESSAGE));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE));
             }
 
             Logger.Info("Unlock Smartcard completed successfully");

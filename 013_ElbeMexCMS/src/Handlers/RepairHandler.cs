@@ -43,12 +43,12 @@ namespace ElbeMex.CMS.Handlers
 
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
-            SetupBackEndCmsData(BackEndOpType.IssueCards);
-            var cmsProcessStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.Info, ConstantStrings.INF1001_MESSAGE);
+            SetupBackEndCmsData(BackEndOpType.IssuanceCard);
+            var cmsProcessStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1001_MESSAGE);
             _callbackWrapper.ClientUpdate(cmsProcessStatus);
             ValidateRequest();
             GetCardInfo(false);
-            var cmsProcessStatus_1 = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.Info, ConstantStrings.INF1014_MESSAGE);
+            var cmsProcessStatus_1 = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1014_MESSAGE);
             _callbackWrapper.ClientUpdate(cmsProcessStatus_1);
             ValidateCards();
             // As the repair involves multiple commands to the Platform, if a failure occurred mid-way, it would disrupt the
@@ -60,14 +60,14 @@ namespace ElbeMex.CMS.Handlers
             DeleteExistingContent();
             IssueCard();
 
-            var cmsProcessStatus_2 = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.Success, ConstantStrings.INF1009_MESSAGE);
+            var cmsProcessStatus_2 = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, ConstantStrings.INF1009_MESSAGE);
             return ResponseBuilder.GetResponse(true, cmsProcessStatus_2);
         }
 
         private void DeleteExistingContent()
         {
             Logger.Info("\n***********************Repair - Deleting Existing Content Stage Start *********************** \n");
-            var cmsProcessStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.Info, ConstantStrings.INF1010_MESSAGE);
+            var cmsProcessStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1010_MESSAGE);
             _callbackWrapper.ClientUpdate(cmsProcessStatus);
             _subjectCardService = _serviceProvider.GetSubjectCardService();
 
@@ -79,7 +79,7 @@ namespace ElbeMex.CMS.Handlers
             if (!cardDetailsResponse?.IsSuccess ?? true)
             {
                 Logger.Info("Subject card database check when trying to get SoPin failed");
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.Error, ConstantStrings.ERR5022_MESSAGE));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE));
             }
 
             Logger.Info("RepairHandler - data successfully retrieved about subject card from database including SoPin.");
@@ -96,13 +96,13 @@ namespace ElbeMex.CMS.Handlers
             var updateSmartcardDeviceStatusRs = _cmsService.UpdateSmartCardDeviceStatus(cardStatus);
             if (!updateSmartcardDeviceStatusRs?.IsSuccess ?? true)
             {
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.Error, ConstantStrings.UPDATE_SMARTCARD_DEVICE_STATUS_ERROR));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR, ConstantStrings.UPDATE_SMARTCARD_DEVICE_STATUS_ERROR));
             }
 
             string soPin = _subjectCardService.Card.CardDetails.SoPin;
             string userPin = CentralData.CentralData.Request.UserPin;
 
-            var cmsProcessStatus_1 = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.Info, ConstantStrings.INF1016_MESSAGE);
+            var cmsProcessStatus_1 = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1016_MESSAGE);
             _callbackWrapper.ClientUpdate(cmsProcessStatus_1);
 
             Response unblockSmartCardResponse = null;
@@ -120,18 +120,18 @@ namespace ElbeMex.CMS.Handlers
             if (!unblockSmartCardResponse?.IsSuccess ?? true)
             {
                 Logger.Info("UnblockUserPin method call failed");
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.Error, ConstantStrings.ERR5019_MESSAGE));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.ERROR, ConstantStrings.ERR5019_MESSAGE));
             }
 
             Logger.Info("UnblockUserPin method call success");
 
-            var cmsProcessStatus_2 = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.Info, ConstantStrings.INF1003_MESSAGE);
+            var cmsProcessStatus_2 = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1003_MESSAGE);
             _callbackWrapper.ClientUpdate(cmsProcessStatus_2);
 
             if (!_subjectCardService.FormatCard(userPin)?.IsSuccess ?? true)
             {
                 Logger.Info("Deleting all objects from the card failed");
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.Error, ConstantStrings.ERR5023_MESSAGE));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.ERROR, ConstantStrings.ERR5023_MESSAGE));
             }
 
             var cmsCertDetailsResponse = _cmsService.GetCertificateDetails(_subjectCardService.Card.SerialNumber, CentralData.CentralData.Request.SubjectUuid, null);
@@ -161,7 +161,7 @@ namespace ElbeMex.CMS.Handlers
                     Logger.Info("UpdateCertCollectionStatus method call failed.  Continuing with the repair process.");
                 }
 
-                var cmsProcessStatus_3 = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.Info, ConstantStrings.INF1010_MESSAGE);
+                var cmsProcessStatus_3 = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.INF1010_MESSAGE);
                 _callbackWrapper.ClientUpdate(cmsProcessStatus_3);
             }
             Logger.Info("Deletion of keys and updating of old cert records completed.  Continuing with the repair process.");

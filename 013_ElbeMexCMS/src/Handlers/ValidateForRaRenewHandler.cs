@@ -28,15 +28,15 @@ namespace ElbeMex.CMS.Handlers
 
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
-            SetupBackEndCmsData(BackEndOpType.IssueCards);
-            var cmsProcessStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.Info, ConstantStrings.INF1014_MESSAGE);
+            SetupBackEndCmsData(BackEndOpType.IssuanceCard);
+            var cmsProcessStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1014_MESSAGE);
             _callbackWrapper.ClientUpdate(cmsProcessStatus);
             ValidateRequest();
             GetCardInfo(false);
             ValidateCards();
             Logger.Info("Calling ValidateUserPin.");
             PinUtility.ValidateUserPin(_serviceProvider.GetSubjectCardService());
-            var processStatus = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.Success, ConstantStrings.INF1011_MESSAGE);
+            var processStatus = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, ConstantStrings.INF1011_MESSAGE);
             return ResponseBuilder.GetResponse(true, processStatus);
         }
     }

@@ -27,7 +27,7 @@ namespace ElbeMex.CMS.Utility
                 if (verifyPasscodeResponse.ErrorCode == NewConstants.CARD_LOCKED)
                 {
                     cmsProcessStatus = new CmsProcessStatus(
-                        ConstantStrings.VERIFY_SMARTCARDPIN, StatusType.Error, ConstantStrings.ERR5003_MESSAGE);
+                        ConstantStrings.VERIFY_SMARTCARDPIN, StatusType.ERROR, ConstantStrings.ERR5003_MESSAGE);
                 }
                 else if (verifyPasscodeResponse.ErrorCode == NewConstants.PASSCODE_WRONG)
                 {
@@ -36,12 +36,12 @@ namespace ElbeMex.CMS.Utility
                         ConstantStrings.PIN_RETRY_COUNT_PARAMETER, verifyPasscodeResponse.Data.ToString());
 
                     cmsProcessStatus = new CmsProcessStatus(
-                        ConstantStrings.VERIFY_SMARTCARDPIN, StatusType.Error, userMsg);
+                        ConstantStrings.VERIFY_SMARTCARDPIN, StatusType.ERROR, userMsg);
                 }
                 else
                 {
                     cmsProcessStatus = new CmsProcessStatus(
-                        ConstantStrings.VERIFY_SMARTCARDPIN, StatusType.Error, ConstantStrings.ERR5017_MESSAGE);
+                        ConstantStrings.VERIFY_SMARTCARDPIN, StatusType.ERROR, ConstantStrings.ERR5017_MESSAGE);
                 }
                 throw new CmsProcessException(cmsProcessStatus);
             }

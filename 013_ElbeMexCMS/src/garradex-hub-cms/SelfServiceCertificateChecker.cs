@@ -20,7 +20,7 @@ namespace ElbeMex.CMS.Utility
             {
                 Logger.Info("Certificate has expired.");
                 throw new CmsProcessException(new CmsProcessStatus(
-                    ConstantStrings.INITIATING_SMARTCARD, StatusType.Error, ConstantStrings.ERR1004));
+                    ConstantStrings.INITIATING_SMARTCARD, StatusType.ERROR, ConstantStrings.ERR1004));
             }
         }
     }

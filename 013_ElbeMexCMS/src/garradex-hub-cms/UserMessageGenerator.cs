@@ -8,19 +8,19 @@ namespace ElbeMex.CMS.Utility
         public static string GenerateCsrMessage(CardType cardType, AppletType appletType)
         {
             // INF1004, INF1019 and INF1020
-            if (cardType == CardType.Cosmopolitan)
+            if (cardType == CardType.Gemalto)
             {
                 return ConstantStrings.INF1004_MESSAGE;
             }
 
             if (cardType == CardType.Oberthur)
             {
-                if (appletType == AppletType.EncipherAndDeipher )
+                if (appletType == AppletType.Agile )
                 {
                     return ConstantStrings.INF1019_MESSAGE;
                 }
 
-                if (appletType == AppletType.Authentication )
+                if (appletType == AppletType.Compatibility )
                 {
                     return ConstantStrings.INF1020_MESSAGE;
                 }
@@ -31,12 +31,12 @@ namespace ElbeMex.CMS.Utility
 
         public static string GenerateCsrSuccessMessage(CertificateType certificateType)
         {
-            if (certificateType == CertificateType.Authentication)
+            if (certificateType == CertificateType.CCCA)
             {
                 return ConstantStrings.INF10042_MESSAGE;
             }
 
-            if (certificateType == CertificateType.Encipher_Decipher)
+            if (certificateType == CertificateType.AUTHCA)
             {
                 return ConstantStrings.INF10041_MESSAGE;
             }
@@ -46,12 +46,12 @@ namespace ElbeMex.CMS.Utility
 
         public static string SubmitCsrSuccessMessage(CertificateType certificateType)
         {
-            if (certificateType == CertificateType.Authentication)
+            if (certificateType == CertificateType.CCCA)
             {
                 return ConstantStrings.INF10052_MESSAGE;
             }
 
-            if (certificateType == CertificateType.Encipher_Decipher)
+            if (certificateType == CertificateType.AUTHCA)
             {
                 return ConstantStrings.INF10051_MESSAGE;
             }
@@ -62,19 +62,19 @@ namespace ElbeMex.CMS.Utility
         public static string RetrieveCertsMessage(CardType cardType, AppletType appletType)
         {
             // INF1006, INF1021 and INF1022
-            if (cardType == CardType.Cosmopolitan)
+            if (cardType == CardType.Gemalto)
             {
                 return ConstantStrings.INF1006_MESSAGE;
             }
 
             if (cardType == CardType.Oberthur)
             {
-                if (appletType == AppletType.EncipherAndDeipher)
+                if (appletType == AppletType.Agile)
                 {
                     return ConstantStrings.INF1021_MESSAGE;
                 }
 
-                if (appletType == AppletType.Authentication)
+                if (appletType == AppletType.Compatibility)
                 {
                     return ConstantStrings.INF1022_MESSAGE;
                 }
@@ -86,19 +86,19 @@ namespace ElbeMex.CMS.Utility
         public static string WritingCertsMessage(CardType cardType, AppletType appletType)
         {
             // INF1007, INF1023 and INF1024
-            if (cardType == CardType.Cosmopolitan)
+            if (cardType == CardType.Gemalto)
             {
                 return ConstantStrings.INF1007_MESSAGE;
             }
 
             if (cardType == CardType.Oberthur)
             {
-                if (appletType == AppletType.EncipherAndDeipher)
+                if (appletType == AppletType.Agile)
                 {
                     return ConstantStrings.INF1023_MESSAGE;
                 }
 
-                if (appletType == AppletType.Authentication)
+                if (appletType == AppletType.Compatibility)
                 {
                     return ConstantStrings.INF1024_MESSAGE;
                 }
@@ -110,14 +110,14 @@ namespace ElbeMex.CMS.Utility
         public static string WritingCertMessage(
             CardType cardType, AppletType appletType, CertificateType certificateType)
         {
-            if (cardType == CardType.Cosmopolitan)
+            if (cardType == CardType.Gemalto)
             {
-                if (certificateType == CertificateType.Authentication)
+                if (certificateType == CertificateType.CCCA)
                 {
                     return ConstantStrings.INF10072_MESSAGE;
                 }
 
-                if (certificateType == CertificateType.Encipher_Decipher)
+                if (certificateType == CertificateType.AUTHCA)
                 {
                     return ConstantStrings.INF10071_MESSAGE;
                 }
@@ -127,14 +127,14 @@ namespace ElbeMex.CMS.Utility
 
             if (cardType == CardType.Oberthur)
             {
-                if (appletType == AppletType.EncipherAndDeipher)
+                if (appletType == AppletType.Agile)
                 {
-                    if (certificateType == CertificateType.Authentication)
+                    if (certificateType == CertificateType.CCCA)
                     {
                         return ConstantStrings.INF1026_MESSAGE;
                     }
 
-                    if (certificateType == CertificateType.Encipher_Decipher)
+                    if (certificateType == CertificateType.AUTHCA)
                     {
                         return ConstantStrings.INF1025_MESSAGE;
                     }
@@ -142,14 +142,14 @@ namespace ElbeMex.CMS.Utility
                     return string.Empty;
                 }
 
-                if (appletType == AppletType.Authentication)
+                if (appletType == AppletType.Compatibility)
                 {
-                    if (certificateType == CertificateType.Authentication)
+                    if (certificateType == CertificateType.CCCA)
                     {
                         return ConstantStrings.INF1028_MESSAGE;
                     }
 
-                    if (certificateType == CertificateType.Encipher_Decipher)
+                    if (certificateType == CertificateType.AUTHCA)
                     {
                         return ConstantStrings.INF1027_MESSAGE;
                     }

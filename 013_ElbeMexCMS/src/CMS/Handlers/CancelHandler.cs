@@ -41,9 +41,9 @@ namespace ElbeMex.CMS.Handlers
 
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
-            SetupBackEndCmsData(BackEndOpType.None);
+            SetupBackEndCmsData(BackEndOpType.CancelCard);
 
-            CmsProcessStatus status = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.BackEndState.Update, ConstantStrings.INF1014_MESSAGE);
+            CmsProcessStatus status = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1014_MESSAGE);
             _callbackWrapper.ClientUpdate(status);
             
             ValidateRequest();
@@ -53,7 +53,7 @@ namespace ElbeMex.CMS.Handlers
 
             ValidateCards();
 
-            status = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.BackEndState.Update, ConstantStrings.INF1014_MESSAGE);
+            status = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1014_MESSAGE);
             _callbackWrapper.ClientUpdate(status);
 
             CmsHub.RetryStateData.AddOrUpdate("retryAllowed", false, (key, oldValue) => false);
@@ -62,7 +62,7 @@ namespace ElbeMex.CMS.Handlers
 
             Handle();
 
-            var result = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.BackEndState.Done, ConstantStrings.INF1009_MESSAGE);
+            var result = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, ConstantStrings.INF1009_MESSAGE);
             return ResponseBuilder.GetResponse(true, result);
         }
 
@@ -72,7 +72,7 @@ namespace ElbeMex.CMS.Handlers
 
             Logger.Info("\n * ********************** Cancel - HandleRequest - Start *********************** \n");
 
-            var raCentralDataConnStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Update, ConstantStrings.DELETE_ALL_MSG);
+            var raCentralDataConnStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.DELETE_ALL_MSG);
             _callbackWrapper.ClientUpdate(raCentralDataConnStatus);
 
             _subjectCardService = raAndSubjectServiceProvider.GetSubjectCardService();
@@ -86,7 +86,7 @@ namespace ElbeMex.CMS.Handlers
                 Logger.Info("Subject card database check when trying to get SoPin failed");
 
                 //No need to retry since the subject card has not been initialised due to database failure
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Angry, ConstantStrings.ERR5022_MESSAGE));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE));
             }
 
             Logger.Info("CancelHandler - data successfully retrieved about subject card from database including SoPin.");
@@ -104,10 +104,10 @@ namespace ElbeMex.CMS.Handlers
 
             if (!(_cmsService.UpdateSmartCardDeviceStatus(updateStatus)?.IsSuccess ?? false))
             {
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Angry, ConstantStrings.UPDATE_SMARTCARD_DEVICE_STATUS_ERROR));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR, ConstantStrings.UPDATE_SMARTCARD_DEVICE_STATUS_ERROR));
             }
 
-            var updatedtatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Update, ConstantStrings.INF1015_MESSAGE);
+            var updatedtatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.INF1015_MESSAGE);
             _callbackWrapper.ClientUpdate(updatedtatus);
 
 
@@ -125,13 +125,13 @@ namespace ElbeMex.CMS.Handlers
             var sopinResponse = _cmsService.GetFactorySoPin(cardDetails);
             if (!(sopinResponse?.IsSuccess ?? false))
             {
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Angry,
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR,
                     ConstantStrings.UPDATE_SMARTCARD_DEVICE_STATUS_ERROR));
             }
 
             newSoPin = sopinResponse.Data.InitialSoPin;
 
-            if (_subjectCardService.Card.Type == CardType.Piv)
+            if (_subjectCardService.Card.Type == CardType.PIV)
             {
                 //Generate new random PIN between 0 and 99999999 and pad to 8 digits
                 //Generate userPin
@@ -147,7 +147,7 @@ namespace ElbeMex.CMS.Handlers
 
             Response response = null;
 
-            if (_subjectCardService.Card.Type == CardType.Piv)
+            if (_subjectCardService.Card.Type == CardType.PIV)
             {
                 //convert the base64 to bytes and provide to card write card management key
                 byte[] keyHex = Convert.FromBase64String(oldSoPin);
@@ -165,23 +165,23 @@ namespace ElbeMex.CMS.Handlers
                 Logger.Info("Failed to set admin pin.");
 
                 //Revoke all certificates calling submit remote cancel
-                RevokeCard(RevocationReason.SetAdminPin);
+                RevokeCard(RevocationReason.ADMINPIN);
             }
 
             Logger.Info("Subject card SO pin set successfully");
 
-            var sopinStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Update, ConstantStrings.INF1002_MESSAGE);
+            var sopinStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.INF1002_MESSAGE);
             _callbackWrapper.ClientUpdate(sopinStatus);
 
             Logger.Info("Setting subject card user pin");
             
-            var unblockUserStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Update, ConstantStrings.INF1016_MESSAGE);
+            var unblockUserStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.INF1016_MESSAGE);
             _callbackWrapper.ClientUpdate(unblockUserStatus);
 
 
             response = null;
 
-            if (_subjectCardService.Card.Type == CardType.Piv)
+            if (_subjectCardService.Card.Type == CardType.PIV)
             {
                 //convert the base64 to bytes and provide to card write card management key
                 byte[] keyHex = Convert.FromBase64String(newSoPin);
@@ -199,15 +199,15 @@ namespace ElbeMex.CMS.Handlers
                 Logger.Info("UnblockUserPin method call failed");
 
                 //Revoke all certificates calling submit remote cancel
-                RevokeCard(RevocationReason.UnblockUserPin);
+                RevokeCard(RevocationReason.USERPIN);
             }
 
             Logger.Info("Subject card user pin set successfully");
 
-            var unblockUserStatus2 = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Update, ConstantStrings.INF1003_MESSAGE);
+            var unblockUserStatus2 = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.INF1003_MESSAGE);
             _callbackWrapper.ClientUpdate(unblockUserStatus2);
 
-            var deleteSmartCardObjStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Update, ConstantStrings.DELETE_ALL_MSG);
+            var deleteSmartCardObjStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.DELETE_ALL_MSG);
             _callbackWrapper.ClientUpdate(deleteSmartCardObjStatus);
 
             Logger.Info("About to delete all objects from smartcard.");
@@ -217,12 +217,12 @@ namespace ElbeMex.CMS.Handlers
                 Logger.Info("Deleting all objects from the card failed");
 
                 //Revoke all certificates calling submit remote cancel
-                RevokeCard(RevocationReason.DeleteObjectsFromSmartCard);
+                RevokeCard(RevocationReason.DELETEALL);
             }
 
             Logger.Info("Delete all objects from smartcard completed successfully.");
 
-            var deleteSmartCard = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Update, ConstantStrings.DELETE_ALL_SMARTCARD_MSG);
+            var deleteSmartCard = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.DELETE_ALL_SMARTCARD_MSG);
             _callbackWrapper.ClientUpdate(deleteSmartCard);
 
 
@@ -258,14 +258,14 @@ namespace ElbeMex.CMS.Handlers
                 }
             }
 
-            var finalizeStatus = new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.BackEndState.Update, ConstantStrings.FINL_SMARTCARD_MSG);
+            var finalizeStatus = new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.INPROGRESS, ConstantStrings.FINL_SMARTCARD_MSG);
             _callbackWrapper.ClientUpdate(finalizeStatus);
 
             var subjectCardDetails = _subjectCardService.Card.CardDetails;
             subjectCardDetails.SoPin = null;
             subjectCardDetails.Uuid = CentralData.CentralData.Request.SubjectUuid;
 
-            if (_subjectCardService.Card.Type == CardType.Piv)
+            if (_subjectCardService.Card.Type == CardType.PIV)
             {
                 subjectCardDetails.SmartCardType = "PIV";
                 subjectCardDetails.FactorySoPin = newSoPin;
@@ -278,10 +278,10 @@ namespace ElbeMex.CMS.Handlers
             if (!(_cmsService.UpdateSmartCardDeviceOne(subjectCardDetails)?.IsSuccess ?? false))
             {
                 Logger.Info("Failed to update details for subject card in the database.");
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.BackEndState.Angry, ConstantStrings.ERR5022_MESSAGE));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE));
             }
 
-            var completeCancelStatus = new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.BackEndState.Update, ConstantStrings.FINL_SMARTCARD_MSG);
+            var completeCancelStatus = new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.INPROGRESS, ConstantStrings.FINL_SMARTCARD_MSG);
             _callbackWrapper.ClientUpdate(completeCancelStatus);
 
             Logger.Info("UpdateSmartcardStatus");
@@ -296,7 +296,7 @@ namespace ElbeMex.CMS.Handlers
 
             if (!(_cmsService.UpdateSmartCardDeviceStatus(updateSmCardStatus)?.IsSuccess ?? false))
             {
-                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.BackEndState.Angry, ConstantStrings.ERR5011_MESSAGE));
+                throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.ERROR, ConstantStrings.ERR5011_MESSAGE));
             }
 
             Logger.Info("Cancel - HandleRequest completed successfully.");
@@ -329,30 +329,30 @@ namespace ElbeMex.CMS.Handlers
 
             if (!(_cmsService.SubmitRemoteCancel(_subjectCardService.Card.SerialNumber, CentralData.CentralData.Request.SubjectUuid)?.IsSuccess ?? false))
             {
-                if (reason == RevocationReason.SetAdminPin)
+                if (reason == RevocationReason.ADMINPIN)
                 {
-                    revokeStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Angry, ConstantStrings.ERR5038_MESSAGE);
+                    revokeStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR, ConstantStrings.ERR5038_MESSAGE);
                 }
-                else if (reason == RevocationReason.UnblockUserPin)
+                else if (reason == RevocationReason.USERPIN)
                 {
-                    revokeStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Angry, ConstantStrings.ERR5039_MESSAGE);
+                    revokeStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR, ConstantStrings.ERR5039_MESSAGE);
                 }
                 else
                 {
-                    revokeStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Angry, ConstantStrings.ERR5040_MESSAGE);
+                    revokeStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR, ConstantStrings.ERR5040_MESSAGE);
                 }
             }
-            else if (reason == RevocationReason.SetAdminPin)
+            else if (reason == RevocationReason.ADMINPIN)
             {
-                revokeStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Angry, ConstantStrings.ERR5041_MESSAGE);
+                revokeStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR, ConstantStrings.ERR5041_MESSAGE);
             }
-            else if (reason == RevocationReason.UnblockUserPin)
+            else if (reason == RevocationReason.USERPIN)
             {
-                revokeStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Angry, ConstantStrings.ERR5042_MESSAGE);
+                revokeStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR, ConstantStrings.ERR5042_MESSAGE);
             }
             else
             {
-                revokeStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.BackEndState.Angry, ConstantStrings.ERR5043_MESSAGE);
+                revokeStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR, ConstantStrings.ERR5043_MESSAGE);
             }
 
             throw new CmsProcessException(revokeStatus);

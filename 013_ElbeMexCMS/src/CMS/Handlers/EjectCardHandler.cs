@@ -33,7 +33,7 @@ namespace ElbeMex.CMS.Handlers
 
             CmsProcessStatus successCmsProcessStatus =
                new CmsProcessStatus(ConstantStrings.PROCESS_DONE,
-                               StatusType.Success,
+                               StatusType.SUCCESS,
                                ConstantStrings.INF1009_MESSAGE);
 
             return ResponseBuilder.GetResponse(true, successCmsProcessStatus);

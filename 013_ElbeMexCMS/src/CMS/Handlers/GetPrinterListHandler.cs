@@ -29,7 +29,7 @@ namespace ElbeMex.CMS.Handlers
 
             Logger.Info("\n * ********************** Get Printer List Ended *********************** \n");
 
-            CmsProcessStatus status = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.BackEndState.Done, ConstantStrings.INF1009_MESSAGE);
+            CmsProcessStatus status = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, ConstantStrings.INF1009_MESSAGE);
             return ResponseBuilder.GetResponse(true, status);
         }
     }

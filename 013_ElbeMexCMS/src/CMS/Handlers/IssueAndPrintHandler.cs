@@ -56,11 +56,11 @@ namespace ElbeMex.CMS.Handlers
 
         public void SetupForRequest()
         {
-            SetupBackEndCmsData(BackEndOpType.GetDetails);
+            SetupBackEndCmsData(BackEndOpType.Normal);
 
             CmsProcessStatus cmsProcessStatus =
                 new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                                StatusType.Inf,
+                                StatusType.INPROGRESS,
                                 ConstantStrings.INF1001_MESSAGE);
             _callbackWrapper.ClientUpdate(cmsProcessStatus);
 
@@ -73,7 +73,7 @@ namespace ElbeMex.CMS.Handlers
             // let the client know we're about to feed card to the printer
             CmsProcessStatus feedCardCmsProcessStatus =
                 new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                                StatusType.Inf,
+                                StatusType.INPROGRESS,
                                 ConstantStrings.INF1017_MESSAGE);
             _callbackWrapper.ClientUpdate(feedCardCmsProcessStatus);
 
@@ -89,7 +89,7 @@ namespace ElbeMex.CMS.Handlers
             // client updates
             CmsProcessStatus cmsProcessStatus =
                 new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                                StatusType.Inf,
+                                StatusType.INPROGRESS,
                                 ConstantStrings.INF1014_MESSAGE);
             _callbackWrapper.ClientUpdate(cmsProcessStatus);
 
@@ -104,7 +104,7 @@ namespace ElbeMex.CMS.Handlers
 
             CmsProcessStatus sendingToPrinterCmsProcessStatus =
                 new CmsProcessStatus(ConstantStrings.SENT_TO_PRINTER,
-                                StatusType.Inf,
+                                StatusType.INPROGRESS,
                                 ConstantStrings.INF1013_MESSAGE);
             _callbackWrapper.ClientUpdate(sendingToPrinterCmsProcessStatus);
                         
@@ -114,7 +114,7 @@ namespace ElbeMex.CMS.Handlers
 
             CmsProcessStatus successCmsProcessStatus =
                 new CmsProcessStatus(ConstantStrings.PROCESS_DONE,
-                                StatusType.Success,
+                                StatusType.SUCCESS,
                                 ConstantStrings.INF1009_MESSAGE);
 
             return ResponseBuilder.GetResponse(true, successCmsProcessStatus);

@@ -38,7 +38,7 @@ namespace ElbeMex.CMS.Handlers
 
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
-            SetupBackEndCmsData(BackEndOpType.GetDetails);
+            SetupBackEndCmsData(BackEndOpType.Normal);
 
             ValidateRequest();
 
@@ -50,7 +50,7 @@ namespace ElbeMex.CMS.Handlers
 
             CmsProcessStatus cmsProcessStatus =
                new CmsProcessStatus(ConstantStrings.PROCESS_DONE,
-                               StatusType.Success,
+                               StatusType.SUCCESS,
                                subjectcardDetails);
 
             return ResponseBuilder.GetResponse(true, cmsProcessStatus);

@@ -32,14 +32,14 @@ namespace ElbeMex.CMS.Handlers
 
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
-            SetupBackEndCmsData(BackEndOpType.None);
+            SetupBackEndCmsData(BackEndOpType.Normal);
 
-            var status = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.BackEndState.Update, ConstantStrings.INF1001_MESSAGE);
+            var status = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1001_MESSAGE);
             _callbackWrapper.ClientUpdate(status);
 
             ValidateRequest();
 
-            status = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.BackEndState.Update, ConstantStrings.INF1014_MESSAGE);
+            status = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1014_MESSAGE);
             _callbackWrapper.ClientUpdate(status);
 
             GetCardLayoutDetails();
@@ -54,7 +54,7 @@ namespace ElbeMex.CMS.Handlers
 
             Logger.Info($"PrintIssuedSmartcard now ending.");
 
-            var result = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.BackEndState.Done, ConstantStrings.INF1009_MESSAGE);
+            var result = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, ConstantStrings.INF1009_MESSAGE);
             return ResponseBuilder.GetResponse(true, result);
         }
 
@@ -85,7 +85,7 @@ namespace ElbeMex.CMS.Handlers
             if (!(updateStatusResponse?.IsSuccess ?? false))
             {
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    StatusType.BackEndState.Angry, ConstantStrings.ERR5022_MESSAGE));
+                    StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE));
             }
         }
 
@@ -113,7 +113,7 @@ namespace ElbeMex.CMS.Handlers
         {
             Logger.Info($"About to print card");
 
-            var status = new CmsProcessStatus(ConstantStrings.SENT_TO_PRINTER, StatusType.BackEndState.Update, ConstantStrings.INF1013_MESSAGE);
+            var status = new CmsProcessStatus(ConstantStrings.SENT_TO_PRINTER, StatusType.INPROGRESS, ConstantStrings.INF1013_MESSAGE);
             _callbackWrapper.ClientUpdate(status);
 
             _printingHandlerHelper.PrintAndEjectCard(_printerService, _imagePath, CentralData.CentralData.Request.PreferredName,

@@ -33,7 +33,7 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Info("Failed to get card layout details");
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    ExternalServices.Model.Types.StatusType.Error, ConstantStrings.ERR5014_MESSAGE));
+                    ExternalServices.Model.Types.StatusType.ERROR, ConstantStrings.ERR5014_MESSAGE));
             }
 
             return cardLayoutDetails;
@@ -51,7 +51,7 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Info("Failed to get image type.");
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                ExternalServices.Model.Types.StatusType.Error, ConstantStrings.ERR5014_MESSAGE));
+                ExternalServices.Model.Types.StatusType.ERROR, ConstantStrings.ERR5014_MESSAGE));
             }
 
             var extension = imageTypeResponse.Data;
@@ -63,7 +63,7 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Info("Failed to process image.");
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                ExternalServices.Model.Types.StatusType.Error, ConstantStrings.ERR5014_MESSAGE));
+                ExternalServices.Model.Types.StatusType.ERROR, ConstantStrings.ERR5014_MESSAGE));
             }
 
             using (var image = getImageResponse.Data)
@@ -75,7 +75,7 @@ namespace ElbeMex.CMS.Handlers
                 {
                     Logger.Info("Failed to write image to file.");
                     throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    ExternalServices.Model.Types.StatusType.Error, ConstantStrings.ERR5014_MESSAGE));
+                    ExternalServices.Model.Types.StatusType.ERROR, ConstantStrings.ERR5014_MESSAGE));
                 }
                 else
                 {
@@ -95,7 +95,7 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Info("Printer name is not set.");
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                ExternalServices.Model.Types.StatusType.Error, ConstantStrings.ERR5014_MESSAGE));
+                ExternalServices.Model.Types.StatusType.ERROR, ConstantStrings.ERR5014_MESSAGE));
             }
 
             Logger.Info("Printer name is: " + printerName);
@@ -111,7 +111,7 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Info("Failed to load printer service.");
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    ExternalServices.Model.Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE));
+                    ExternalServices.Model.Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE));
             }
 
             Logger.Info("Loaded printer service for: " + printerName);
@@ -129,7 +129,7 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Info("Failed to feed card to printer.");
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    ExternalServices.Model.Types.StatusType.Error, ConstantStrings.ERR5000_MESSAGE));
+                    ExternalServices.Model.Types.StatusType.ERROR, ConstantStrings.ERR5000_MESSAGE));
             }
         }
 
@@ -147,7 +147,7 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Info("Failed to print card.");
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES,
-                    ExternalServices.Model.Types.StatusType.Error, ConstantStrings.ERR5011_MESSAGE));
+                    ExternalServices.Model.Types.StatusType.ERROR, ConstantStrings.ERR5011_MESSAGE));
             }            
         }
 

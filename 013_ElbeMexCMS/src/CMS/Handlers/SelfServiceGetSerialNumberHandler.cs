@@ -40,7 +40,7 @@ namespace ElbeMex.CMS.Handlers
             // client updates
             CmsProcessStatus CertificateCheck =
                 new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                                StatusType.Info,
+                                StatusType.INPROGRESS,
                                 ConstantStrings.INITIALISE_PROCESS);
             _callbackWrapper.SelfServiceClientUpdate(CertificateCheck);
 
@@ -48,7 +48,7 @@ namespace ElbeMex.CMS.Handlers
 
             CmsProcessStatus DeviceIndictaor =
               new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                   StatusType.Info,
+                   StatusType.INPROGRESS,
                    "Get Smartcard Reader List");
             _callbackWrapper.SelfServiceClientUpdate(DeviceIndictaor);
 
@@ -59,7 +59,7 @@ namespace ElbeMex.CMS.Handlers
 
             CmsProcessStatus clientUpdateStatus =
                new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-               StatusType.Info,
+               StatusType.INPROGRESS,
                "Scanning for Smartcard Serial number");
             _callbackWrapper.SelfServiceClientUpdate(clientUpdateStatus);
         }
@@ -86,7 +86,7 @@ namespace ElbeMex.CMS.Handlers
             if (cert == null)
             {
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    StatusType.Error, ConstantStrings.ERR1004));
+                    StatusType.ERROR, ConstantStrings.ERR1004));
             }
 
             // Encode certificate for CMS data
@@ -94,7 +94,7 @@ namespace ElbeMex.CMS.Handlers
             if (encodedCert == null || encodedCert == string.Empty)
             {
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    StatusType.Error, ConstantStrings.ERR1004));
+                    StatusType.ERROR, ConstantStrings.ERR1004));
             }
 
             // Verify certificate is valid
@@ -112,7 +112,7 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Info("Certificate has expired.");
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    StatusType.Error, ConstantStrings.ERR1004));
+                    StatusType.ERROR, ConstantStrings.ERR1004));
             }
         }
     }

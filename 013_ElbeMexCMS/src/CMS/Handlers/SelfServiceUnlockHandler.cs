@@ -42,19 +42,19 @@ namespace ElbeMex.CMS.Handlers
 
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
-            SetupBackEndCmsData(BackEndOpType.Unlock);
+            SetupBackEndCmsData(BackEndOpType.SelfUnlock);
 
             ValidateRequest();
 
             CmsProcessStatus cmsProcessStatus =
                 new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                                StatusType.Info,
+                                StatusType.INPROGRESS,
                                 ConstantStrings.INITIALISE_UNLOCK_PROCESS);
             _callbackWrapper.SelfServiceClientUpdate(cmsProcessStatus);
 
             CmsProcessStatus DeviceIndictaor =
               new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                   StatusType.Info,
+                   StatusType.INPROGRESS,
                    "Get Smartcard Reader List");
             _callbackWrapper.SelfServiceClientUpdate(DeviceIndictaor);
 
@@ -67,7 +67,7 @@ namespace ElbeMex.CMS.Handlers
 
             CmsProcessStatus returnedcmsProcessStatus =
                new CmsProcessStatus(ConstantStrings.UNLOCK_SMART_CARD,
-                               StatusType.Success,
+                               StatusType.SUCCESS,
                                "Unlock Completed Successfully");
 
             return ResponseBuilder.GetResponse(true, returnedcmsProcessStatus);
@@ -87,7 +87,7 @@ namespace ElbeMex.CMS.Handlers
             if (authCert == null)
             {
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    StatusType.Error, ConstantStrings.ERR1004));
+                    StatusType.ERROR, ConstantStrings.ERR1004));
             }
 
             // Encode certificate for CMS data
@@ -95,7 +95,7 @@ namespace ElbeMex.CMS.Handlers
             if (encodedAuthCert == null || encodedAuthCert == string.Empty)
             {
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    StatusType.Error, ConstantStrings.ERR1004));
+                    StatusType.ERROR, ConstantStrings.ERR1004));
             }
 
             // Check certifiate is verified and matches known certificates of authority
@@ -116,7 +116,7 @@ namespace ElbeMex.CMS.Handlers
                 Logger.Info("Subject card database check when trying to get SoPin failed");
 
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.UNLOCK_SMART_CARD,
-                    StatusType.Error, ConstantStrings.ERR1009));
+                    StatusType.ERROR, ConstantStrings.ERR1009));
             }
 
             if (cardDetailsResponse.Data.SmartCardDevicesId.GetValueOrDefault() == 0)
@@ -125,7 +125,7 @@ namespace ElbeMex.CMS.Handlers
                 Logger.Info("Subject card database check when trying to get SoPin failed.  SmartCardDevicesId is not valid.");
 
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.UNLOCK_SMART_CARD,
-                    StatusType.Error, ConstantStrings.ERR1009));
+                    StatusType.ERROR, ConstantStrings.ERR1009));
             }
 
             // Unlock PIN
@@ -140,13 +140,13 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Info("SoPin has not been successfullly retrieved from database.");
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.UNLOCK_SMART_CARD,
-                    StatusType.Error, ConstantStrings.ERR1009));
+                    StatusType.ERROR, ConstantStrings.ERR1009));
             }
 
             Response result = null;
 
             // Check card type
-            if (_subjectCardService.Card.Type == CardType.Piv)
+            if (_subjectCardService.Card.Type == CardType.PIV)
             {
                 byte[] soPinBytes = Convert.FromBase64String(soPin);
                 byte[] pukBytes = System.Text.Encoding.ASCII.GetBytes(puk);
@@ -165,7 +165,7 @@ namespace ElbeMex.CMS.Handlers
                 Logger.Info("UnblockUserPin method call failed");
 
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.UNLOCK_SMART_CARD,
-                    StatusType.Error, ConstantStrings.ERR1010));
+                    StatusType.ERROR, ConstantStrings.ERR1010));
             }
 
             Logger.Info("Unlock Smartcard completed successfully");

@@ -55,7 +55,7 @@ namespace ElbeMex.CMS.Handlers
 
                 List<OperationType> operationTypesWithoutRa = new List<OperationType>()
                 {
-                    OperationType.DataUpdate, OperationType.ProvisionPin, OperationType.UnprovisionPin
+                    OperationType.DATAUPDATE, OperationType.PROVISIONPIN, OperationType.UNPROVISIONPIN
                 };
 
                 var cardService = _serviceProvider?.GetSubjectCardService();
@@ -98,7 +98,7 @@ namespace ElbeMex.CMS.Handlers
             var response = _requestValidator.Validate();
             if (response?.IsSuccess is null or false)
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    StatusType.Error, response.ErrorMessage));
+                    StatusType.ERROR, response.ErrorMessage));
         }
 
         public void GetCardInfo(bool checkUuid)
@@ -120,7 +120,7 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Debug("BaseCmsProcessHandler - service provider validation failed.  Error message is: " + response.ErrorMessage);
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    StatusType.Error, response.ErrorMessage));
+                    StatusType.ERROR, response.ErrorMessage));
             }
         }
 

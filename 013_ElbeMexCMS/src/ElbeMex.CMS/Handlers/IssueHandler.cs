@@ -42,9 +42,9 @@ namespace ElbeMex.CMS.Handlers
 
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
-            SetupBackEndCmsData(BackEndOpType.Issue);
+            SetupBackEndCmsData(BackEndOpType.IssuanceCard);
             var response = new CmsProcessStatus(
-                ConstantStrings.INITIATING_SMARTCARD, StatusType.Info,
+                ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS,
                 ConstantStrings.INF1001_MESSAGE);
             _callbackWrapper.ClientUpdate(response);
             ValidateRequest();
@@ -52,7 +52,7 @@ namespace ElbeMex.CMS.Handlers
             var checkUuid = true;
             GetCardInfo(checkUuid);
             var response2 = new CmsProcessStatus(
-                ConstantStrings.INITIATING_SMARTCARD, StatusType.Info,
+                ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS,
                 ConstantStrings.INF1014_MESSAGE);
             _callbackWrapper.ClientUpdate(response2);
             ValidateCards();
@@ -66,7 +66,7 @@ namespace ElbeMex.CMS.Handlers
 
             var status = new CmsProcessStatus(
                 ConstantStrings.PROCESS_DONE,
-                StatusType.Success,
+                StatusType.SUCCESS,
                 ConstantStrings.INF1009_MESSAGE);
             return ResponseBuilder.GetResponse(true, status);
         }

@@ -75,7 +75,7 @@ namespace ElbeMex.CMS.ServiceProviderValidation
                 //Any applets with invalid certificates must NOT be renewed.
                 if (iaMaxVersion == ConstantStrings.IA_VERSION_ELEVEN || iaMaxVersion == ConstantStrings.IA_VERSION_THIRTEEN)
                 {
-                    subjectCardService.Card.AppletsToSelfRenew = new List<AppletType>() { AppletType.Authentication };
+                    subjectCardService.Card.AppletsToSelfRenew = new List<AppletType>() { AppletType.Compatibility };
                     Logger.Info("BT Version 11 or 13.  Continue with self renew, but only renew compatibility applet.");
                 }
                 else

@@ -113,7 +113,7 @@ namespace ElbeMex.CMS
                     {
                         message = ConstantStrings.ERR5046_MESSAGE;
                     }
-                    throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.Error, message));
+                    throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.ERROR, message));
                 }
             }
             else
@@ -162,14 +162,14 @@ namespace ElbeMex.CMS
             catch (Exception e)
             {
                 Logger.Error($"Unexpected Exception at top level in CMS Hub - IssueSmartcard. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             finally
             {
                 ClientUpdate(response?.Data);
                 handler?.Cleanup();
-                handler?.LogMessageServerSide(Types.OperationType.Issue, operationStopWatch, response, GetUserAgentString());
+                handler?.LogMessageServerSide(Types.OperationType.ISSUE, operationStopWatch, response, GetUserAgentString());
             }
 
             Logger.Info("Issuance Finishing");
@@ -234,7 +234,7 @@ namespace ElbeMex.CMS
             catch (Exception e)
             {
                 Logger.Error($"Exception at top level in CMS Hub - IssueAndPrintSmartcard. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             finally
@@ -245,7 +245,7 @@ namespace ElbeMex.CMS
                     handler?.EjectCardFromPrinter();
                 }
                 handler?.Cleanup();
-                handler?.LogMessageServerSide(Types.OperationType.IssueAndPrint, operationStopWatch, response, GetUserAgentString());
+                handler?.LogMessageServerSide(Types.OperationType.ISSUEANDPRINT, operationStopWatch, response, GetUserAgentString());
             }
             InProgressStateData.AddOrUpdate("operationInProgress", false, (key, oldValue) => false);
 
@@ -291,7 +291,7 @@ namespace ElbeMex.CMS
             catch (Exception e)
             {
                 Logger.Error($"Exception at top level in CMS Hub - PrintIssuedSmartcard. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             finally
@@ -302,7 +302,7 @@ namespace ElbeMex.CMS
                     handler?.EjectCardFromPrinter();
                 }
                 handler?.Cleanup();
-                handler?.LogMessageServerSide(Types.OperationType.PrintOnly, operationStopWatch, response, GetUserAgentString());
+                handler?.LogMessageServerSide(Types.OperationType.PRINTONLY, operationStopWatch, response, GetUserAgentString());
             }
             InProgressStateData.AddOrUpdate("operationInProgress", false, (key, oldValue) => false);
 
@@ -452,7 +452,7 @@ namespace ElbeMex.CMS
             catch (Exception e)
             {
                 Logger.Error($"Exception at top level in CMS Hub - GetPrinterListAsync. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
                 ClientUpdate(response.Data);
             }
@@ -624,7 +624,7 @@ namespace ElbeMex.CMS
             catch (Exception e)
             {
                 Logger.Error($"Exception at top level in CMS Hub - EjectCard. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             finally
@@ -677,14 +677,14 @@ namespace ElbeMex.CMS
             catch (Exception e)
             {
                 Logger.Error($"Unexpected Exception at top level in CMS Hub - CancelSmartcard. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             finally
             {
                 ClientUpdate(response?.Data);
                 handler?.Cleanup();
-                handler?.LogMessageServerSide(Types.OperationType.Cancel, operationStopWatch, response, GetUserAgentString());
+                handler?.LogMessageServerSide(Types.OperationType.CANCEL, operationStopWatch, response, GetUserAgentString());
             }
             Logger.Info("Cancel Smartcard now Finishing");
             InProgressStateData.AddOrUpdate("operationInProgress", false, (key, oldValue) => false);
@@ -719,7 +719,7 @@ namespace ElbeMex.CMS
             catch (Exception e)
             {
                 Logger.Error($"Unexpected Exception at top level in CMS Hub - SelfServiceVerifyPin. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.VERIFY_SMARTCARDPIN, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.VERIFY_SMARTCARDPIN, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             finally
@@ -759,7 +759,7 @@ namespace ElbeMex.CMS
 
 
                 certificate = serialNumberHandler.GetCertificate();
-                var statusObject = new CmsProcessStatus(ConstantStrings.UNLOCK_SMART_CARD, Types.StatusType.Success, "Serial Number Retrieved Successfully", serialNumber);
+                var statusObject = new CmsProcessStatus(ConstantStrings.UNLOCK_SMART_CARD, Types.StatusType.SUCCESS, "Serial Number Retrieved Successfully", serialNumber);
 
                 response = ResponseBuilder.GetResponse(true, statusObject, 0, "");
             }
@@ -775,7 +775,7 @@ namespace ElbeMex.CMS
             catch (Exception e)
             {
                 Logger.Error($"Exception at top level in CMS Hub - SelfServiceGetSerialNumber. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.GET_SERIALNUMBER, Types.StatusType.Error, ConstantStrings.ERR1002);
+                var statusObject = new CmsProcessStatus(ConstantStrings.GET_SERIALNUMBER, Types.StatusType.ERROR, ConstantStrings.ERR1002);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             Logger.Info("Message is about to be sent back to the javascript callback");
@@ -826,7 +826,7 @@ namespace ElbeMex.CMS
             catch (Exception e)
             {
                 Logger.Error($"Exception at top level in CMS Hub - SelfServiceUnlock. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.UNBLOCK_SELFSERVICEPIN, Types.StatusType.Error, ConstantStrings.ERR1002);
+                var statusObject = new CmsProcessStatus(ConstantStrings.UNBLOCK_SELFSERVICEPIN, Types.StatusType.ERROR, ConstantStrings.ERR1002);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
 
@@ -840,7 +840,7 @@ namespace ElbeMex.CMS
             var certificate = string.Empty;
             SelfServiceClientUpdate(response?.Data, certificate);
 
-            handler?.LogMessageServerSide(Types.OperationType.SelfServiceUnlock, operationStopWatch, response, GetUserAgentString());
+            handler?.LogMessageServerSide(Types.OperationType.SELFUNLOCK, operationStopWatch, response, GetUserAgentString());
             Logger.Info("SelfServiceGetUnlock now ending.");
             InProgressStateData.AddOrUpdate("operationInProgress", false, (key, oldValue) => false);
 
@@ -875,20 +875,20 @@ namespace ElbeMex.CMS
             {
                 Logger.Warn("Exception at top level in CMS Hub - RA Unlock.");
                 var responseMessage = e.CmsProcessStatus.Message;
-                var statusObject = new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, Types.StatusType.Error, responseMessage);
+                var statusObject = new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, Types.StatusType.ERROR, responseMessage);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             catch (Exception e)
             {
                 Logger.Error($"Unexpected Exception at top level in CMS Hub - RA Unlock. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.UNBLOCK_SMARTCARDPIN, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             finally
             {
                 ClientUpdate(response?.Data);
                 handler?.Cleanup();
-                handler?.LogMessageServerSide(Types.OperationType.RaUnlock, operationStopWatch, response, GetUserAgentString());
+                handler?.LogMessageServerSide(Types.OperationType.RAUNLOCK, operationStopWatch, response, GetUserAgentString());
             }
             Logger.Info("RA Unlock now ending.");
             InProgressStateData.AddOrUpdate("operationInProgress", false, (key, oldValue) => false);
@@ -924,20 +924,20 @@ namespace ElbeMex.CMS
             {
                 Logger.Warn("Exception at top level in CMS Hub - RA Change Pin.");
                 var responseMessage = e.CmsProcessStatus.Message;
-                var statusObject = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, Types.StatusType.Error, responseMessage);
+                var statusObject = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, Types.StatusType.ERROR, responseMessage);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             catch (Exception e)
             {
                 Logger.Error($"Unexpected Exception at top level in CMS Hub - RA Change Pin. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             finally
             {
                 ClientUpdate(response?.Data);
                 handler?.Cleanup();
-                handler?.LogMessageServerSide(Types.OperationType.RaChangePin, operationStopWatch, response, GetUserAgentString());
+                handler?.LogMessageServerSide(Types.OperationType.RACHANGEPIN, operationStopWatch, response, GetUserAgentString());
             }
             Logger.Info("RA Change Pin now ending.");
             InProgressStateData.AddOrUpdate("operationInProgress", false, (key, oldValue) => false);
@@ -973,20 +973,20 @@ namespace ElbeMex.CMS
             {
                 Logger.Warn("Exception at top level in CMS Hub - Self Change Pin.");
                 var responseMessage = e.CmsProcessStatus.Message;
-                var statusObject = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, Types.StatusType.Error, responseMessage);
+                var statusObject = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, Types.StatusType.ERROR, responseMessage);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             catch (Exception e)
             {
                 Logger.Error($"Unexpected Exception at top level in CMS Hub - Self Change Pin. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             finally
             {
                 ClientUpdate(response?.Data);
                 handler?.Cleanup();
-                handler?.LogMessageServerSide(Types.OperationType.SelfChangePin, operationStopWatch, response, GetUserAgentString());
+                handler?.LogMessageServerSide(Types.OperationType.SELFCHANGEPIN, operationStopWatch, response, GetUserAgentString());
             }
             Logger.Info("Self Change Pin now ending.");
             InProgressStateData.AddOrUpdate("operationInProgress", false, (key, oldValue) => false);
@@ -1034,14 +1034,14 @@ namespace ElbeMex.CMS
             catch (Exception e)
             {
                 Logger.Error($"Unexpected Exception at top level in CMS Hub - RepairSmartcard. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             finally
             {
                 ClientUpdate(response?.Data);
                 handler?.Cleanup();
-                handler?.LogMessageServerSide(Types.OperationType.Repair, operationStopWatch, response, GetUserAgentString());
+                handler?.LogMessageServerSide(Types.OperationType.REPAIR, operationStopWatch, response, GetUserAgentString());
             }
 
             Logger.Info("Repair Finishing");
@@ -1225,14 +1225,14 @@ namespace ElbeMex.CMS
             catch (Exception e)
             {
                 Logger.Error($"Unexpected Exception at top level in CMS Hub - RA Renew. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             finally
             {
                 ClientUpdate(response?.Data);
                 handler?.Cleanup();
-                handler?.LogMessageServerSide(Types.OperationType.RaRenew, operationStopWatch, response, GetUserAgentString());
+                handler?.LogMessageServerSide(Types.OperationType.RARENEW, operationStopWatch, response, GetUserAgentString());
             }
 
             Logger.Info("RA Renew Finishing");
@@ -1281,14 +1281,14 @@ namespace ElbeMex.CMS
             catch (Exception e)
             {
                 Logger.Error($"Unexpected Exception at top level in CMS Hub - Self Renew. Error message: {e.Message}");
-                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.Error, ConstantStrings.ERR5022_MESSAGE);
+                var statusObject = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, Types.StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE);
                 response = ResponseBuilder.GetResponse(false, statusObject, 0, "");
             }
             finally
             {
                 ClientUpdate(response?.Data);
                 handler?.Cleanup();
-                handler?.LogMessageServerSide(Types.OperationType.SelfRenew, operationStopWatch, response, GetUserAgentString());
+                handler?.LogMessageServerSide(Types.OperationType.SELFRENEW, operationStopWatch, response, GetUserAgentString());
             }
 
             Logger.Info("Self Renew Finishing");

@@ -75,7 +75,7 @@ namespace ElbeMex.CMS.Handlers
             InitializeIssuance();
 
             Logger.Info("\n***********************Issuance - Generating Keys Stage Start *********************** \n");
-            var cmsStatus = new CmsProcessStatus(ConstantStrings.GENERATING_KEYS, StatusType.IN_PROGRESS, ConstantStrings.INF1004_MESSAGE);
+            var cmsStatus = new CmsProcessStatus(ConstantStrings.GENERATING_KEYS, StatusType.INPROGRESS, ConstantStrings.INF1004_MESSAGE);
             _callbackWrapper.ClientUpdate(cmsStatus);
 
             var res = _blankCardService.FormatCard(CentralData.CentralData.Request.UserPin);
@@ -109,7 +109,7 @@ namespace ElbeMex.CMS.Handlers
             _repair = true;
 
             Logger.Info("\n***********************Repair - Generating Keys Stage Start *********************** \n");
-            var cmsStatus = new CmsProcessStatus(ConstantStrings.GENERATING_KEYS, StatusType.IN_PROGRESS, ConstantStrings.INF1004_MESSAGE);
+            var cmsStatus = new CmsProcessStatus(ConstantStrings.GENERATING_KEYS, StatusType.INPROGRESS, ConstantStrings.INF1004_MESSAGE);
             _callbackWrapper.ClientUpdate(cmsStatus);
 
             foreach (AppletType appletType in _blankCardService.Card.Applets)
@@ -217,7 +217,7 @@ namespace ElbeMex.CMS.Handlers
             _callbackWrapper.ClientUpdate(status);
 
             Response res = null;
-            if (_blankCardService.Card.Type == CardType.NEXTGEN)
+            if (_blankCardService.Card.Type == CardType.PIV)
             {
                 byte[] oldSoPin = Convert.FromBase64String(_blankCardService.Card.OldSoPin);
                 byte[] soPin = Convert.FromBase64String(_blankCardService.Card.SoPin);
@@ -242,11 +242,11 @@ namespace ElbeMex.CMS.Handlers
             _callbackWrapper.ClientUpdate(cardInitialiseStatus);
 
             Logger.Info("Setting subject card user pin");
-            var setUserPinInitiationStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.IN_PROGRESS, ConstantStrings.INF1016_MESSAGE);
+            var setUserPinInitiationStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1016_MESSAGE);
             _callbackWrapper.ClientUpdate(setUserPinInitiationStatus);
 
             res = null;
-            if (_blankCardService.Card.Type == CardType.NEXTGEN)
+            if (_blankCardService.Card.Type == CardType.PIV)
             {
                 //No need to set user role as it is already set in secure state.
                 byte[] soPin = Convert.FromBase64String(_blankCardService.Card.SoPin);
@@ -268,7 +268,7 @@ namespace ElbeMex.CMS.Handlers
                 Logger.Info("Subject card user pin set successfully");
             }
 
-            var smartcardInitialisedStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.IN_PROGRESS, ConstantStrings.INF1003_MESSAGE);
+            var smartcardInitialisedStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1003_MESSAGE);
             _callbackWrapper.ClientUpdate(smartcardInitialisedStatus);
 
             Logger.Info("Assigning Smartcard to user : " + CentralData.CentralData.Request.SubjectUuid);
@@ -338,7 +338,7 @@ namespace ElbeMex.CMS.Handlers
             List<CsrWrapper> csrs = new List<CsrWrapper>();
 
             uint keySize = 0;
-            if (_blankCardService.Card.Type == CardType.NEXTGEN)
+            if (_blankCardService.Card.Type == CardType.PIV)
             {
                 keySize = 2048u;
             }
@@ -352,7 +352,7 @@ namespace ElbeMex.CMS.Handlers
                 Logger.Info("\n*********************** Generating CSR for Smartcard Substage Start *********************** \n");
 
                 string genCsrMessage = UserMessageGenerator.GenerateCsrMessage(_blankCardService.Card.Type, appletType);
-                var status = new CmsProcessStatus(ConstantStrings.GENERATING_KEYS, StatusType.IN_PROGRESS, genCsrMessage);
+                var status = new CmsProcessStatus(ConstantStrings.GENERATING_KEYS, StatusType.INPROGRESS, genCsrMessage);
                 _callbackWrapper.ClientUpdate(status);
 
                 var resp = _blankCardService.GenerateCsr(CentralData.CentralData.Request.SubjectUuid, CentralData.CentralData.Request.FirstName, CentralData.CentralData.Request.LastName, keySize, CentralData.CentralData.Request.UserPin, appletType, certType, false);
@@ -367,7 +367,7 @@ namespace ElbeMex.CMS.Handlers
 
                 Logger.Info("\n*********************** Submitting CSR for Smartcard Substage Start *********************** \n");
 
-                var getCertStatus = new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES, StatusType.IN_PROGRESS, ConstantStrings.INF1005_MESSAGE);
+                var getCertStatus = new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES, StatusType.INPROGRESS, ConstantStrings.INF1005_MESSAGE);
                 _callbackWrapper.ClientUpdate(getCertStatus);
 
                 resp = _cmsService.SubmitCsr(resp.Data, _blankCardService.Card);
@@ -385,7 +385,7 @@ namespace ElbeMex.CMS.Handlers
 
             Logger.Info("\n***********************Retrieving certificates *********************** \n");
             string retrieveCertsMessage = UserMessageGenerator.RetrieveCertsMessage(_blankCardService.Card.Type, appletType);
-            var retreiveCertInitStatus = new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES, StatusType.IN_PROGRESS, retrieveCertsMessage);
+            var retreiveCertInitStatus = new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES, StatusType.INPROGRESS, retrieveCertsMessage);
             _callbackWrapper.ClientUpdate(retreiveCertInitStatus);
 
             foreach (var csr in csrs)
@@ -402,7 +402,7 @@ namespace ElbeMex.CMS.Handlers
             Logger.Info("\n***********************Writing certificates *********************** \n");
 
             string writeCertsMessage = UserMessageGenerator.WritingCertsMessage(_blankCardService.Card.Type, appletType);
-            var writeCertInitStatus = new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.IN_PROGRESS, writeCertsMessage);
+            var writeCertInitStatus = new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.INPROGRESS, writeCertsMessage);
             _callbackWrapper.ClientUpdate(writeCertInitStatus);
 
             foreach (Certificate cert in certs)
@@ -424,10 +424,10 @@ namespace ElbeMex.CMS.Handlers
         private void FinalizeIssuance()
         {
             Logger.Info("FinalizeIssuance");
-            var finalStatus = new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.IN_PROGRESS, ConstantStrings.INF1008_MESSAGE);
+            var finalStatus = new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.INPROGRESS, ConstantStrings.INF1008_MESSAGE);
             _callbackWrapper.ClientUpdate(finalStatus);
 
-            if (_blankCardService.Card.Type == CardType.LEGACY)
+            if (_blankCardService.Card.Type == CardType.Gemalto)
             {
                 Logger.Info("Finalise - IssuanceHandlerHelper - About to attempt Gemheal");
                 _blankCardService.GemHeal(CentralData.CentralData.Request.UserPin);
@@ -459,7 +459,7 @@ namespace ElbeMex.CMS.Handlers
                 }
             }
 
-            var updateStatus = new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.IN_PROGRESS, ConstantStrings.INF1008_MESSAGE);
+            var updateStatus = new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.INPROGRESS, ConstantStrings.INF1008_MESSAGE);
             _callbackWrapper.ClientUpdate(updateStatus);
 
             Logger.Info("UpdateSmartcardStatus");
@@ -497,7 +497,7 @@ namespace ElbeMex.CMS.Handlers
             }
 
             //Clear cache on applet 2 after issuance does not work in pure NextGen model, causes "0x6985 - Conditions of use not satisfied" error
-            if (_blankCardService.Card.Type == CardType.HYBRID)
+            if (_blankCardService.Card.Type == CardType.Oberthur)
             {
                 foreach (AppletType appletType in _blankCardService.Card.Applets)
                 {

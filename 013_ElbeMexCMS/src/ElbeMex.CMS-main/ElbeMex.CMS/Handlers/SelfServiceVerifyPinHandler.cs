@@ -29,9 +29,9 @@ namespace ElbeMex.CMS.Handlers
 
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
-            SetupBackEndCmsData(BackEndOpType.OPER);
+            SetupBackEndCmsData(BackEndOpType.Normal);
 
-            var initStatus = new CmsProcessStatus(ConstantStrings.VERIFY_SMARTCARDPIN, StatusType.IN_PROGRESS, ConstantStrings.PROCESS_START);
+            var initStatus = new CmsProcessStatus(ConstantStrings.VERIFY_SMARTCARDPIN, StatusType.INPROGRESS, ConstantStrings.PROCESS_START);
             _callbackWrapper.ClientUpdate(initStatus);
 
             Logger.Info("Calling validateRequest.");

@@ -13,5 +13,8 @@ namespace ExternalServices.Model.Types
         SELFUNLOCK = 8,
         RACHANGEPIN = 9,
         SELFCHANGEPIN = 10,
+        DATAUPDATE = 11,
+        PROVISIONPIN = 12,
+        UNPROVISIONPIN = 13,
     }
 }

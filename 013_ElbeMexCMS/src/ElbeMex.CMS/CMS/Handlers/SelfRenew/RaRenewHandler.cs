@@ -42,9 +42,9 @@ namespace ElbeMex.CMS.Handlers
      
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
-            SetupBackEndCmsData(BackEndOpType.NoSwitch);
+            SetupBackEndCmsData(BackEndOpType.Normal);
 
-            var initialProgressStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.InProgress, ConstantStrings.INF1001_MESSAGE);
+            var initialProgressStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1001_MESSAGE);
             _callbackWrapper.ClientUpdate(initialProgressStatus);
 
             // validate request
@@ -63,7 +63,7 @@ namespace ElbeMex.CMS.Handlers
             // renewal
             Handle();
 
-            var finalProgressStatus = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.Success, ConstantStrings.INF1009_MESSAGE);
+            var finalProgressStatus = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, ConstantStrings.INF1009_MESSAGE);
             var response = ResponseBuilder.GetResponse(true, finalProgressStatus);
             return response;
         }

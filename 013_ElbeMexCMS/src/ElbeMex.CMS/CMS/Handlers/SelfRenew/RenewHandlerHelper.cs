@@ -82,7 +82,7 @@ namespace ElbeMex.CMS.Handlers
                 {
                     Logger.Info("Failed to switch applets.");
                     throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.GENERATING_KEYS,
-                        StatusType.BuildError, ConstantStrings.ERR5022_MESSAGE));
+                        StatusType.ERROR, ConstantStrings.ERR5022_MESSAGE));
                 }
 
                 // GENERATING_KEYS and RETRIEVING_CERTS together
@@ -116,7 +116,7 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Info("Card content is NOT valid.  Can NOT continue with  with Renew operation.");
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    StatusType.BuildError, ConstantStrings.ERR5025_MESSAGE));
+                    StatusType.ERROR, ConstantStrings.ERR5025_MESSAGE));
             }
 
             Logger.Info("Card content is valid.  Continuing with Renew operation.");
@@ -136,7 +136,7 @@ namespace ElbeMex.CMS.Handlers
             if (updateStatusResponse?.IsSuccess != true)
             {
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL,
-                    StatusType.BuildError, ConstantStrings.UPDATE_SMARTCARD_DEVICE_STATUS_ERROR));
+                    StatusType.ERROR, ConstantStrings.UPDATE_SMARTCARD_DEVICE_STATUS_ERROR));
             }
 
             var certificateDetailsResponse = _cmsService.GetCertificateDetails(_subjectCardService.Card.SerialNumber,
@@ -162,7 +162,7 @@ namespace ElbeMex.CMS.Handlers
             var submittedCsrs = new List<CsrWrapper>();
 
             uint keySize;
-            if (_subjectCardService.Card.Type == CardType.Series9)
+            if (_subjectCardService.Card.Type == CardType.PIV)
             {
                 keySize = 2048u;
             }
@@ -174,7 +174,7 @@ namespace ElbeMex.CMS.Handlers
             foreach (var certificateType in Card.CertificateTypes)
             {
                 Logger.Info("\n*********************** Generating CSR for Smartcard Substage Start *********************** \n");
-                var generatingStatus = new CmsProcessStatus(ConstantStrings.GENERATING_KEYS, StatusType.InProgress, ConstantStrings.INF1004_MESSAGE);
+                var generatingStatus = new CmsProcessStatus(ConstantStrings.GENERATING_KEYS, StatusType.INPROGRESS, ConstantStrings.INF1004_MESSAGE);
                 _callbackWrapper.ClientUpdate(generatingStatus);
 
                 var generateCsrResponse = _subjectCardService.GenerateCsr(
@@ -189,31 +189,31 @@ namespace ElbeMex.CMS.Handlers
                 if (generateCsrResponse?.IsSuccess != true)
                 {
                     throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.GENERATING_KEYS,
-                        StatusType.BuildError, ConstantStrings.ERR5008_MESSAGE));
+                        StatusType.ERROR, ConstantStrings.ERR5008_MESSAGE));
                 }
 
                 var generatedMessage = UserMessageGenerator.GenerateCsrSuccessMessage(certificateType);
-                _callbackWrapper.ClientUpdate(new CmsProcessStatus(ConstantStrings.GENERATING_KEYS, StatusType.Success, generatedMessage));
+                _callbackWrapper.ClientUpdate(new CmsProcessStatus(ConstantStrings.GENERATING_KEYS, StatusType.SUCCESS, generatedMessage));
 
                 Logger.Info("\n*********************** Submitting CSR for Smartcard Substage Start *********************** \n");
-                var submittingStatus = new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES, StatusType.InProgress, ConstantStrings.INF1005_MESSAGE);
+                var submittingStatus = new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES, StatusType.INPROGRESS, ConstantStrings.INF1005_MESSAGE);
                 _callbackWrapper.ClientUpdate(submittingStatus);
 
                 var submitCsrResponse = _cmsService.SubmitCsr(generateCsrResponse.Data, _subjectCardService.Card);
                 if (submitCsrResponse?.IsSuccess != true)
                 {
                     throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES,
-                        StatusType.BuildError, ConstantStrings.ERR5009_MESSAGE));
+                        StatusType.ERROR, ConstantStrings.ERR5009_MESSAGE));
                 }
 
                 submittedCsrs.Add(submitCsrResponse.Data);
 
                 var submittedMessage = UserMessageGenerator.SubmitCsrSuccessMessage(certificateType);
-                _callbackWrapper.ClientUpdate(new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES, StatusType.Success, submittedMessage));
+                _callbackWrapper.ClientUpdate(new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES, StatusType.SUCCESS, submittedMessage));
             }
 
             Logger.Info("\n***********************Retrieving certificates *********************** \n");
-            var retrievingStatus = new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES, StatusType.InProgress, ConstantStrings.INF1006_MESSAGE);
+            var retrievingStatus = new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES, StatusType.INPROGRESS, ConstantStrings.INF1006_MESSAGE);
             _callbackWrapper.ClientUpdate(retrievingStatus);
 
             foreach (var csr in submittedCsrs)
@@ -222,26 +222,26 @@ namespace ElbeMex.CMS.Handlers
                 if (retrieveResponse?.IsSuccess != true)
                 {
                     throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES,
-                        StatusType.BuildError, ConstantStrings.ERR5009_MESSAGE));
+                        StatusType.ERROR, ConstantStrings.ERR5009_MESSAGE));
                 }
 
                 newCertificates.Add(retrieveResponse.Data);
             }
 
             Logger.Info("\n***********************Writing certificates *********************** \n");
-            var writingStatus = new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.InProgress, ConstantStrings.INF1007_MESSAGE);
+            var writingStatus = new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.INPROGRESS, ConstantStrings.INF1007_MESSAGE);
             _callbackWrapper.ClientUpdate(writingStatus);
 
             foreach (var certificate in newCertificates)
             {
                 var writingMessage = UserMessageGenerator.WritingCertMessage(_subjectCardService.Card.Type, appletType, certificate.CertificateType);
-                _callbackWrapper.ClientUpdate(new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.Success, writingMessage));
+                _callbackWrapper.ClientUpdate(new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.SUCCESS, writingMessage));
 
                 var writeResponse = _subjectCardService.WriteCertificate(certificate, true);
                 if (writeResponse?.IsSuccess != true)
                 {
                     throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES,
-                        StatusType.BuildError, ConstantStrings.ERR5010_MESSAGE));
+                        StatusType.ERROR, ConstantStrings.ERR5010_MESSAGE));
                 }
             }
 
@@ -252,12 +252,12 @@ namespace ElbeMex.CMS.Handlers
         private void DeleteOldCertsFromApplet(AppletType appletType)
         {
             Logger.Info("DeleteOldCertsFromApplet method start");
-            var finalisingStatus = new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.InProgress, ConstantStrings.INF1010_MESSAGE);
+            var finalisingStatus = new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.INPROGRESS, ConstantStrings.INF1010_MESSAGE);
             _callbackWrapper.ClientUpdate(finalisingStatus);
 
             var oldCertificates = _allOldCertificates ?? new List<CertificateInfo>();
 
-            if (_subjectCardService.Card.Type == CardType.Series9)
+            if (_subjectCardService.Card.Type == CardType.PIV)
             {
                 var moveResponse = _subjectCardService.MovePivReservedContent(CentralData.CentralData.Request.UserPin);
                 if (moveResponse?.IsSuccess != true)
@@ -277,7 +277,7 @@ namespace ElbeMex.CMS.Handlers
                         oldCertificate.KeyContainerName = keyContainerName.Substring(0, index);
                     }
 
-                    _callbackWrapper.ClientUpdate(new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.InProgress, ConstantStrings.INF1010_MESSAGE));
+                    _callbackWrapper.ClientUpdate(new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.INPROGRESS, ConstantStrings.INF1010_MESSAGE));
 
                     oldCertificate.CollectedStatus = Constants.CERT_DELETED_FROM_SMARTCARD;
                     oldCertificate.KeyContainerStatus = Constants.CONTAINER_DELETED;
@@ -322,7 +322,7 @@ namespace ElbeMex.CMS.Handlers
                         Logger.Info("Key container deleted from smartcard successfully.");
                     }
 
-                    _callbackWrapper.ClientUpdate(new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.InProgress, ConstantStrings.INF1010_MESSAGE));
+                    _callbackWrapper.ClientUpdate(new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.INPROGRESS, ConstantStrings.INF1010_MESSAGE));
 
                     oldCertificate.CollectedStatus = Constants.CERT_DELETED_FROM_SMARTCARD;
                     oldCertificate.KeyContainerStatus = Constants.CONTAINER_DELETED;
@@ -337,7 +337,7 @@ namespace ElbeMex.CMS.Handlers
         private void FinalizeRenew()
         {
             Logger.Info("FinalizeRenew");
-            var finalisingStatus = new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.InProgress, ConstantStrings.INF1008_MESSAGE);
+            var finalisingStatus = new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES, StatusType.INPROGRESS, ConstantStrings.INF1008_MESSAGE);
             _callbackWrapper.ClientUpdate(finalisingStatus);
 
             DateTime? authCertificateExpiry = null;
@@ -364,7 +364,7 @@ namespace ElbeMex.CMS.Handlers
                 if (_cmsService.UpdateCertCollectionStatus(certificateInfo)?.IsSuccess != true)
                 {
                     throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES,
-                        StatusType.BuildError, ConstantStrings.ERR5011_MESSAGE));
+                        StatusType.ERROR, ConstantStrings.ERR5011_MESSAGE));
                 }
             }
 
@@ -394,7 +394,7 @@ namespace ElbeMex.CMS.Handlers
             if (_cmsService.UpdateSmartCardDeviceStatus(cardStatus)?.IsSuccess != true)
             {
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.FINALISING_CERTIFICATES,
-                    StatusType.BuildError, ConstantStrings.ERR5011_MESSAGE));
+                    StatusType.ERROR, ConstantStrings.ERR5011_MESSAGE));
             }
 
             if (CentralData.CentralData.PlatformData.IsLatestOTMiddlewareInstalled)

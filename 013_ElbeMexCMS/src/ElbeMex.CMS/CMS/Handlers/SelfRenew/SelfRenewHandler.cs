@@ -54,9 +54,9 @@ namespace ElbeMex.CMS.Handlers
             try
             {
                 // To initialise CMS related items in SessionData
-                SetupBackEndCmsData(BackEndOpType.NoSwitch);
+                SetupBackEndCmsData(BackEndOpType.Normal);
 
-                var initialProgressStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.InProgress, ConstantStrings.INF1001_MESSAGE);
+                var initialProgressStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1001_MESSAGE);
                 _callbackWrapper.ClientUpdate(initialProgressStatus);
 
                 // validate request
@@ -75,7 +75,7 @@ namespace ElbeMex.CMS.Handlers
                 // renewal
                 Handle();
 
-                var finalProgressStatus = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.Success, ConstantStrings.INF1009_MESSAGE);
+                var finalProgressStatus = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, ConstantStrings.INF1009_MESSAGE);
                 response = ResponseBuilder.GetResponse(true, finalProgressStatus);
             }
             catch (CmsProcessException ex)

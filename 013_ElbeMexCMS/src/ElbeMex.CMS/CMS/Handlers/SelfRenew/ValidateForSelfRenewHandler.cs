@@ -35,9 +35,9 @@ namespace ElbeMex.CMS.Handlers
 
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
-            SetupBackEndCmsData(BackEndOpType.NoSwitch);
+            SetupBackEndCmsData(BackEndOpType.Normal);
 
-            var initialProgressStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.InProgress, ConstantStrings.INF1014_MESSAGE);
+            var initialProgressStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1014_MESSAGE);
             _callbackWrapper.ClientUpdate(initialProgressStatus);
 
             ValidateRequest();
@@ -53,7 +53,7 @@ namespace ElbeMex.CMS.Handlers
             Logger.Info("Calling ValidateUserPin.");
             PinUtility.ValidateUserPin(_serviceProvider.GetSubjectCardService());                
 
-            var finalProgressStatus = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.Success, ConstantStrings.INF1011_MESSAGE);
+            var finalProgressStatus = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, ConstantStrings.INF1011_MESSAGE);
             var response = ResponseBuilder.GetResponse(true, finalProgressStatus);
             return response;
         }
