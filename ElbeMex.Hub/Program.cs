@@ -1,6 +1,8 @@
 using System;
 using System.Configuration;
 using System.Threading;
+using ExternalServices.Model.Platform;
+using ExternalServices.PlatformServices;
 using Microsoft.AspNet.SignalR;
 using Microsoft.Owin.Hosting;
 using NLog;
@@ -33,15 +35,30 @@ namespace ElbeMex.HubHost
                 LogManager.Setup().LoadConfigurationFromFile(AppDomain.CurrentDomain.BaseDirectory + "NLog.config");
             var container = BuildContainer();
             GlobalHost.DependencyResolver = new UnityHubResolver(container);
+            LoadPlatformData(container);
             var host = WebApp.Start(url, app => app.MapSignalR());
             Logger.Info($"Hub host listening on {url}; log file {VALDEREN.Common.Log.LogPath}");
             return host;
+        }
+
+        /// <summary>The middlewares found on this machine, as the CMS handlers read them (CentralData.PlatformData).</summary>
+        private static void LoadPlatformData(IUnityContainer container)
+        {
+            var platformService = (PlatformService)container.Resolve<IPlatformService>();
+            if (!platformService.GetAllMiddlewareDetails().IsSuccess)
+                Logger.Info("Middleware details could not be read; no OT middleware is assumed.");
+            CentralData.CentralData.PlatformData = new PlatformData
+            {
+                IsAnyOTMiddlewareInstalled = platformService.IsOTMiddlewareInstalled,
+                IsLatestOTMiddlewareInstalled = platformService.IsOTLatestMiddlewareVersion
+            };
         }
 
         internal static IUnityContainer BuildContainer()
         {
             var container = new UnityContainer();
             container.RegisterType<ElbeMex.TicketAPI.Interfaces.ITicketApiWrapper, ElbeMex.TicketAPI.TicketApiWrapper>();
+            new ElbeMex.CMS.UnityConfiguration().RegisterTypes(container);
             return container;
         }
     }
