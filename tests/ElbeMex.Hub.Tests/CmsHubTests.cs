@@ -1,0 +1,198 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using ElbeMex.PR.Client;
+using HSWinSCard;
+using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using Xunit;
+
+namespace ElbeMex.Hub.Tests
+{
+    /// <summary>
+    /// CmsHub through the host: a PR service answering the whitelist (CMS origins https://*.cms.test) and simulated
+    /// readers and printers in a temp folder.
+    /// </summary>
+    public sealed class CmsHubHost : IDisposable
+    {
+        public const string ListedOrigin = "https://hub.cms.test";
+        private const string DomainList = @"{""imApplications"":[{""id"":""CMS"",""domains"":[{""url"":""https://*.cms.test"",""isActive"":true}]}],""isAllowOrigin"":false}";
+
+        private readonly HttpListener _prService = new HttpListener();
+        private readonly HubHost _host;
+
+        public CmsHubHost()
+        {
+            Devices = Path.Combine(Path.GetTempPath(), "cmshub-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Devices);
+            SimulatedDevices.Folder = Devices;
+            int prPort = HubHost.FreePort();
+            _prService.Prefixes.Add($"http://localhost:{prPort}/");
+            _prService.Start();
+            Task.Run(() =>
+            {
+                while (_prService.IsListening)
+                {
+                    HttpListenerContext ctx;
+                    try { ctx = _prService.GetContext(); } catch (Exception) { return; }
+                    string path = ctx.Request.Url.AbsolutePath;
+                    byte[] body = Encoding.UTF8.GetBytes(path == "/PRS/ActiveDomainList" ? DomainList : "{}");
+                    ctx.Response.OutputStream.Write(body, 0, body.Length);
+                    ctx.Response.Close();
+                }
+            });
+            ProxyClient.PortNumberRange = prPort.ToString();
+            _host = HubHost.Start();
+        }
+
+        public string Devices { get; }
+
+        public JObject Call(string method, params object[] args) => CallFrom(ListedOrigin, method, args);
+
+        public JObject CallFrom(string origin, string method, params object[] args)
+            => _host.PostWithHeaders("CmsHub", method, new WebHeaderCollection { ["Origin"] = origin }, args);
+
+        /// <summary>A card in its own reader; uuid null = a blank card, else an authentication certificate CN=uuid.</summary>
+        public void InsertCard(string reader, string serial, string uuid, string userPin = "1234")
+        {
+            string dir = Path.Combine(Devices, "readers", reader);
+            Directory.CreateDirectory(dir);
+            var containers = new JArray();
+            if (uuid != null)
+            {
+                File.WriteAllText(Path.Combine(dir, "auth.cer"), SelfSignedPem($"O=garradex,OU=People,CN={uuid}"));
+                containers.Add(new JObject { ["name"] = "auth", ["applet"] = "Agile", ["certificateType"] = "AUTHCA" });
+            }
+            var card = new JObject
+            {
+                ["atr"] = "3B7D96000080318065B0831148C883009000", ["serialNumber"] = serial, ["cardType"] = "Gemalto",
+                ["userPin"] = userPin, ["applets"] = new JArray("Agile"), ["activeApplet"] = "Agile", ["containers"] = containers
+            };
+            File.WriteAllText(Path.Combine(dir, "card.json"), card.ToString());
+        }
+
+        public string AddPrinter(string name, int cardsInHopper)
+        {
+            string dir = Path.Combine(Devices, "printers", name);
+            Directory.CreateDirectory(dir);
+            string file = Path.Combine(dir, "printer.json");
+            File.WriteAllText(file, new JObject { ["driver"] = "SP35", ["status"] = "READY", ["cardsInHopper"] = cardsInHopper, ["cardInPrinter"] = false }.ToString());
+            return file;
+        }
+
+        private static string SelfSignedPem(string dn)
+        {
+            var keys = new RsaKeyPairGenerator();
+            keys.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
+            AsymmetricCipherKeyPair pair = keys.GenerateKeyPair();
+            var generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(BigInteger.One);
+            generator.SetIssuerDN(new X509Name(dn));
+            generator.SetSubjectDN(new X509Name(dn));
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            generator.SetNotAfter(DateTime.UtcNow.AddDays(30));
+            generator.SetPublicKey(pair.Public);
+            byte[] der = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private)).GetEncoded();
+            return "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(der, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n";
+        }
+
+        public void Dispose()
+        {
+            _host.Dispose();
+            _prService.Close();
+            SimulatedDevices.Folder = null;
+            Directory.Delete(Devices, true);
+        }
+    }
+
+    public class CmsHubTests : IDisposable
+    {
+        private readonly CmsHubHost _hub = new CmsHubHost();
+
+        public void Dispose() => _hub.Dispose();
+
+        private static JToken[] Callback(JObject answer, string method)
+            => answer["Callbacks"].Where(c => (string)c["Method"] == method).Select(c => c["Args"]).Last().ToArray();
+
+        [Fact]
+        public void GetPrinterListAsyncSendsThePrinters()
+        {
+            _hub.AddPrinter("SP35-A", 5);
+            var answer = _hub.Call("GetPrinterListAsync");
+            Assert.True((bool)answer["Result"]["IsSuccess"]);
+            Assert.Equal("[\"SP35-A\"]", (string)Callback(answer, "ReceivePrintersList")[0]);
+        }
+
+        [Fact]
+        public void FeedAndEjectMoveACardThroughTheSelectedPrinter()
+        {
+            string printer = _hub.AddPrinter("SP35-A", 5);
+            Assert.Equal("INF1011:SUCCESS", (string)Callback(_hub.Call("SetPrinterDetails", "SP35-A"), "SetPrinterDetailsResponse")[0]);
+
+            var feed = _hub.Call("FeedSmartcardInPrinter");
+            Assert.Equal("INF1011:SUCCESS", (string)Callback(feed, "FeedSmartCardInPrinterResponse")[0]);
+            var state = JObject.Parse(File.ReadAllText(printer));
+            Assert.Equal(4, (int)state["cardsInHopper"]);
+            Assert.True((bool)state["cardInPrinter"]);
+
+            Assert.True((bool)_hub.Call("EjectCardFromPrinter")["Result"]["IsSuccess"]);
+            Assert.False((bool)JObject.Parse(File.ReadAllText(printer))["cardInPrinter"]);
+        }
+
+        [Fact]
+        public void SetPrinterDetailsRefusesAPrinterThatIsNotThere()
+        {
+            var answer = _hub.Call("SetPrinterDetailsForIssueAndPrint", "SP35-B");
+            Assert.StartsWith("ERR5014", (string)Callback(answer, "SetPrinterDetailsForIssueAndPrintResponse")[0]);
+        }
+
+        [Fact]
+        public void GetSubjectCardDetailsNamesTheOtherCard()
+        {
+            _hub.InsertCard("Reader RA", "0A0A0A01", "111111111111");
+            _hub.InsertCard("Reader Subject", "0B0B0B02", "222222222222");
+            var answer = _hub.Call("GetSubjectCardDetails", "111111111111");
+            Assert.True((bool)answer["Result"]["IsSuccess"]);
+            Assert.Equal("0B0B0B02-222222222222", (string)Callback(answer, "SubjectSmartCardDetailsFromCardResponse")[0]);
+        }
+
+        [Fact]
+        public void SelfServiceGetSerialNumberReadsTheOnlyCard()
+        {
+            _hub.InsertCard("Reader", "0B0B0B02", "222222222222");
+            var answer = _hub.Call("SelfServiceGetSerialNumber");
+            Assert.Equal("0B0B0B02", (string)answer["Result"]["Data"]["SubjectCardSerialNo"]);
+            var final = Callback(answer, "SelfServiceAppletStatusResponse");
+            Assert.Equal("SUCCESS", (string)final[1]);
+            Assert.False(string.IsNullOrEmpty((string)final[4]));
+        }
+
+        [Fact]
+        public void SelfServiceVerifyPinChecksThePinOnTheSubjectCard()
+        {
+            _hub.InsertCard("Reader", "0B0B0B02", "222222222222", "135790");
+            var answer = _hub.Call("SelfServiceVerifyPin", new { SubjectUuid = "222222222222", UserPin = "135790" });
+            Assert.True((bool)answer["Result"]["IsSuccess"]);
+            Assert.Equal("SUCCESS", (string)Callback(answer, "SmartCardIntrAppletStatusResponce")[1]);
+        }
+
+        [Fact]
+        public void AnUnlistedOriginIsRefused()
+        {
+            _hub.AddPrinter("SP35-A", 5);
+            var answer = _hub.CallFrom("https://elsewhere.test", "GetPrinterListAsync");
+            Assert.False((bool)answer["Result"]["IsSuccess"]);
+            Assert.StartsWith("ERR5022", (string)answer["Result"]["Data"]["Message"]);
+            Assert.DoesNotContain(answer["Callbacks"], c => (string)c["Method"] == "ReceivePrintersList");
+        }
+    }
+}
