@@ -22,6 +22,7 @@ namespace ElbeMex.Hub.Tests
 
         public WhitelistTests()
         {
+            foreach (var key in new[] { "CMS", "TicketAPI", "SIGNING", "INTERNETIA" }) CacheManager.Remove(key); // other hub tests' lists
             _prService.Prefixes.Add($"http://localhost:{_prPort}/");
             _prService.Start();
             Task.Run(() =>
