@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using CentralData;
 using CrossCutter;
+using VALDEREN.Common;
 using ExternalServices;
 using ExternalServices.CardServices;
 using ExternalServices.CMS;
@@ -54,7 +55,7 @@ namespace ElbeMex.CMS.Handlers
 
                 List<OperationType> operationTypesWithoutRa = new List<OperationType>()
                 {
-                    OperationType.DataUpdate, OperationType.ProvisionPin, OperationType.UnprovisionPin
+                    OperationType.DATAUPDATE, OperationType.PROVISIONPIN, OperationType.UNPROVISIONPIN
                 };
 
                 var cardService = _serviceProvider?.GetSubjectCardService();
@@ -84,7 +85,7 @@ namespace ElbeMex.CMS.Handlers
 
                 Logger.Info($"Message being sent to server side logs is: {message}");
 
-                _cmsService?.LogClientMessage(CentralData.CentralData.Request.LifeCycleId, serialNumber, message);
+                _cmsService?.LogClientMessage(CentralData.CentralData.Request.LifeCycleId, serialNumber, message, Constants.CLIENT_INFO);
             }
             catch (Exception e)
             {
@@ -97,7 +98,7 @@ namespace ElbeMex.CMS.Handlers
             var response = _requestValidator.Validate();
             if (response?.IsSuccess is null or false)
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    StatusType.Error, response.ErrorMessage));
+                    StatusType.ERROR, response.ErrorMessage));
         }
 
         public void GetCardInfo(bool checkUuid)
@@ -119,7 +120,7 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Debug("BaseCmsProcessHandler - service provider validation failed.  Error message is: " + response.ErrorMessage);
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
-                    StatusType.Error, response.ErrorMessage));
+                    StatusType.ERROR, response.ErrorMessage));
             }
         }
 
