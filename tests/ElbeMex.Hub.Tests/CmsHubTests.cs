@@ -62,7 +62,7 @@ namespace ElbeMex.Hub.Tests
             => _host.PostWithHeaders("CmsHub", method, new WebHeaderCollection { ["Origin"] = origin }, args);
 
         /// <summary>A card in its own reader; uuid null = a blank card, else an authentication certificate CN=uuid.</summary>
-        public void InsertCard(string reader, string serial, string uuid, string userPin = "1234")
+        public void InsertCard(string reader, string serial, string uuid, string userPin = "1234", string adminPin = "00000000")
         {
             string dir = Path.Combine(Devices, "readers", reader);
             Directory.CreateDirectory(dir);
@@ -75,7 +75,7 @@ namespace ElbeMex.Hub.Tests
             var card = new JObject
             {
                 ["atr"] = "3B7D96000080318065B0831148C883009000", ["serialNumber"] = serial, ["cardType"] = "Gemalto",
-                ["userPin"] = userPin, ["applets"] = new JArray("Agile"), ["activeApplet"] = "Agile", ["containers"] = containers
+                ["userPin"] = userPin, ["adminPin"] = adminPin, ["applets"] = new JArray("Agile"), ["activeApplet"] = "Agile", ["containers"] = containers
             };
             File.WriteAllText(Path.Combine(dir, "card.json"), card.ToString());
         }

@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Linq;
+using CmsBackend;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ElbeMex.Hub.Tests
+{
+    /// <summary>CmsHub jobs that go to the CMS back end: the hub host, simulated cards and the CMS stand-in.</summary>
+    public class CmsHubIssueTests : IDisposable
+    {
+        private const string RaUuid = "111111111111";
+        private const string SubjectUuid = "222222222222";
+        private readonly CmsHubHost _hub = new CmsHubHost();
+        private readonly CmsBackendServer _cms;
+
+        public CmsHubIssueTests()
+        {
+            string seed = Path.Combine(_hub.Devices, "cms.json");
+            File.WriteAllText(seed, @"{""devices"":[
+                {""serialNumber"":""0A0A0A01"",""uuId"":""" + RaUuid + @""",""statusId"":3,""smartCardDevicesId"":1,""initialSoPin"":""12345678"",""soPin"":""87654321"",""smartCardType"":""Gemalto""},
+                {""serialNumber"":""0C0C0C03"",""uuId"":""0"",""statusId"":1,""smartCardDevicesId"":2,""initialSoPin"":""00000000"",""smartCardType"":""Gemalto""}],
+                ""certificates"":[]}");
+            _cms = new CmsBackendServer(seed, false, 0);
+            _cms.Start();
+        }
+
+        public void Dispose()
+        {
+            _cms.Dispose();
+            _hub.Dispose();
+        }
+
+        [Fact]
+        public void IssueSmartcardTurnsTheBlankCardIntoTheSubjectsCard()
+        {
+            _hub.InsertCard("Reader RA", "0A0A0A01", RaUuid);
+            _hub.InsertCard("Reader Blank", "0C0C0C03", null);
+            var answer = _hub.Call("IssueSmartcard", new
+            {
+                UserUuid = RaUuid, SubjectUuid, SsoTicket = "ticket", SessionId = "session", CodeBase = _cms.CodeBase,
+                RaRoleDn = "cn=ra", LifeCycleId = "1000", FirstName = "Ann", LastName = "Lee", UserPin = "246810"
+            });
+
+            Assert.True((bool)answer["Result"]["IsSuccess"], answer.ToString());
+            var card = JObject.Parse(File.ReadAllText(Path.Combine(_hub.Devices, "readers", "Reader Blank", "card.json")));
+            Assert.Equal("246810", (string)card["userPin"]);
+            Assert.Equal(new[] { "AUTHCA", "CCCA" }, card["containers"].Select(c => (string)c["certificateType"]).OrderBy(t => t));
+            var device = _cms.Store.Snapshot()["devices"].Single(d => (string)d["serialNumber"] == "0C0C0C03");
+            Assert.Equal(SubjectUuid, (string)device["uuId"]);
+            Assert.Equal(2, _cms.Store.Snapshot()["certificates"].Count(c => (string)c["uuid"] == SubjectUuid));
+
+            var details = _hub.Call("GetSubjectCardDetails", RaUuid);
+            Assert.Equal("0C0C0C03-" + SubjectUuid, (string)details["Callbacks"].Last()["Args"][0]);
+        }
+    }
+}
