@@ -123,6 +123,10 @@ namespace ElbeMex.Hub.Tests
         private static JToken[] Callback(JObject answer, string method)
             => answer["Callbacks"].Where(c => (string)c["Method"] == method).Select(c => c["Args"]).Last().ToArray();
 
+        // the final message: in the result, or (for the card-details methods) in the last callback
+        private static string Message(JObject answer)
+            => answer["Result"]["Data"] is JObject data ? (string)data["Message"] : (string)answer["Callbacks"].Last()["Args"][0];
+
         [Fact]
         public void GetPrinterListAsyncSendsThePrinters()
         {
@@ -183,6 +187,52 @@ namespace ElbeMex.Hub.Tests
             var answer = _hub.Call("SelfServiceVerifyPin", new { SubjectUuid = "222222222222", UserPin = "135790" });
             Assert.True((bool)answer["Result"]["IsSuccess"]);
             Assert.Equal("SUCCESS", (string)Callback(answer, "SmartCardIntrAppletStatusResponce")[1]);
+        }
+
+        // the failing field's rule answers before any card is looked at; the complete request (last row) gets as far
+        // as the cards, of which there are none
+        [Theory]
+        [InlineData("IssueSmartcard", @"{""FirstName"":null}", "ERR5022")]
+        [InlineData("CancelSmartcard", @"{""LifeCycleId"":""2000"",""IamRequestNum"":""17""}", "ERR5022")]
+        [InlineData("UnlockSmartcard", @"{""LifeCycleId"":""3000"",""NewUserPin"":""12345a""}", "ERR5022")]
+        [InlineData("RenewByRA", @"{""LifeCycleId"":""4000"",""IssuanceType"":5}", "ERR5022")]
+        [InlineData("GetSubjectDataForManageSmartcard", @"{""LifeCycleId"":""6500"",""SubjectUuid"":"""",""RaRoleDn"":null}", "ERR5022")]
+        [InlineData("SelfServiceVerifyPin", @"{""UserPin"":""12""}", "ERR5027")]
+        [InlineData("SelfServiceUnlock", @"{""LifeCycleId"":""3100"",""NewUserPin"":""12""}", "ERR1011")]
+        [InlineData("IssueSmartcard", @"{}", "ERR5000")]
+        public void RequestValidatorsAnswerWithTheirMessage(string method, string change, string expected)
+        {
+            var request = JObject.FromObject(new
+            {
+                UserUuid = "111111111111", SubjectUuid = "222222222222", SsoTicket = "ticket", SessionId = "session",
+                CodeBase = "http://127.0.0.1:9/", RaRoleDn = "cn=ra", LifeCycleId = "1000", FirstName = "Ann",
+                LastName = "Lee", UserPin = "246810", NewUserPin = "135790", SubjectCardSerialNo = "0B0B0B02", IssuanceType = 3
+            });
+            request.Merge(JObject.Parse(change), new JsonMergeSettings { MergeNullValueHandling = MergeNullValueHandling.Merge });
+            var answer = _hub.Call(method, request);
+            Assert.False((bool)answer["Result"]["IsSuccess"]);
+            Assert.StartsWith(expected + ":", Message(answer));
+        }
+
+        // which cards the providers take: RA and unknown subject (GetSubjectCardDetails), subject only
+        // (SelfServiceVerifyPin), the only card (SelfServiceGetSerialNumber)
+        [Theory]
+        [InlineData("GetSubjectCardDetails", "subject blank", "ERR5017")]
+        [InlineData("GetSubjectCardDetails", "ra", "ERR5000")]
+        [InlineData("SelfServiceVerifyPin", "ra subject", "ERR5045")]
+        [InlineData("SelfServiceVerifyPin", "ra", "ERR5001")]
+        [InlineData("SelfServiceGetSerialNumber", "blank", "ERR1000")]
+        public void ProvidersTakeTheCardsTheOperationNeeds(string method, string cards, string expected)
+        {
+            foreach (string card in cards.Split(' '))
+                _hub.InsertCard("Reader " + card, card == "ra" ? "0A0A0A01" : card == "subject" ? "0B0B0B02" : "0C0C0C03",
+                    card == "ra" ? "111111111111" : card == "subject" ? "222222222222" : null);
+            object[] args = method == "GetSubjectCardDetails" ? new object[] { "111111111111" }
+                : method == "SelfServiceVerifyPin" ? new object[] { new { SubjectUuid = "222222222222", UserPin = "1234" } }
+                : new object[0];
+            var answer = _hub.Call(method, args);
+            Assert.False((bool)answer["Result"]["IsSuccess"]);
+            Assert.StartsWith(expected + ":", Message(answer));
         }
 
         [Fact]
