@@ -25,7 +25,8 @@ namespace ElbeMex.Hub.Tests
     public sealed class CmsHubHost : IDisposable
     {
         public const string ListedOrigin = "https://hub.cms.test";
-        private const string DomainList = @"{""imApplications"":[{""id"":""CMS"",""domains"":[{""url"":""https://*.cms.test"",""isActive"":true}]}],""isAllowOrigin"":false}";
+        // the whitelist is cached process-wide (017 CorsWhitelist), so every test's PR service serves the same list
+        private const string DomainList = WhitelistTests.DomainList;
 
         private readonly HttpListener _prService = new HttpListener();
         private readonly HubHost _host;

@@ -12,7 +12,7 @@ namespace ElbeMex.Hub.Tests
     /// <summary>The whitelist client against a PR service answering as ASP.NET Core does (camelCase JSON).</summary>
     public class WhitelistTests : IDisposable
     {
-        private const string DomainList = @"{""imApplications"":[
+        internal const string DomainList = @"{""imApplications"":[
             {""id"":""cms"",""modifiedDate"":""2024-01-01"",""domains"":[{""url"":""https://*.cms.test"",""isActive"":true},{""url"":""https://old.cms.test"",""isActive"":false}]},
             {""id"":""SIGNING"",""domains"":[{""url"":""https://sign.test"",""isActive"":true}]},
             {""id"":""INTERNETIA"",""domains"":[]}],""isAllowOrigin"":false}";
