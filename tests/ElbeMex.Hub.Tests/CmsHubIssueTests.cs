@@ -20,7 +20,8 @@ namespace ElbeMex.Hub.Tests
             string seed = Path.Combine(_hub.Devices, "cms.json");
             File.WriteAllText(seed, @"{""devices"":[
                 {""serialNumber"":""0A0A0A01"",""uuId"":""" + RaUuid + @""",""statusId"":3,""smartCardDevicesId"":1,""initialSoPin"":""12345678"",""soPin"":""87654321"",""smartCardType"":""Gemalto""},
-                {""serialNumber"":""0C0C0C03"",""uuId"":""0"",""statusId"":1,""smartCardDevicesId"":2,""initialSoPin"":""00000000"",""smartCardType"":""Gemalto""}],
+                {""serialNumber"":""0C0C0C03"",""uuId"":""0"",""statusId"":1,""smartCardDevicesId"":2,""initialSoPin"":""00000000"",""smartCardType"":""Gemalto""},
+                {""serialNumber"":""0B0B0B02"",""uuId"":""" + SubjectUuid + @""",""statusId"":3,""smartCardDevicesId"":3,""initialSoPin"":""00000000"",""soPin"":""24681357"",""smartCardType"":""Gemalto""}],
                 ""certificates"":[]}");
             _cms = new CmsBackendServer(seed, false, 0);
             _cms.Start();
@@ -30,6 +31,53 @@ namespace ElbeMex.Hub.Tests
         {
             _cms.Dispose();
             _hub.Dispose();
+        }
+
+        private JObject CallForSubject(string method, string lifeCycleId, object more = null)
+        {
+            var request = JObject.FromObject(new
+            {
+                UserUuid = RaUuid, SubjectUuid, SsoTicket = "ticket", SessionId = "session", CodeBase = _cms.CodeBase,
+                RaRoleDn = "cn=ra", LifeCycleId = lifeCycleId, SubjectCardSerialNo = "0B0B0B02"
+            });
+            if (more != null) request.Merge(JObject.FromObject(more), new JsonMergeSettings { MergeNullValueHandling = MergeNullValueHandling.Merge });
+            _hub.InsertCard("Reader RA", "0A0A0A01", RaUuid);
+            _hub.InsertCard("Reader Subject", "0B0B0B02", SubjectUuid, "112233", "24681357");
+            return _hub.Call(method, request);
+        }
+
+        private JToken Device(string serial) => _cms.Store.Snapshot()["devices"].Single(d => (string)d["serialNumber"] == serial);
+
+        private JObject SubjectCard() => JObject.Parse(File.ReadAllText(Path.Combine(_hub.Devices, "readers", "Reader Subject", "card.json")));
+
+        [Fact]
+        public void GetSubjectDataForManageSmartcardNamesTheSubjectFromTheCms()
+        {
+            var answer = CallForSubject("GetSubjectDataForManageSmartcard", "6500", new { SubjectUuid = (string)null, RaRoleDn = (string)null, SubjectCardSerialNo = (string)null });
+            Assert.True((bool)answer["Result"]["IsSuccess"], answer.ToString());
+            Assert.Equal("0B0B0B02-" + SubjectUuid, (string)answer["Callbacks"].Last()["Args"][0]);
+        }
+
+        [Fact]
+        public void CancelSmartcardResetsTheCardAndFreesItsRecord()
+        {
+            var answer = CallForSubject("CancelSmartcard", "2000");
+            Assert.True((bool)answer["Result"]["IsSuccess"], answer.ToString());
+            var card = SubjectCard();
+            Assert.Equal(new[] { "0000", "00000000" }, new[] { (string)card["userPin"], (string)card["adminPin"] });
+            Assert.Empty(card["containers"]);
+            Assert.Equal(new[] { "0", "5" }, new[] { (string)Device("0B0B0B02")["uuId"], (string)Device("0B0B0B02")["statusId"] });
+        }
+
+        [Fact]
+        public void RepairSmartcardWritesNewCertificatesForTheSubject()
+        {
+            var answer = CallForSubject("RepairSmartcard", "5000", new { FirstName = "Ann", LastName = "Lee", UserPin = "135791", IssuanceType = 3 });
+            Assert.True((bool)answer["Result"]["IsSuccess"], answer.ToString());
+            var card = SubjectCard();
+            Assert.Equal("135791", (string)card["userPin"]);
+            Assert.Equal(new[] { "AUTHCA", "CCCA" }, card["containers"].Select(c => (string)c["certificateType"]).OrderBy(t => t));
+            Assert.Contains(answer["Callbacks"], c => (string)c["Args"][2] == "INF10072:Storing CC certificate");
         }
 
         [Fact]

@@ -76,7 +76,7 @@ namespace ElbeMex.Hub.Tests
             var card = new JObject
             {
                 ["atr"] = "3B7D96000080318065B0831148C883009000", ["serialNumber"] = serial, ["cardType"] = "Gemalto",
-                ["userPin"] = userPin, ["adminPin"] = adminPin, ["applets"] = new JArray("Agile"), ["activeApplet"] = "Agile", ["containers"] = containers
+                ["userPin"] = userPin, ["adminPin"] = adminPin, ["factoryUserPin"] = "0000", ["applets"] = new JArray("Agile"), ["activeApplet"] = "Agile", ["containers"] = containers
             };
             File.WriteAllText(Path.Combine(dir, "card.json"), card.ToString());
         }
