@@ -50,6 +50,28 @@ namespace ElbeMex.Hub.Tests
 
         private JObject SubjectCard() => JObject.Parse(File.ReadAllText(Path.Combine(_hub.Devices, "readers", "Reader Subject", "card.json")));
 
+        // which cards the providers take: an RA card and a blank one (IssueSmartcard), the RA's and the subject's
+        // (UnlockSmartcard), each looked up in the CMS
+        [Theory]
+        [InlineData("IssueSmartcard", "ra subject", "ERR5006:Smartcard is already issued to " + SubjectUuid)]
+        [InlineData("IssueSmartcard", "blank blank2", "ERR5022")]
+        [InlineData("UnlockSmartcard", "ra blank", "ERR5001")]
+        public void ProvidersTakeTheRaCardAndTheCardTheOperationNeeds(string method, string cards, string expected)
+        {
+            var serials = new System.Collections.Generic.Dictionary<string, string>
+                { ["ra"] = "0A0A0A01", ["subject"] = "0B0B0B02", ["blank"] = "0C0C0C03", ["blank2"] = "0D0D0D04" };
+            foreach (string card in cards.Split(' '))
+                _hub.InsertCard("Reader " + card, serials[card], card == "ra" ? RaUuid : card == "subject" ? SubjectUuid : null);
+            var answer = _hub.Call(method, new
+            {
+                UserUuid = RaUuid, SubjectUuid, SsoTicket = "ticket", SessionId = "session", CodeBase = _cms.CodeBase,
+                RaRoleDn = "cn=ra", LifeCycleId = method == "IssueSmartcard" ? "1000" : "3000", FirstName = "Ann",
+                LastName = "Lee", UserPin = "246810", NewUserPin = "135790", SubjectCardSerialNo = "0B0B0B02"
+            });
+            Assert.False((bool)answer["Result"]["IsSuccess"]);
+            Assert.StartsWith(expected, (string)answer["Result"]["Data"]["Message"]);
+        }
+
         [Fact]
         public void GetSubjectDataForManageSmartcardNamesTheSubjectFromTheCms()
         {
