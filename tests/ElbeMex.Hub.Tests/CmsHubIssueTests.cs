@@ -73,6 +73,23 @@ namespace ElbeMex.Hub.Tests
         }
 
         [Fact]
+        public void ARetryAfterTheCardWasTouchedIsRefused()
+        {
+            _hub.InsertCard("Reader RA", "0A0A0A01", RaUuid);
+            _hub.InsertCard("Reader Blank", "0C0C0C03", null, adminPin: "99999999");   // not the CMS's factory SO PIN
+            var request = JObject.FromObject(new
+            {
+                UserUuid = RaUuid, SubjectUuid, SsoTicket = "ticket", SessionId = "session", CodeBase = _cms.CodeBase,
+                RaRoleDn = "cn=ra", LifeCycleId = "1000", FirstName = "Ann", LastName = "Lee", UserPin = "246810"
+            });
+            Assert.False((bool)_hub.Call("IssueSmartcard", request)["Result"]["IsSuccess"]);
+
+            request["RetryFlag"] = "TRUE";
+            var retry = _hub.Call("IssueSmartcard", request);
+            Assert.StartsWith("ERR5046:", (string)retry["Result"]["Data"]["Message"]);
+        }
+
+        [Fact]
         public void GetSubjectDataForManageSmartcardNamesTheSubjectFromTheCms()
         {
             var answer = CallForSubject("GetSubjectDataForManageSmartcard", "6500", new { SubjectUuid = (string)null, RaRoleDn = (string)null, SubjectCardSerialNo = (string)null });
