@@ -42,7 +42,7 @@ namespace ElbeMex.CMS.Handlers
         public string ProcessImage(string imageString, CardLayoutDetails cardLayoutDetails)
         {
             var imagePath = string.Empty;
-            var folderToSaveImages = Directory.GetParent(Log.LogPath).FullName + @"\" + "Images";
+            var folderToSaveImages = Path.Combine(Directory.GetParent(Log.LogPath).FullName, "Images");
 
             // get image type
             var imageTypeResponse = ImageUtility.GetImageType(imageString);
@@ -89,7 +89,7 @@ namespace ElbeMex.CMS.Handlers
 
         public string GetPrinterName()
         {
-            var printerName = CmsHub.PrinterStateData["printerName"];
+            CmsHub.PrinterStateData.TryGetValue("printerName", out var printerName);
 
             if (string.IsNullOrEmpty(printerName))
             {

@@ -150,7 +150,7 @@ namespace ElbeMex.CMS.Handlers
         {
             try
             {
-                var imageDirPath = Directory.GetParent(Log.LogPath).FullName + "\\Images";
+                var imageDirPath = Path.Combine(Directory.GetParent(Log.LogPath).FullName, "Images");
                 var imagesDir = new DirectoryInfo(imageDirPath);
                 if (!imagesDir.Exists)
                 {
