@@ -92,7 +92,7 @@ namespace ElbeMex.Hub.Tests
             Assert.Equal(4, (int)printer["cardsInHopper"]);
             Assert.False((bool)printer["cardInPrinter"]);
         }
-    
+
         [Fact]
         public void GetPrinterListAsyncSendsTheReadyPrintersOfBothKinds()
         {
