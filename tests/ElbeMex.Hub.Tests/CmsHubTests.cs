@@ -90,7 +90,7 @@ namespace ElbeMex.Hub.Tests
             return file;
         }
 
-        private static string SelfSignedPem(string dn)
+        internal static string SelfSignedPem(string dn, int daysLeft = 30)
         {
             var keys = new RsaKeyPairGenerator();
             keys.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
@@ -99,8 +99,8 @@ namespace ElbeMex.Hub.Tests
             generator.SetSerialNumber(BigInteger.One);
             generator.SetIssuerDN(new X509Name(dn));
             generator.SetSubjectDN(new X509Name(dn));
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(30));
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(daysLeft - 31));
+            generator.SetNotAfter(DateTime.UtcNow.AddDays(daysLeft));
             generator.SetPublicKey(pair.Public);
             byte[] der = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private)).GetEncoded();
             return "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(der, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n";
@@ -178,7 +178,8 @@ namespace ElbeMex.Hub.Tests
             Assert.Equal("0B0B0B02", (string)answer["Result"]["Data"]["SubjectCardSerialNo"]);
             var final = Callback(answer, "SelfServiceAppletStatusResponse");
             Assert.Equal("SUCCESS", (string)final[1]);
-            Assert.False(string.IsNullOrEmpty((string)final[4]));
+            string pem = File.ReadAllText(Path.Combine(_hub.Devices, "readers", "Reader", "auth.cer"));
+            Assert.Equal(string.Concat(pem.Split('\n').Where(l => !l.StartsWith("-----")).Select(l => l.Trim())), (string)final[4]);
         }
 
         [Fact]

@@ -119,7 +119,7 @@ namespace ElbeMex.CMS.Handlers
                     StatusType.ERROR, ConstantStrings.ERR1009));
             }
 
-            if (cardDetailsResponse.Data.SmartCardDevicesId.GetValueOrDefault() == 0)
+            if ((cardDetailsResponse.Data?.SmartCardDevicesId ?? 0) == 0)
             {
                 // CMS lookup success with no data
                 Logger.Info("Subject card database check when trying to get SoPin failed.  SmartCardDevicesId is not valid.");
