@@ -21,7 +21,8 @@ namespace ElbeMex.Hub.Tests
             File.WriteAllText(seed, @"{""devices"":[
                 {""serialNumber"":""0A0A0A01"",""uuId"":""" + RaUuid + @""",""statusId"":3,""smartCardDevicesId"":1,""initialSoPin"":""12345678"",""soPin"":""87654321"",""smartCardType"":""Gemalto""},
                 {""serialNumber"":""0C0C0C03"",""uuId"":""0"",""statusId"":1,""smartCardDevicesId"":2,""initialSoPin"":""00000000"",""smartCardType"":""Gemalto""},
-                {""serialNumber"":""0B0B0B02"",""uuId"":""" + SubjectUuid + @""",""statusId"":3,""smartCardDevicesId"":3,""initialSoPin"":""00000000"",""soPin"":""24681357"",""smartCardType"":""Gemalto""}],
+                {""serialNumber"":""0B0B0B02"",""uuId"":""" + SubjectUuid + @""",""statusId"":3,""smartCardDevicesId"":3,""initialSoPin"":""00000000"",""soPin"":""24681357"",""smartCardType"":""Gemalto""},
+                {""serialNumber"":""0E0E0E05"",""uuId"":""333333333333"",""statusId"":3,""smartCardDevicesId"":4,""initialSoPin"":""00000000"",""smartCardType"":""Gemalto""}],
                 ""certificates"":[]}");
             _cms = new CmsBackendServer(seed, false, 0);
             _cms.Start();
@@ -33,7 +34,7 @@ namespace ElbeMex.Hub.Tests
             _hub.Dispose();
         }
 
-        private JObject CallForSubject(string method, string lifeCycleId, object more = null)
+        private JObject CallForSubject(string method, string lifeCycleId, object more = null, string subjectAdminPin = "24681357")
         {
             var request = JObject.FromObject(new
             {
@@ -42,24 +43,31 @@ namespace ElbeMex.Hub.Tests
             });
             if (more != null) request.Merge(JObject.FromObject(more), new JsonMergeSettings { MergeNullValueHandling = MergeNullValueHandling.Merge });
             _hub.InsertCard("Reader RA", "0A0A0A01", RaUuid);
-            _hub.InsertCard("Reader Subject", "0B0B0B02", SubjectUuid, "112233", "24681357");
+            _hub.InsertCard("Reader Subject", "0B0B0B02", SubjectUuid, "112233", subjectAdminPin);
             return _hub.Call(method, request);
         }
 
         private JToken Device(string serial) => _cms.Store.Snapshot()["devices"].Single(d => (string)d["serialNumber"] == serial);
 
+        // the stages of the progress callbacks, in the order they first came
+        private static string[] Stages(JObject answer) => answer["Callbacks"]
+            .Where(c => (string)c["Method"] == "SmartCardIntrAppletStatusResponce").Select(c => (string)c["Args"][0]).Distinct().ToArray();
+
         private JObject SubjectCard() => JObject.Parse(File.ReadAllText(Path.Combine(_hub.Devices, "readers", "Reader Subject", "card.json")));
 
         // which cards the providers take: an RA card and a blank one (IssueSmartcard), the RA's and the subject's
-        // (UnlockSmartcard), each looked up in the CMS
+        // (UnlockSmartcard), each looked up in the CMS; a blank card the CMS holds for another user is refused when the
+        // CMS is asked to save it (501)
         [Theory]
         [InlineData("IssueSmartcard", "ra subject", "ERR5006:Smartcard is already issued to " + SubjectUuid)]
         [InlineData("IssueSmartcard", "blank blank2", "ERR5022")]
+        [InlineData("IssueSmartcard", "ra blank blank2", "ERR5007")]
+        [InlineData("IssueSmartcard", "ra held", "ERR5006:Smartcard is already issued to 333333333333")]
         [InlineData("UnlockSmartcard", "ra blank", "ERR5001")]
         public void ProvidersTakeTheRaCardAndTheCardTheOperationNeeds(string method, string cards, string expected)
         {
             var serials = new System.Collections.Generic.Dictionary<string, string>
-                { ["ra"] = "0A0A0A01", ["subject"] = "0B0B0B02", ["blank"] = "0C0C0C03", ["blank2"] = "0D0D0D04" };
+                { ["ra"] = "0A0A0A01", ["subject"] = "0B0B0B02", ["blank"] = "0C0C0C03", ["blank2"] = "0D0D0D04", ["held"] = "0E0E0E05" };
             foreach (string card in cards.Split(' '))
                 _hub.InsertCard("Reader " + card, serials[card], card == "ra" ? RaUuid : card == "subject" ? SubjectUuid : null);
             var answer = _hub.Call(method, new
@@ -106,6 +114,15 @@ namespace ElbeMex.Hub.Tests
             Assert.Equal(new[] { "0000", "00000000" }, new[] { (string)card["userPin"], (string)card["adminPin"] });
             Assert.Empty(card["containers"]);
             Assert.Equal(new[] { "0", "5" }, new[] { (string)Device("0B0B0B02")["uuId"], (string)Device("0B0B0B02")["statusId"] });
+            Assert.Equal(new[] { "INIT_SMRT_CARD", "DELETE_ALL", "FINL_CERT", "PROCESSDONE" }, Stages(answer));
+        }
+
+        [Fact]
+        public void CancelSmartcardRevokesTheCardWhenItsAdminPinCannotBeSet()
+        {
+            var answer = CallForSubject("CancelSmartcard", "2000", subjectAdminPin: "99999999");   // not the CMS's SO PIN
+            Assert.StartsWith("ERR5041:", (string)answer["Result"]["Data"]["Message"]);
+            Assert.Equal(new[] { SubjectUuid, "5", "Revoke Smartcard" }, new[] { "uuId", "statusId", "reason" }.Select(n => (string)Device("0B0B0B02")[n]));
         }
 
         [Fact]
@@ -117,6 +134,7 @@ namespace ElbeMex.Hub.Tests
             Assert.Equal("135791", (string)card["userPin"]);
             Assert.Equal(new[] { "AUTHCA", "CCCA" }, card["containers"].Select(c => (string)c["certificateType"]).OrderBy(t => t));
             Assert.Contains(answer["Callbacks"], c => (string)c["Args"][2] == "INF10072:Storing CC certificate");
+            Assert.Equal(new[] { "INIT_SMRT_CARD", "CRT_KEY", "CRT_CERT", "STR_CERT", "FINL_CERT", "PROCESSDONE" }, Stages(answer));
         }
 
         [Fact]
@@ -137,6 +155,7 @@ namespace ElbeMex.Hub.Tests
             var device = _cms.Store.Snapshot()["devices"].Single(d => (string)d["serialNumber"] == "0C0C0C03");
             Assert.Equal(SubjectUuid, (string)device["uuId"]);
             Assert.Equal(2, _cms.Store.Snapshot()["certificates"].Count(c => (string)c["uuid"] == SubjectUuid));
+            Assert.Equal(new[] { "INIT_SMRT_CARD", "CRT_KEY", "CRT_CERT", "STR_CERT", "FINL_CERT", "PROCESSDONE" }, Stages(answer));
 
             var details = _hub.Call("GetSubjectCardDetails", RaUuid);
             Assert.Equal("0C0C0C03-" + SubjectUuid, (string)details["Callbacks"].Last()["Args"][0]);
