@@ -8,6 +8,7 @@ using Xunit;
 namespace ElbeMex.Hub.Tests
 {
     /// <summary>CmsHub jobs that go to the CMS back end: the hub host, simulated cards and the CMS stand-in.</summary>
+    [Collection("SimulatedDevices")]
     public class CmsHubIssueTests : IDisposable
     {
         private const string RaUuid = "111111111111";
