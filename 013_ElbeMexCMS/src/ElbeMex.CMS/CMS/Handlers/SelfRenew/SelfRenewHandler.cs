@@ -93,7 +93,7 @@ namespace ElbeMex.CMS.Handlers
             }
             finally
             {
-                if (_serviceProvider.GetSubjectCardService().Card.Type == CardType.Oberthur)
+                if (_serviceProvider.GetSubjectCardService()?.Card.Type == CardType.Oberthur)
                 {
                     Logger.Info("Subject card is an Oberthur card, so need to tidy up.");
                     if (isImportant)
