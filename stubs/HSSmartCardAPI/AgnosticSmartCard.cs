@@ -6,6 +6,8 @@
 //   readers/<reader name>/card.json          the card in it; no card.json = an empty reader
 //   readers/<reader name>/<container>.key.pem  a key container's private key: PKCS#8 PEM, unencrypted
 //   readers/<reader name>/<container>.cer    that container's certificate: PEM
+//   (a container of an applet other than Agile: <container>.<applet>.key.pem / .cer; each applet of a dual-applet
+//   card has its own containers, and the same name may be in both)
 //   printers/<printer name>/printer.json     a card printer (stubs/HSUtils/PrinterInterface.cs)
 //   printers/<printer name>/printed/<yyyyMMddHHmmssfff>.json  what each print put on a card
 // card.json (Newtonsoft; names are read in any case, written camelCase; all but atr/serialNumber/cardType optional):
@@ -92,6 +94,9 @@ namespace HSSmartCardAPI
         private string CardPath => Path.Combine(_folder, SimulatedDevices.CardFile);
         private string KeyPath(string container) => Path.Combine(_folder, container + ".key.pem");
         private string CertPath(string container) => Path.Combine(_folder, container + ".cer");
+        private static string FileName(string container, string applet) => applet == null || applet == "Agile" ? container : container + "." + applet;
+        private static string FileName(KeyContainerInfo c) => FileName(c.Name, c.Applet);
+        private static bool InActiveApplet(KeyContainerInfo c, SmartCardInfo card) => c.Applet == null || c.Applet == card.ActiveApplet;
 
         public CommonReturnCode Initialize()
         {
@@ -171,9 +176,10 @@ namespace HSSmartCardAPI
                 generator.Init(new KeyGenerationParameters(new SecureRandom(), keySize));
                 AsymmetricCipherKeyPair pair = generator.GenerateKeyPair();
                 var csr = new Pkcs10CertificationRequest("SHA256WITHRSA", new X509Name(subjectDn), pair.Public, null, pair.Private);
-                WritePem(KeyPath(container), new Pkcs8Generator(pair.Private).Generate());
-                File.Delete(CertPath(container));
-                card.Containers.RemoveAll(c => c.Name == container);
+                string file = FileName(container, card.ActiveApplet);
+                WritePem(KeyPath(file), new Pkcs8Generator(pair.Private).Generate());
+                File.Delete(CertPath(file));
+                card.Containers.RemoveAll(c => c.Name == container && InActiveApplet(c, card));
                 card.Containers.Add(new KeyContainerInfo { Name = container, Applet = card.ActiveApplet });
                 pem = Armour("NEW CERTIFICATE REQUEST", csr.GetEncoded());
                 return CommonReturnCode.SUCCESS;
@@ -189,20 +195,20 @@ namespace HSSmartCardAPI
             {
                 var r = CheckUserPin(card, userPin);
                 if (r != CommonReturnCode.SUCCESS) return r;
-                var entry = card.Containers.FirstOrDefault(c => c.Name == container);
-                if (entry == null || !File.Exists(KeyPath(container))) return CommonReturnCode.NOT_FOUND;
+                var entry = card.Containers.FirstOrDefault(c => c.Name == container && InActiveApplet(c, card));
+                if (entry == null || !File.Exists(KeyPath(FileName(entry)))) return CommonReturnCode.NOT_FOUND;
                 X509Certificate cert = new X509CertificateParser().ReadCertificate(certificate);
-                if (cert == null || !cert.GetPublicKey().Equals(PublicOf(ReadKey(container)))) return CommonReturnCode.INVALID_PARAMETER;
-                File.WriteAllText(CertPath(container), Armour("CERTIFICATE", cert.GetEncoded()));
+                if (cert == null || !cert.GetPublicKey().Equals(PublicOf(ReadKey(FileName(entry))))) return CommonReturnCode.INVALID_PARAMETER;
+                File.WriteAllText(CertPath(FileName(entry)), Armour("CERTIFICATE", cert.GetEncoded()));
                 entry.CertificateType = certificateType;
                 return CommonReturnCode.SUCCESS;
             }, true);
         }
 
         /// <summary>The DER certificate of a container, null when it has none.</summary>
-        public CommonReturnCode ReadCertificate(string container, out byte[] certificate)
+        public CommonReturnCode ReadCertificate(KeyContainerInfo container, out byte[] certificate)
         {
-            string path = CertPath(container);
+            string path = CertPath(FileName(container));
             certificate = null;
             if (!File.Exists(path)) return CommonReturnCode.NOT_FOUND;
             using (var reader = new StringReader(File.ReadAllText(path)))
@@ -216,9 +222,10 @@ namespace HSSmartCardAPI
             {
                 var r = CheckUserPin(card, userPin);
                 if (r != CommonReturnCode.SUCCESS) return r;
-                if (card.Containers.RemoveAll(c => c.Name == container) == 0) return CommonReturnCode.NOT_FOUND;
-                File.Delete(KeyPath(container));
-                File.Delete(CertPath(container));
+                var removed = card.Containers.FirstOrDefault(c => c.Name == container && InActiveApplet(c, card));
+                if (!card.Containers.Remove(removed)) return CommonReturnCode.NOT_FOUND;
+                File.Delete(KeyPath(FileName(container, removed.Applet)));
+                File.Delete(CertPath(FileName(container, removed.Applet)));
                 return CommonReturnCode.SUCCESS;
             }, true);
         }
@@ -233,8 +240,8 @@ namespace HSSmartCardAPI
                 foreach (var c in card.Containers.Where(c => allApplets || c.Applet == card.ActiveApplet).ToList())
                 {
                     card.Containers.Remove(c);
-                    File.Delete(KeyPath(c.Name));
-                    File.Delete(CertPath(c.Name));
+                    File.Delete(KeyPath(FileName(c)));
+                    File.Delete(CertPath(FileName(c)));
                 }
                 return CommonReturnCode.SUCCESS;
             }, true);
@@ -250,8 +257,8 @@ namespace HSSmartCardAPI
                 {
                     try
                     {
-                        var key = ReadKey(c.Name);
-                        if (ReadCertificate(c.Name, out byte[] der) == CommonReturnCode.SUCCESS
+                        var key = ReadKey(FileName(c));
+                        if (ReadCertificate(c, out byte[] der) == CommonReturnCode.SUCCESS
                             && !new X509CertificateParser().ReadCertificate(der).GetPublicKey().Equals(PublicOf(key)))
                             list.Add(c.Name);
                     }

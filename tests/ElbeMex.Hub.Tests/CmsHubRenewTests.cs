@@ -40,7 +40,7 @@ namespace ElbeMex.Hub.Tests
 
         private JObject Card() => JObject.Parse(File.ReadAllText(Path.Combine(Reader("Reader Subject"), "card.json")));
 
-        private string[] Containers() => Card()["containers"].Select(c => (string)c["name"]).OrderBy(n => n).ToArray();
+        private string[] Containers() => Card()["containers"].Select(c => c["applet"] + "/" + c["name"]).OrderBy(n => n).ToArray();
 
         private JObject Call(string method, string lifeCycleId, string serial = "0C0C0C03") => _hub.Call(method, new
         {
@@ -49,11 +49,14 @@ namespace ElbeMex.Hub.Tests
             IssuanceType = 3, SubjectCardSerialNo = serial
         });
 
-        /// <summary>The RA issues the blank card 0C0C0C03 to the subject (PIN 246810) through IssueSmartcard.</summary>
+        /// <summary>The RA issues the blank dual-applet card 0C0C0C03 to the subject (PIN 246810) through IssueSmartcard.</summary>
         private void IssueCard()
         {
             _hub.InsertCard("Reader RA", "0A0A0A01", RaUuid);
             _hub.InsertCard("Reader Subject", "0C0C0C03", null);
+            var blank = Card();
+            blank["applets"] = new JArray("Compatibility", "Agile");
+            File.WriteAllText(Path.Combine(Reader("Reader Subject"), "card.json"), blank.ToString());
             var answer = Call("IssueSmartcard", "1000");
             Assert.True((bool)answer["Result"]["IsSuccess"], answer.ToString());
         }
@@ -80,14 +83,15 @@ namespace ElbeMex.Hub.Tests
         private JToken Device() => _cms.Store.Snapshot()["devices"].Single(d => (string)d["serialNumber"] == "0C0C0C03");
 
         private string[] CertificatesWithStatus(int collectedStatus) => _cms.Store.Snapshot()["certificates"]
-            .Where(c => (int)c["collectedStatus"] == collectedStatus).Select(c => (string)c["containerName"]).OrderBy(n => n).ToArray();
+            .Where(c => (int)c["collectedStatus"] == collectedStatus)
+            .Select(c => ((string)c["appletType"] == "COMPATIBILITY" ? "Compatibility/" : "Agile/") + c["containerName"]).OrderBy(n => n).ToArray();
 
         private void AssertRenewed(JObject answer, string[] oldContainers, string reason)
         {
             Assert.True((bool)answer["Result"]["IsSuccess"], answer.ToString());
             Assert.Equal("INF1009:Process completed successfully", (string)answer["Result"]["Data"]["Message"]);
             string[] now = Containers();
-            Assert.Equal(new[] { "AUTHCA", "CCCA" }, Card()["containers"].Select(c => (string)c["certificateType"]).OrderBy(t => t));
+            Assert.Equal(new[] { "AUTHCA", "AUTHCA", "CCCA", "CCCA" }, Card()["containers"].Select(c => (string)c["certificateType"]).OrderBy(t => t));
             Assert.Empty(now.Intersect(oldContainers));
             Assert.Equal(now.Length * 2, Directory.GetFiles(Reader("Reader Subject"), "spine_*").Length);   // old keys and certificates gone
             Assert.Equal(oldContainers, CertificatesWithStatus(-2));

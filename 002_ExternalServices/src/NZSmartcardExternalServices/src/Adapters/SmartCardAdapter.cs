@@ -72,7 +72,7 @@ namespace ExternalServices.Adapters
             X509Certificate2 found = null;
             foreach (var container in _card.CardInfo.Containers.Where(c => c.CertificateType == ConstantStrings.AUTHCA))
             {
-                if (_card.ReadCertificate(container.Name, out byte[] der) != CommonReturnCode.SUCCESS)
+                if (_card.ReadCertificate(container, out byte[] der) != CommonReturnCode.SUCCESS)
                 {
                     continue;
                 }
