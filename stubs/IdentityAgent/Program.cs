@@ -78,8 +78,10 @@ namespace IdentityAgent
                 return Failure(challenge, NoCard, "No smartcard is inserted.");
 
             var card = JObject.Parse(File.ReadAllText(Path.Combine(reader, "card.json")));
+            // the Agile applet's key (files without an applet suffix), as the minidriver shows it by default
             var container = (card.GetValue("containers", StringComparison.OrdinalIgnoreCase) as JArray)?.OfType<JObject>()
-                .FirstOrDefault(c => string.Equals((string)c.GetValue("certificateType", StringComparison.OrdinalIgnoreCase), "AUTHCA", StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(c => string.Equals((string)c.GetValue("certificateType", StringComparison.OrdinalIgnoreCase), "AUTHCA", StringComparison.OrdinalIgnoreCase)
+                                     && ((string)c.GetValue("applet", StringComparison.OrdinalIgnoreCase) ?? "Agile") == "Agile");
             var name = (string)container?.GetValue("name", StringComparison.OrdinalIgnoreCase);
             var keyFile = name == null ? null : Path.Combine(reader, name + ".key.pem");
             if (keyFile == null || !File.Exists(keyFile))
