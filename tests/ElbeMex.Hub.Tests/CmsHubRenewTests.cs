@@ -72,11 +72,11 @@ namespace ElbeMex.Hub.Tests
             File.WriteAllText(Platform("ia.json"), ia);
         }
 
-        private static string Ia(string name, string min, string max, string spring, string locked, string rebooted)
+        private static string Ia(string name, string min, string max, string spring, string rebooted)
             => new JObject
             {
                 ["ia"] = new JObject { ["name"] = name, ["minVersion"] = min, ["maxVersion"] = max },
-                ["springCheck"] = new JObject { ["status"] = spring, ["locked"] = locked, ["cmsSet"] = "false" },
+                ["springCheck"] = new JObject { ["status"] = spring, ["locked"] = "false", ["cmsSet"] = "false" },
                 ["os"] = new JObject { ["hasRebooted"] = rebooted }
             }.ToString();
 
@@ -127,14 +127,14 @@ namespace ElbeMex.Hub.Tests
         public void RenewSelfServiceChecksTheIdentityAgentAndTurnsTheSpringCheckBackOn()
         {
             IssueCard();
-            SelfServiceWithOberthurCard(Ia("GARRADEX", "2", "2", "off", "false", "unknown"));
+            SelfServiceWithOberthurCard(Ia("GARRADEX", "2", "2", "off", "unknown"));
             string[] old = Containers();
             AssertRenewed(Call("RenewSelfService", "4100"), old, "Certificate renewed by self service");
             Assert.Equal("on", (string)JObject.Parse(File.ReadAllText(Platform("ia.json")))["springCheck"]["status"]);
         }
 
-        // self renewal of the subject's Oberthur card refused by the platform checks; the card is left as it was, and the spring check is turned back
-        // on unless a restart is what is asked for (ERR5036)
+        // self renewal of the subject's Oberthur card refused by the platform checks; the card is left as it was, and the
+        // spring check is turned back on unless a restart is what is asked for (ERR5036)
         [Theory]
         [InlineData("BT", "1", "12", "off", "true", "ERR5037", "on")]          // an Identity Agent version outside 11 / 13
         [InlineData("GARRADEX", "1", "2", "on", "unknown", "ERR5036", "off")]  // IA 2.1: spring check off, restart needed
@@ -142,7 +142,7 @@ namespace ElbeMex.Hub.Tests
         public void RenewSelfServiceIsRefusedByThePlatformChecks(string ia, string min, string max, string spring, string rebooted, string error, string springAfter)
         {
             _hub.InsertCard("Reader Subject", "0B0B0B02", SubjectUuid, "246810");
-            SelfServiceWithOberthurCard(Ia(ia, min, max, spring, "false", rebooted));
+            SelfServiceWithOberthurCard(Ia(ia, min, max, spring, rebooted));
             string[] old = Containers();
             var answer = Call("RenewSelfService", "4100", "0B0B0B02");
             Assert.False((bool)answer["Result"]["IsSuccess"]);
