@@ -20,13 +20,7 @@ namespace ElbeMex.Hub.Tests
 
         public CmsHubPinTests()
         {
-            string seed = Path.Combine(_hub.Devices, "cms.json");
-            File.WriteAllText(seed, @"{""devices"":[
-                {""serialNumber"":""0A0A0A01"",""uuId"":""" + RaUuid + @""",""statusId"":3,""smartCardDevicesId"":1,""initialSoPin"":""12345678"",""soPin"":""87654321"",""smartCardType"":""Gemalto""},
-                {""serialNumber"":""" + Serial + @""",""uuId"":""" + SubjectUuid + @""",""statusId"":3,""smartCardDevicesId"":3,""initialSoPin"":""00000000"",""soPin"":""" + SoPin + @""",""smartCardType"":""Gemalto""}],
-                ""certificates"":[]}");
-            _cms = new CmsBackendServer(seed, false, 0);
-            _cms.Start();
+            _cms = _hub.StartCms();
         }
 
         public void Dispose()

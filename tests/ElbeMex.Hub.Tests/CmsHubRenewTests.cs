@@ -18,14 +18,7 @@ namespace ElbeMex.Hub.Tests
 
         public CmsHubRenewTests()
         {
-            string seed = Path.Combine(_hub.Devices, "cms.json");
-            File.WriteAllText(seed, @"{""devices"":[
-                {""serialNumber"":""0A0A0A01"",""uuId"":""" + RaUuid + @""",""statusId"":3,""smartCardDevicesId"":1,""initialSoPin"":""12345678"",""soPin"":""87654321"",""smartCardType"":""Gemalto""},
-                {""serialNumber"":""0C0C0C03"",""uuId"":""0"",""statusId"":1,""smartCardDevicesId"":2,""initialSoPin"":""00000000"",""smartCardType"":""Gemalto""},
-                {""serialNumber"":""0B0B0B02"",""uuId"":""" + SubjectUuid + @""",""statusId"":3,""smartCardDevicesId"":3,""initialSoPin"":""00000000"",""soPin"":""24681357"",""smartCardType"":""Oberthur""}],
-                ""certificates"":[]}");
-            _cms = new CmsBackendServer(seed, false, 0);
-            _cms.Start();
+            _cms = _hub.StartCms("Oberthur");
         }
 
         public void Dispose()

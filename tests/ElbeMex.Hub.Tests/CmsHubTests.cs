@@ -2,18 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
-using System.Threading.Tasks;
+using CmsBackend;
 using ElbeMex.PR.Client;
 using HSWinSCard;
 using Newtonsoft.Json.Linq;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using Xunit;
 
 namespace ElbeMex.Hub.Tests
@@ -28,7 +20,7 @@ namespace ElbeMex.Hub.Tests
         // the whitelist is cached process-wide (017 CorsWhitelist), so every test's PR service serves the same list
         private const string DomainList = WhitelistTests.DomainList;
 
-        private readonly HttpListener _prService = new HttpListener();
+        private readonly HttpListener _prService;
         private readonly HubHost _host;
 
         public CmsHubHost()
@@ -36,21 +28,7 @@ namespace ElbeMex.Hub.Tests
             Devices = Path.Combine(Path.GetTempPath(), "cmshub-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Devices);
             SimulatedDevices.Folder = Devices;
-            int prPort = HubHost.FreePort();
-            _prService.Prefixes.Add($"http://localhost:{prPort}/");
-            _prService.Start();
-            Task.Run(() =>
-            {
-                while (_prService.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = _prService.GetContext(); } catch (Exception) { return; }
-                    string path = ctx.Request.Url.AbsolutePath;
-                    byte[] body = Encoding.UTF8.GetBytes(path == "/PRS/ActiveDomainList" ? DomainList : "{}");
-                    ctx.Response.OutputStream.Write(body, 0, body.Length);
-                    ctx.Response.Close();
-                }
-            });
+            _prService = HubHost.ServePrService(DomainList, out int prPort);
             ProxyClient.PortNumberRange = prPort.ToString();
             _host = HubHost.Start();
         }
@@ -81,6 +59,23 @@ namespace ElbeMex.Hub.Tests
             File.WriteAllText(Path.Combine(dir, "card.json"), card.ToString());
         }
 
+        /// <summary>The CMS stand-in over a seed in this folder: the RA's card 0A0A0A01 (uuid 111111111111), the blank card
+        /// 0C0C0C03 and the subject's card 0B0B0B02 (uuid 222222222222, SO PIN 24681357, of subjectCardType); with
+        /// heldCard, 0E0E0E05 issued to 333333333333.</summary>
+        public CmsBackendServer StartCms(string subjectCardType = "Gemalto", bool heldCard = false)
+        {
+            string seed = Path.Combine(Devices, "cms.json");
+            File.WriteAllText(seed, @"{""devices"":[
+                {""serialNumber"":""0A0A0A01"",""uuId"":""111111111111"",""statusId"":3,""smartCardDevicesId"":1,""initialSoPin"":""12345678"",""soPin"":""87654321"",""smartCardType"":""Gemalto""},
+                {""serialNumber"":""0C0C0C03"",""uuId"":""0"",""statusId"":1,""smartCardDevicesId"":2,""initialSoPin"":""00000000"",""smartCardType"":""Gemalto""},
+                {""serialNumber"":""0B0B0B02"",""uuId"":""222222222222"",""statusId"":3,""smartCardDevicesId"":3,""initialSoPin"":""00000000"",""soPin"":""24681357"",""smartCardType"":""" + subjectCardType + @"""}"
+                + (heldCard ? @",{""serialNumber"":""0E0E0E05"",""uuId"":""333333333333"",""statusId"":3,""smartCardDevicesId"":4,""initialSoPin"":""00000000"",""smartCardType"":""Gemalto""}" : "")
+                + @"],""certificates"":[]}");
+            var cms = new CmsBackendServer(seed, false, 0);
+            cms.Start();
+            return cms;
+        }
+
         public string AddPrinter(string name, int cardsInHopper)
         {
             string dir = Path.Combine(Devices, "printers", name);
@@ -92,17 +87,7 @@ namespace ElbeMex.Hub.Tests
 
         internal static string SelfSignedPem(string dn, int daysLeft = 30)
         {
-            var keys = new RsaKeyPairGenerator();
-            keys.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
-            AsymmetricCipherKeyPair pair = keys.GenerateKeyPair();
-            var generator = new X509V3CertificateGenerator();
-            generator.SetSerialNumber(BigInteger.One);
-            generator.SetIssuerDN(new X509Name(dn));
-            generator.SetSubjectDN(new X509Name(dn));
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(daysLeft - 31));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(daysLeft));
-            generator.SetPublicKey(pair.Public);
-            byte[] der = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private)).GetEncoded();
+            byte[] der = HubHost.SelfSigned(dn, daysLeft, 1024, out _).GetEncoded();
             return "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(der, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n";
         }
 

@@ -4,9 +4,19 @@ using System.IO;
 using System.Threading;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
 using ElbeMex.HubHost;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 
 namespace ElbeMex.Hub.Tests
 {
@@ -51,6 +61,54 @@ namespace ElbeMex.Hub.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>A PR service on a free localhost port: PRS/ActiveDomainList answers the domain list, any other path "{}".</summary>
+        public static HttpListener ServePrService(string domainList, out int port)
+        {
+            var listener = new HttpListener();
+            port = FreePort();
+            listener.Prefixes.Add($"http://localhost:{port}/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext ctx;
+                    try { ctx = listener.GetContext(); } catch (Exception) { return; }
+                    byte[] body = Encoding.UTF8.GetBytes(ctx.Request.Url.AbsolutePath == "/PRS/ActiveDomainList" ? domainList : "{}");
+                    ctx.Response.OutputStream.Write(body, 0, body.Length);
+                    ctx.Response.Close();
+                }
+            });
+            return listener;
+        }
+
+        /// <summary>A self-signed certificate (SHA-256 RSA) for the 31 days up to daysLeft days from now, and its key pair.</summary>
+        public static Org.BouncyCastle.X509.X509Certificate SelfSigned(string dn, int daysLeft, int bits, out AsymmetricCipherKeyPair keys, KeyUsage usage = null)
+        {
+            var generator = new RsaKeyPairGenerator();
+            generator.Init(new KeyGenerationParameters(new SecureRandom(), bits));
+            keys = generator.GenerateKeyPair();
+            var builder = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
+            builder.SetSerialNumber(BigInteger.One);
+            builder.SetIssuerDN(new X509Name(dn));
+            builder.SetSubjectDN(new X509Name(dn));
+            builder.SetNotBefore(DateTime.UtcNow.AddDays(daysLeft - 31));
+            builder.SetNotAfter(DateTime.UtcNow.AddDays(daysLeft));
+            builder.SetPublicKey(keys.Public);
+            if (usage != null) builder.AddExtension(X509Extensions.KeyUsage, true, usage);
+            return builder.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private));
+        }
+
+        /// <summary>A key container in a simulated reader folder: &lt;container&gt;.key.pem (PKCS#8) and &lt;container&gt;.cer (PEM), RSA 2048.</summary>
+        public static X509Certificate2 WriteKeyContainer(string folder, string container, string dn, int daysLeft, KeyUsage usage = null)
+        {
+            var certificate = SelfSigned(dn, daysLeft, 2048, out var keys, usage);
+            foreach (var (file, item) in new[] { (".key.pem", (object)new Pkcs8Generator(keys.Private)), (".cer", certificate) })
+                using (var writer = new StreamWriter(Path.Combine(folder, container + file)))
+                    new PemWriter(writer).WriteObject(item);
+            return new X509Certificate2(certificate.GetEncoded());
         }
 
         /// <summary>POSTs the arguments as a JSON array; returns the answer ({"Result":…,"Callbacks":[…]} or {"Error":…}).</summary>

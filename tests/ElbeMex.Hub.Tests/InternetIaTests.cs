@@ -20,14 +20,6 @@ using ElbeMex.InternetIA.Responses;
 using ElbeMex.PR.Client;
 using ElbeMex.Whitelist;
 using Newtonsoft.Json.Linq;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.OpenSsl;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using PipeMethodCalls;
 using PipeMethodCalls.NetJson;
 using Xunit;
@@ -43,26 +35,13 @@ namespace ElbeMex.Hub.Tests
         private const string Listed = "https://ia.test";
         private const string DomainList = @"{""imApplications"":[{""id"":""INTERNETIA"",""domains"":[{""url"":""https://ia.test"",""isActive"":true}]}],""isAllowOrigin"":false}";
         private readonly string _devices = Path.Combine(Path.GetTempPath(), "ia-tests-" + Guid.NewGuid().ToString("N"));
-        private readonly HttpListener _prService = new HttpListener();
+        private readonly HttpListener _prService;
         private readonly CancellationTokenSource _stopAgent = new CancellationTokenSource();
         private readonly HubHost _host;
 
         public InternetIaHubTests()
         {
-            int prPort = HubHost.FreePort();
-            _prService.Prefixes.Add($"http://localhost:{prPort}/");
-            _prService.Start();
-            Task.Run(() =>
-            {
-                while (_prService.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = _prService.GetContext(); } catch (Exception) { return; }
-                    byte[] body = Encoding.UTF8.GetBytes(ctx.Request.Url.AbsolutePath == "/PRS/ActiveDomainList" ? DomainList : "{}");
-                    ctx.Response.OutputStream.Write(body, 0, body.Length);
-                    ctx.Response.Close();
-                }
-            });
+            _prService = HubHost.ServePrService(DomainList, out int prPort);
             ProxyClient.PortNumberRange = prPort.ToString();
             ForgetWhitelist();
             _host = HubHost.Start();
@@ -188,30 +167,7 @@ namespace ElbeMex.Hub.Tests
             File.WriteAllText(Path.Combine(folder, "card.json"),
                 "{\"atr\":\"3B7D96\",\"serialNumber\":\"0A1B2C3D\",\"cardType\":\"Gemalto\",\"containers\":[{\"name\":\"" + container + "\",\"certificateType\":\"AUTHCA\"}]}");
 
-            var generator = new RsaKeyPairGenerator();
-            generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-            AsymmetricCipherKeyPair keys = generator.GenerateKeyPair();
-            var certificateGenerator = new X509V3CertificateGenerator();
-            var name = new X509Name($"CN={uuid},OU=People,O=garradex");
-            certificateGenerator.SetSerialNumber(BigInteger.One);
-            certificateGenerator.SetIssuerDN(name);
-            certificateGenerator.SetSubjectDN(name);
-            certificateGenerator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            certificateGenerator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-            certificateGenerator.SetPublicKey(keys.Public);
-            var certificate = certificateGenerator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private));
-
-            WritePem(Path.Combine(folder, container + ".key.pem"), new Pkcs8Generator(keys.Private));
-            WritePem(Path.Combine(folder, container + ".cer"), certificate);
-            return new X509Certificate2(certificate.GetEncoded());
-        }
-
-        private static void WritePem(string path, object value)
-        {
-            using (var writer = new StreamWriter(path))
-            {
-                new PemWriter(writer).WriteObject(value);
-            }
+            return HubHost.WriteKeyContainer(folder, container, $"CN={uuid},OU=People,O=garradex", 1);
         }
     }
 

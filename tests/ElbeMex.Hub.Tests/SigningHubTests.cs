@@ -15,13 +15,6 @@ using HSWinSCard;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.OpenSsl;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using Xunit;
 
 namespace ElbeMex.Hub.Tests
@@ -35,11 +28,7 @@ namespace ElbeMex.Hub.Tests
         private const string Pin = "1234";
         private const string Supported = "3B F8 13 00 00 81 31 FE 15 59 75 62 69 6B 65 79 34 D4"; // on neither ATR list
         private const string Listed = "https://sign.test";
-        // the PR service's list as WhitelistTests serves it (the whitelist cache is process-wide)
-        private const string DomainList = @"{""imApplications"":[
-            {""id"":""cms"",""modifiedDate"":""2024-01-01"",""domains"":[{""url"":""https://*.cms.test"",""isActive"":true},{""url"":""https://old.cms.test"",""isActive"":false}]},
-            {""id"":""SIGNING"",""domains"":[{""url"":""https://sign.test"",""isActive"":true}]},
-            {""id"":""INTERNETIA"",""domains"":[]}],""isAllowOrigin"":false}";
+        private const string DomainList = WhitelistTests.DomainList; // the whitelist cache is process-wide
 
         private readonly string _devices = Path.Combine(Path.GetTempPath(), "sign-tests-" + Guid.NewGuid().ToString("N"));
         private readonly HttpListener _prService;
@@ -47,35 +36,10 @@ namespace ElbeMex.Hub.Tests
 
         public SigningHubTests()
         {
-            _prService = ServeDomainList(HubHost.FreePort());
-            ProxyClient.PortNumberRange = _prService.Prefixes.Single().Split(':')[2].TrimEnd('/');
+            _prService = HubHost.ServePrService(DomainList, out int prPort);
+            ProxyClient.PortNumberRange = prPort.ToString();
             SimulatedDevices.Folder = _devices;
             _host = HubHost.Start();
-        }
-
-        /// <summary>A PR service answering the domain list on the first of the ports it can take.</summary>
-        private static HttpListener ServeDomainList(params int[] ports)
-        {
-            var listener = new HttpListener();
-            foreach (int port in ports)
-            {
-                listener.Prefixes.Clear();
-                listener.Prefixes.Add($"http://localhost:{port}/");
-                try { listener.Start(); break; }
-                catch (Exception) { listener = new HttpListener(); }
-            }
-            Task.Run(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = listener.GetContext(); } catch (Exception) { return; }
-                    byte[] body = Encoding.UTF8.GetBytes(DomainList);
-                    ctx.Response.OutputStream.Write(body, 0, body.Length);
-                    ctx.Response.Close();
-                }
-            });
-            return listener;
         }
 
         public void Dispose()
@@ -288,28 +252,7 @@ namespace ElbeMex.Hub.Tests
                 ["userPin"] = Pin, ["userPinTriesLeft"] = 3, ["userPinMaxTries"] = 3
             }.ToString());
 
-            var generator = new RsaKeyPairGenerator();
-            generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-            AsymmetricCipherKeyPair keys = generator.GenerateKeyPair();
-            var name = new X509Name("CN=Sim Signer");
-            var builder = new X509V3CertificateGenerator();
-            builder.SetSerialNumber(BigInteger.One);
-            builder.SetIssuerDN(name);
-            builder.SetSubjectDN(name);
-            builder.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            builder.SetNotAfter(DateTime.UtcNow.AddDays(30));
-            builder.SetPublicKey(keys.Public);
-            builder.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.NonRepudiation | KeyUsage.DigitalSignature));
-            var certificate = builder.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private));
-            WritePem(Path.Combine(reader, "sign_container.key.pem"), new Pkcs8Generator(keys.Private));
-            WritePem(Path.Combine(reader, "sign_container.cer"), certificate);
-            return new X509Certificate2(certificate.GetEncoded());
-        }
-
-        private static void WritePem(string path, object item)
-        {
-            using (var writer = new StreamWriter(path))
-                new PemWriter(writer).WriteObject(item);
+            return HubHost.WriteKeyContainer(reader, "sign_container", "CN=Sim Signer", 30, new KeyUsage(KeyUsage.NonRepudiation | KeyUsage.DigitalSignature));
         }
     }
 }

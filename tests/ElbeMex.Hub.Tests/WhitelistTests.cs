@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Text;
-using System.Threading.Tasks;
 using ElbeMex.PR.Client;
 using ElbeMex.Whitelist;
 using Xunit;
@@ -17,28 +15,13 @@ namespace ElbeMex.Hub.Tests
             {""id"":""SIGNING"",""domains"":[{""url"":""https://sign.test"",""isActive"":true}]},
             {""id"":""INTERNETIA"",""domains"":[]}],""isAllowOrigin"":false}";
 
-        private readonly HttpListener _prService = new HttpListener();
-        private readonly int _prPort = HubHost.FreePort();
+        private readonly HttpListener _prService;
+        private readonly int _prPort;
 
         public WhitelistTests()
         {
             foreach (var key in new[] { "CMS", "TicketAPI", "SIGNING", "INTERNETIA" }) CacheManager.Remove(key); // other hub tests' lists
-            _prService.Prefixes.Add($"http://localhost:{_prPort}/");
-            _prService.Start();
-            Task.Run(() =>
-            {
-                while (_prService.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = _prService.GetContext(); } catch (Exception) { return; }
-                    string path = ctx.Request.Url.AbsolutePath;
-                    string body = path == "/PRS/ActiveDomainList" ? DomainList : path == "/PRS/ConnectPRService" ? "{}" : null;
-                    ctx.Response.StatusCode = body == null ? 404 : 200;
-                    byte[] bytes = Encoding.UTF8.GetBytes(body ?? "");
-                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    ctx.Response.Close();
-                }
-            });
+            _prService = HubHost.ServePrService(DomainList, out _prPort);
         }
 
         public void Dispose() => _prService.Close();
