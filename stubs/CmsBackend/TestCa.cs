@@ -48,9 +48,6 @@ namespace CmsBackend
 
         public bool Knows(string caName) => caName != null && _keys.ContainsKey(caName);
 
-        /// <summary>The CA's own certificate (DER), for whoever wants to check a chain.</summary>
-        public byte[] CaCertificate(string caName) => _certs[caName].GetEncoded();
-
         /// <summary>Checks a PKCS#10 request (DER) and issues its certificate; throws ArgumentException when it is not valid.</summary>
         public X509Certificate Issue(string caName, byte[] csrDer)
         {

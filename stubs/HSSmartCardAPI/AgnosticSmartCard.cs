@@ -26,7 +26,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using HSUtils;
 using HSWinSCard;
 using Newtonsoft.Json;
@@ -39,6 +38,7 @@ using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using PemObject = Org.BouncyCastle.Utilities.IO.Pem.PemObject;
 
 namespace HSSmartCardAPI
 {
@@ -177,11 +177,11 @@ namespace HSSmartCardAPI
                 AsymmetricCipherKeyPair pair = generator.GenerateKeyPair();
                 var csr = new Pkcs10CertificationRequest("SHA256WITHRSA", new X509Name(subjectDn), pair.Public, null, pair.Private);
                 string file = FileName(container, card.ActiveApplet);
-                WritePem(KeyPath(file), new Pkcs8Generator(pair.Private).Generate());
+                File.WriteAllText(KeyPath(file), Pem(new Pkcs8Generator(pair.Private).Generate()));
                 File.Delete(CertPath(file));
                 card.Containers.RemoveAll(c => c.Name == container && InActiveApplet(c, card));
                 card.Containers.Add(new KeyContainerInfo { Name = container, Applet = card.ActiveApplet });
-                pem = Armour("NEW CERTIFICATE REQUEST", csr.GetEncoded());
+                pem = Pem(new PemObject("NEW CERTIFICATE REQUEST", csr.GetEncoded())).TrimEnd();
                 return CommonReturnCode.SUCCESS;
             }, true);
             csrPem = pem;
@@ -199,7 +199,7 @@ namespace HSSmartCardAPI
                 if (entry == null || !File.Exists(KeyPath(FileName(entry)))) return CommonReturnCode.NOT_FOUND;
                 X509Certificate cert = new X509CertificateParser().ReadCertificate(certificate);
                 if (cert == null || !cert.GetPublicKey().Equals(PublicOf(ReadKey(FileName(entry))))) return CommonReturnCode.INVALID_PARAMETER;
-                File.WriteAllText(CertPath(FileName(entry)), Armour("CERTIFICATE", cert.GetEncoded()));
+                File.WriteAllText(CertPath(FileName(entry)), Pem(new PemObject("CERTIFICATE", cert.GetEncoded())).TrimEnd());
                 entry.CertificateType = certificateType;
                 return CommonReturnCode.SUCCESS;
             }, true);
@@ -342,22 +342,13 @@ namespace HSSmartCardAPI
             return new RsaKeyParameters(false, rsa.Modulus, rsa.PublicExponent);
         }
 
-        private static void WritePem(string path, Org.BouncyCastle.Utilities.IO.Pem.PemObject pem)
+        private static string Pem(PemObject pem)
         {
             using (var writer = new StringWriter())
             {
                 new PemWriter(writer).WriteObject(pem);
-                File.WriteAllText(path, writer.ToString());
+                return writer.ToString();
             }
-        }
-
-        private static string Armour(string label, byte[] der)
-        {
-            string b64 = Convert.ToBase64String(der);
-            var sb = new StringBuilder("-----BEGIN " + label + "-----" + Environment.NewLine);
-            for (int i = 0; i < b64.Length; i += 64)
-                sb.Append(b64.Substring(i, Math.Min(64, b64.Length - i))).Append(Environment.NewLine);
-            return sb.Append("-----END " + label + "-----").ToString();
         }
     }
 }

@@ -113,8 +113,8 @@ namespace IdentityAgent
         // The DER bytes of a PEM file's first block.
         private static byte[] Pem(string path)
         {
-            var base64 = File.ReadAllLines(path).SkipWhile(l => !l.StartsWith("-----BEGIN")).Skip(1).TakeWhile(l => !l.StartsWith("-----END"));
-            return Convert.FromBase64String(string.Concat(base64));
+            using (var reader = File.OpenText(path))
+                return new Org.BouncyCastle.OpenSsl.PemReader(reader).ReadPemObject().Content;
         }
     }
 }

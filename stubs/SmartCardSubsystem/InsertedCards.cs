@@ -10,6 +10,7 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using HSWinSCard;
 using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.OpenSsl;
 
 namespace SmartCardSubsystem
 {
@@ -54,11 +55,8 @@ namespace SmartCardSubsystem
 
         private static X509Certificate2 ReadPem(string file)
         {
-            string pem = File.ReadAllText(file);
-            int start = pem.IndexOf("-----BEGIN CERTIFICATE-----", StringComparison.Ordinal);
-            int end = pem.IndexOf("-----END CERTIFICATE-----", StringComparison.Ordinal);
-            string body = start < 0 ? pem : pem.Substring(start + 27, end - start - 27);
-            return new X509Certificate2(Convert.FromBase64String(string.Concat(body.Where(c => !char.IsWhiteSpace(c)))));
+            using (var reader = File.OpenText(file))
+                return new X509Certificate2(new PemReader(reader).ReadPemObject().Content);
         }
 
         private static bool Usage(X509Certificate2 cert, X509KeyUsageFlags flag)
