@@ -21,11 +21,7 @@ namespace ElbeMex.Hub.Tests
             _cms = _hub.StartCms(heldCard: true);
         }
 
-        public void Dispose()
-        {
-            _cms.Dispose();
-            _hub.Dispose();
-        }
+        public void Dispose() => _hub.Dispose(); // stops the CMS stand-in too
 
         private JObject CallForSubject(string method, string lifeCycleId, object more = null, string subjectAdminPin = "24681357")
         {

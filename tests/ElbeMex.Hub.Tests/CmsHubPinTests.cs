@@ -23,11 +23,7 @@ namespace ElbeMex.Hub.Tests
             _cms = _hub.StartCms();
         }
 
-        public void Dispose()
-        {
-            _cms.Dispose();
-            _hub.Dispose();
-        }
+        public void Dispose() => _hub.Dispose(); // stops the CMS stand-in too
 
         /// <summary>The subject's card (PIN 112233, SO PIN from the CMS) with its user PIN tries left, and the RA's card when asked.</summary>
         private void InsertCards(bool withRa, int triesLeft = 3)

@@ -28,11 +28,7 @@ namespace ElbeMex.Hub.Tests
             _hub.Call("SetPrinterDetails", "SP35-A");
         }
 
-        public void Dispose()
-        {
-            _cms.Dispose();
-            _hub.Dispose();
-        }
+        public void Dispose() => _hub.Dispose(); // stops the CMS stand-in too
 
         private JObject Request(object more = null)
         {

@@ -21,11 +21,7 @@ namespace ElbeMex.Hub.Tests
             _cms = _hub.StartCms("Oberthur");
         }
 
-        public void Dispose()
-        {
-            _cms.Dispose();
-            _hub.Dispose();
-        }
+        public void Dispose() => _hub.Dispose(); // stops the CMS stand-in too
 
         private string Reader(string name) => Path.Combine(_hub.Devices, "readers", name);
 

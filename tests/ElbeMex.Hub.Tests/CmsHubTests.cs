@@ -22,6 +22,7 @@ namespace ElbeMex.Hub.Tests
 
         private readonly HttpListener _prService;
         private readonly HubHost _host;
+        private CmsBackendServer _cms;
 
         public CmsHubHost()
         {
@@ -61,7 +62,7 @@ namespace ElbeMex.Hub.Tests
 
         /// <summary>The CMS stand-in over a seed in this folder: the RA's card 0A0A0A01 (uuid 111111111111), the blank card
         /// 0C0C0C03 and the subject's card 0B0B0B02 (uuid 222222222222, SO PIN 24681357, of subjectCardType); with
-        /// heldCard, 0E0E0E05 issued to 333333333333.</summary>
+        /// heldCard, 0E0E0E05 issued to 333333333333. Stopped on Dispose.</summary>
         public CmsBackendServer StartCms(string subjectCardType = "Gemalto", bool heldCard = false)
         {
             string seed = Path.Combine(Devices, "cms.json");
@@ -71,9 +72,9 @@ namespace ElbeMex.Hub.Tests
                 {""serialNumber"":""0B0B0B02"",""uuId"":""222222222222"",""statusId"":3,""smartCardDevicesId"":3,""initialSoPin"":""00000000"",""soPin"":""24681357"",""smartCardType"":""" + subjectCardType + @"""}"
                 + (heldCard ? @",{""serialNumber"":""0E0E0E05"",""uuId"":""333333333333"",""statusId"":3,""smartCardDevicesId"":4,""initialSoPin"":""00000000"",""smartCardType"":""Gemalto""}" : "")
                 + @"],""certificates"":[]}");
-            var cms = new CmsBackendServer(seed, false, 0);
-            cms.Start();
-            return cms;
+            _cms = new CmsBackendServer(seed, false, 0);
+            _cms.Start();
+            return _cms;
         }
 
         public string AddPrinter(string name, int cardsInHopper)
@@ -93,6 +94,7 @@ namespace ElbeMex.Hub.Tests
 
         public void Dispose()
         {
+            _cms?.Dispose();
             _host.Dispose();
             _prService.Close();
             SimulatedDevices.Folder = null;
