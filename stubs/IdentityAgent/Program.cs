@@ -100,7 +100,7 @@ namespace IdentityAgent
                 Challenge = challenge,
                 SignedChallenge = Convert.ToBase64String(signer.GenerateSignature()),
                 CardReader = Path.GetFileName(reader),
-                CardType = (string)(card.GetValue("cardTypeName", StringComparison.OrdinalIgnoreCase) ?? card.GetValue("cardType", StringComparison.OrdinalIgnoreCase))
+                CardType = (string)card.GetValue("cardTypeName", StringComparison.OrdinalIgnoreCase) ?? (string)card.GetValue("cardType", StringComparison.OrdinalIgnoreCase)
             };
         }
 

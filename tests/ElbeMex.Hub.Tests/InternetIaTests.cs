@@ -165,7 +165,7 @@ namespace ElbeMex.Hub.Tests
             Directory.CreateDirectory(folder);
             var container = $"spine_auth_{uuid}_20260101000000";
             File.WriteAllText(Path.Combine(folder, "card.json"),
-                "{\"atr\":\"3B7D96\",\"serialNumber\":\"0A1B2C3D\",\"cardType\":\"Gemalto\",\"containers\":[{\"name\":\"" + container + "\",\"certificateType\":\"AUTHCA\"}]}");
+                "{\"atr\":\"3B7D96\",\"serialNumber\":\"0A1B2C3D\",\"cardTypeName\":null,\"cardType\":\"Gemalto\",\"containers\":[{\"name\":\"" + container + "\",\"certificateType\":\"AUTHCA\"}]}");
 
             return HubHost.WriteKeyContainer(folder, container, $"CN={uuid},OU=People,O=garradex", 1);
         }
