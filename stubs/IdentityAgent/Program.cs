@@ -24,8 +24,8 @@ namespace IdentityAgent
     {
         public static void Main(string[] args)
         {
-            string devices = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                ConfigurationManager.AppSettings["SimulatedDevicesFolder"]));
+            string devices = Path.GetFullPath(args.Length > 0 ? args[0]
+                : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["SimulatedDevicesFolder"]));
             var stop = new CancellationTokenSource();
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Cancel(); };
             Console.WriteLine($"Identity Agent stand-in: pipe {PipeName}, cards in {devices}; Ctrl+C stops it.");
