@@ -46,7 +46,9 @@ public sealed class AESCryptHandler : ICryptHandler
 		if (Convert.ToBoolean(Resource.IsEncryptionEnabled))
 		{
 			int length = ((plainText == null) ? 0 : plainText.Length);
-			return CreateAES(IV, key, isPaddingModeEnabled, paddingMode).CreateEncryptor().TransformFinalBlock(plainText, 0, length);
+			using Aes aes = CreateAES(IV, key, isPaddingModeEnabled, paddingMode);
+			using ICryptoTransform encryptor = aes.CreateEncryptor();
+			return encryptor.TransformFinalBlock(plainText, 0, length);
 		}
 		return plainText;
 	}
@@ -56,7 +58,9 @@ public sealed class AESCryptHandler : ICryptHandler
 		if (Convert.ToBoolean(Resource.IsEncryptionEnabled))
 		{
 			int length = ((cipherString == null) ? 0 : cipherString.Length);
-			return CreateAES(IV, key, isPaddingModeEnabled, paddingMode).CreateDecryptor().TransformFinalBlock(cipherString, 0, length);
+			using Aes aes = CreateAES(IV, key, isPaddingModeEnabled, paddingMode);
+			using ICryptoTransform decryptor = aes.CreateDecryptor();
+			return decryptor.TransformFinalBlock(cipherString, 0, length);
 		}
 		return cipherString;
 	}

@@ -24,7 +24,7 @@ public static class ExtensionMethods
 	public static string MaskTillLastNChar(this string source, int start, char maskCharacter)
 	{
 		int num = Convert.ToInt32(Resource.StringLastUnMaskCharCount);
-		int maskLength = source.Length - num;
+		int maskLength = Math.Max(source.Length - start - num, 0);
 		return Mask(source.ToString(), start, maskLength, maskCharacter);
 	}
 
