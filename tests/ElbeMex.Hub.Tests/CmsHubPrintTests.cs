@@ -67,6 +67,16 @@ namespace ElbeMex.Hub.Tests
         }
 
         [Fact]
+        public void PrintIssuedSmartcardThatCannotPrintLeavesTheCardUnprinted()
+        {
+            _hub.AddPrinter("SP35-A", 0);   // no card to print on
+            var answer = _hub.Call("PrintIssuedSmartcard", Request());
+            Assert.StartsWith("ERR5011:", (string)answer["Result"]["Data"]["Message"]);
+            Assert.Empty(Printed());
+            Assert.NotEqual("1", (string)Device("0B0B0B02")["printStatus"]);
+        }
+
+        [Fact]
         public void IssueAndPrintSmartcardIssuesTheFedCardAndPrintsIt()
         {
             _hub.InsertCard("Reader RA", "0A0A0A01", RaUuid);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using CmsBackend;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -48,7 +49,12 @@ namespace ElbeMex.Hub.Tests
             File.WriteAllText(Path.Combine(Reader("Reader Subject"), "card.json"), blank.ToString());
             var answer = Call("IssueSmartcard", "1000");
             Assert.True((bool)answer["Result"]["IsSuccess"], answer.ToString());
+            Assert.Equal(new[] { 2048 }, KeySizes());
         }
+
+        // the key sizes of the certificates on the subject's card
+        private int[] KeySizes() => Directory.GetFiles(Reader("Reader Subject"), "spine_*.cer").Select(f => new X509Certificate2(Convert.FromBase64String(
+            string.Concat(File.ReadAllLines(f).Where(l => !l.StartsWith("-----"))))).PublicKey.Key.KeySize).Distinct().ToArray();
 
         /// <summary>The subject alone at an Identity Agent's machine with an Oberthur card (the platform checks apply to those).</summary>
         private void SelfServiceWithOberthurCard(string ia)
@@ -83,6 +89,7 @@ namespace ElbeMex.Hub.Tests
             Assert.Equal(new[] { "AUTHCA", "AUTHCA", "CCCA", "CCCA" }, Card()["containers"].Select(c => (string)c["certificateType"]).OrderBy(t => t));
             Assert.Empty(now.Intersect(oldContainers));
             Assert.Equal(now.Length * 2, Directory.GetFiles(Reader("Reader Subject"), "spine_*").Length);   // old keys and certificates gone
+            Assert.Equal(new[] { 2048 }, KeySizes());
             Assert.Equal(oldContainers, CertificatesWithStatus(-2));
             Assert.Equal(now, CertificatesWithStatus(2));
             Assert.Equal(new[] { "6", reason }, new[] { (string)Device()["statusId"], (string)Device()["reason"] });

@@ -22,11 +22,11 @@ namespace ElbeMex.CMS.Handlers
 
                 CmsProcessStatus cmsProcessStatus = null;
 
-                if (dataResponse.ErrorCode == NewConstants.CARD_LOCKED)
+                if (dataResponse?.ErrorCode == NewConstants.CARD_LOCKED)
                 { 
                     cmsProcessStatus = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.ERROR, ConstantStrings.ERR5003_MESSAGE);
                 }
-                else if (dataResponse.ErrorCode == NewConstants.PASSCODE_WRONG)
+                else if (dataResponse?.ErrorCode == NewConstants.PASSCODE_WRONG)
                 {         
                     string errMsg = ConstantStrings.ERR5002_MESSAGE.Replace(ConstantStrings.PIN_RETRY_COUNT_PARAMETER, dataResponse.Data.ToString());
                     cmsProcessStatus = new CmsProcessStatus(ConstantStrings.CHANGE_SMARTCARDPIN, StatusType.ERROR, errMsg);

@@ -24,12 +24,12 @@ namespace ElbeMex.CMS.Utility
 
                 CmsProcessStatus cmsProcessStatus = null;
                 
-                if (verifyPasscodeResponse.ErrorCode == NewConstants.CARD_LOCKED)
+                if (verifyPasscodeResponse?.ErrorCode == NewConstants.CARD_LOCKED)
                 {
                     cmsProcessStatus = new CmsProcessStatus(
                         ConstantStrings.VERIFY_SMARTCARDPIN, StatusType.ERROR, ConstantStrings.ERR5003_MESSAGE);
                 }
-                else if (verifyPasscodeResponse.ErrorCode == NewConstants.PASSCODE_WRONG)
+                else if (verifyPasscodeResponse?.ErrorCode == NewConstants.PASSCODE_WRONG)
                 {
                     //response.Data contains the number of retries remaining
                     var userMsg = ConstantStrings.ERR5002_MESSAGE.Replace(

@@ -126,7 +126,7 @@ namespace ElbeMex.CMS.Handlers
             if (!(sopinResponse?.IsSuccess ?? false))
             {
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR,
-                    ConstantStrings.UPDATE_SMARTCARD_DEVICE_STATUS_ERROR));
+                    ConstantStrings.ERR1009));
             }
 
             newSoPin = sopinResponse.Data.InitialSoPin;
@@ -304,7 +304,7 @@ namespace ElbeMex.CMS.Handlers
 
         private static string GenerateRandomPin()
         {
-            const uint range = 99999999;
+            const uint range = 100000000;
             const uint limit = uint.MaxValue - (uint.MaxValue % range);
 
             using (var rng = new RNGCryptoServiceProvider())

@@ -49,8 +49,8 @@ namespace ElbeMex.CMS.Handlers
 
             LogServerSideMessage = true;
 
-            UpdatePrintStatus();
             PrintAndEjectCard();
+            UpdatePrintStatus();
 
             Logger.Info($"PrintIssuedSmartcard now ending.");
 

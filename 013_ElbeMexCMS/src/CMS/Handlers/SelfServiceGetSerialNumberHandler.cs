@@ -98,7 +98,7 @@ namespace ElbeMex.CMS.Handlers
             }
 
             // Verify certificate is valid
-            X509Certificate2 certificate = new X509Certificate2(cert);
+            using X509Certificate2 certificate = new X509Certificate2(cert);
             SelfServiceCertificateChecker.VerifyCertificate(certificate);
 
             return encodedCert;

@@ -99,7 +99,7 @@ namespace ElbeMex.CMS.Handlers
             }
 
             // Check certifiate is verified and matches known certificates of authority
-            X509Certificate2 certificate = new X509Certificate2(authCert);
+            using X509Certificate2 certificate = new X509Certificate2(authCert);
             SelfServiceCertificateChecker.VerifyCertificate(certificate);
 
             // Get and set certificate serial number - used for ViewSmartcard and other requests        

@@ -49,7 +49,7 @@ namespace ElbeMex.CMS.ServiceProviderValidation
             Response response = new Response { IsSuccess = true };
 
             var iaDetailsWrapper = _platformService.GetIADetails();
-            if (!iaDetailsWrapper.IsSuccess)
+            if (!iaDetailsWrapper.IsSuccess || iaDetailsWrapper.Data?.IaDetails == null)
             {
                 Logger.Info("ServiceProvider validation failed: failed to get IA Details.");
                 response.IsSuccess = false;

@@ -97,7 +97,7 @@ namespace ElbeMex.CMS
         {
             if (retryFlag)
             {
-                if (RetryStateData["retryAllowed"])
+                if (!RetryStateData.TryGetValue("retryAllowed", out bool retryAllowed) || retryAllowed)
                 {
                     Logger.Info("This is a retry attempt at this operation.  The retry attempt is allowed to proceed.");
                 }

@@ -344,7 +344,7 @@ namespace ElbeMex.CMS.Handlers
             }
             else
             {
-                keySize = 1024u;
+                keySize = 2048u;
             }
 
             foreach (CertificateType certType in Card.CertificateTypes)
@@ -407,15 +407,15 @@ namespace ElbeMex.CMS.Handlers
 
             foreach (Certificate cert in certs)
             {
-                string certWriteMessage = UserMessageGenerator.WritingCertMessage(_blankCardService.Card.Type, appletType, cert.CertificateType);
-                var writeCertStatus = new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.SUCCESS, certWriteMessage);
-                _callbackWrapper.ClientUpdate(writeCertStatus);
-
                 var res = _blankCardService.WriteCertificate(cert, false);
                 if (!res?.IsSuccess ?? true)
                 {
                     throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.FAIL, ConstantStrings.ERR5010_MESSAGE));
                 }
+
+                string certWriteMessage = UserMessageGenerator.WritingCertMessage(_blankCardService.Card.Type, appletType, cert.CertificateType);
+                var writeCertStatus = new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.SUCCESS, certWriteMessage);
+                _callbackWrapper.ClientUpdate(writeCertStatus);
             }
             _allCertificates.AddRange(certs);
             Logger.Info("Issuance Generating and Writing Certs Completed Successfully");
@@ -436,7 +436,7 @@ namespace ElbeMex.CMS.Handlers
             DateTime? certExpiry = null;
             foreach (Certificate cert in _allCertificates)
             {
-                X509Certificate2 certificate = new X509Certificate2(Convert.FromBase64String(cert.Content));
+                using X509Certificate2 certificate = new X509Certificate2(Convert.FromBase64String(cert.Content));
                 string certSerialNumber = certificate.GetSerialNumberString().ToLower();
                 Logger.Info("Generated cert.  SubjectDN: " + certificate.Subject + ", Certificate Serial Number: " + certificate.GetSerialNumberString());
                 if (cert.CaName == "authca")

@@ -168,7 +168,7 @@ namespace ElbeMex.CMS.Handlers
             }
             else
             {
-                keySize = 1024u;
+                keySize = 2048u;
             }
 
             foreach (var certificateType in Card.CertificateTypes)
@@ -234,15 +234,15 @@ namespace ElbeMex.CMS.Handlers
 
             foreach (var certificate in newCertificates)
             {
-                var writingMessage = UserMessageGenerator.WritingCertMessage(_subjectCardService.Card.Type, appletType, certificate.CertificateType);
-                _callbackWrapper.ClientUpdate(new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.SUCCESS, writingMessage));
-
                 var writeResponse = _subjectCardService.WriteCertificate(certificate, true);
                 if (writeResponse?.IsSuccess != true)
                 {
                     throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES,
                         StatusType.ERROR, ConstantStrings.ERR5010_MESSAGE));
                 }
+
+                var writingMessage = UserMessageGenerator.WritingCertMessage(_subjectCardService.Card.Type, appletType, certificate.CertificateType);
+                _callbackWrapper.ClientUpdate(new CmsProcessStatus(ConstantStrings.WRITING_CERTIFICATES, StatusType.SUCCESS, writingMessage));
             }
 
             _allNewCertificates.AddRange(newCertificates);
@@ -344,7 +344,7 @@ namespace ElbeMex.CMS.Handlers
 
             foreach (var newCertificate in _allNewCertificates)
             {
-                var x509Certificate = new X509Certificate2(Convert.FromBase64String(newCertificate.Content));
+                using var x509Certificate = new X509Certificate2(Convert.FromBase64String(newCertificate.Content));
                 var serialNumber = x509Certificate.GetSerialNumberString().ToLower();
                 Logger.Info("Generated cert.  SubjectDN: " + x509Certificate.Subject + ", Certificate Serial Number: " + x509Certificate.GetSerialNumberString());
 
