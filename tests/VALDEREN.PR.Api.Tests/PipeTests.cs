@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using HSIPCAPI;
@@ -74,6 +76,42 @@ namespace VALDEREN.PR.Api.Tests
                 events.ServiceStopped(webHost);
                 webHost.Dispose();
             }
+        }
+
+        [Fact]
+        public void PipeServerReportsABadStartAndAStopWhileItWaits()
+        {
+            Assert.Equal(PipeAPIResultCode.INVALID_PARAMETER, PipeInitializer.CreateInstance(" ", new object(), out var manager));
+            Assert.Null(manager);
+
+            var server = new PipeServer("prs-test-" + Guid.NewGuid().ToString("N"), 1)
+            {
+                OnCreatePipeServerSession = (NamedPipeServerStream npss, out PipeSession session) => { session = null; return PipeAPIResultCode.SUCCESS; },
+                OnProcessSession = (in PipeServer s, in PipeSession session) => PipeAPIResultCode.SUCCESS
+            };
+            var listening = Task.Run(server.StartListener);
+            Assert.True(SpinWait.SpinUntil(() => server.IsRunning, 5000));
+            Thread.Sleep(300);
+            server.Shutdown();   // no client came
+            Assert.True(listening.Wait(5000));
+            Assert.Equal(PipeAPIResultCode.SUCCESS, listening.Result);
+        }
+
+        [Fact]
+        public void PipeClientReportsATimeoutAndWritesASliceOfItsData()
+        {
+            string name = "prs-test-" + Guid.NewGuid().ToString("N");
+            var client = new PipeClient(name);
+            Assert.Equal(PipeAPIResultCode.TIMEOUT, client.Connect(200));   // no server
+
+            using var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            var accepted = server.WaitForConnectionAsync();
+            Assert.Equal(PipeAPIResultCode.SUCCESS, client.Connect(5000));
+            Assert.True(accepted.Wait(5000));
+            Assert.Equal(PipeAPIResultCode.SUCCESS, client.WritePacket(Encoding.ASCII.GetBytes("headerBODYtail"), 6, 4));
+            var read = new byte[4];
+            Assert.Equal(4, server.Read(read, 0, 4));
+            Assert.Equal("BODY", Encoding.ASCII.GetString(read));
         }
     }
 }

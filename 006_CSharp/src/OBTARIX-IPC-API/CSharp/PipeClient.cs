@@ -45,6 +45,7 @@ namespace HSIPCAPI
             PipeAPIResultCode res = PipeAPIResultCode.SUCCESS;
             try
             {
+                _pipeClient?.Dispose();
                 this._pipeClient = new NamedPipeClientStream(_serverName, _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                 _pipeClient.Connect(timeout);
 
@@ -56,6 +57,7 @@ namespace HSIPCAPI
                 if (ex.GetType() == typeof(System.TimeoutException))
                 {
                     LogManager.GetCurrentClassLogger()?.Warn(string.Format ("Connection attempt timed out after {0}ms.", timeout));
+                    res = PipeAPIResultCode.TIMEOUT;
                 }
                 else
                 {
@@ -71,6 +73,7 @@ namespace HSIPCAPI
 
                     LogManager.GetCurrentClassLogger()?.Warn("Exception occurred: " + ex.Message);
                 }
+                _pipeClient?.Dispose();
             }
             return res;
         }
@@ -91,7 +94,7 @@ namespace HSIPCAPI
                     throw new PipeAPIException("The string data argument is invalid", PipeAPIResultCode.INVALID_ARGUMENT);
                 }
 
-                if (_pipeClient?.IsConnected == false)
+                if (_pipeClient?.IsConnected != true)
                 {
                     throw new PipeAPIException("There is no active connection to the pipe " + _pipeName, PipeAPIResultCode.NOT_CONNECTED);
                 }
@@ -133,7 +136,7 @@ namespace HSIPCAPI
                     throw new PipeAPIException("The data length is invalid", PipeAPIResultCode.INVALID_ARGUMENT);
                 }
 
-                if (_pipeClient?.IsConnected == false)
+                if (_pipeClient?.IsConnected != true)
                 {
                     throw new PipeAPIException("There is no active connection to the pipe " + _pipeName, PipeAPIResultCode.NOT_CONNECTED);
                 }
@@ -175,12 +178,12 @@ namespace HSIPCAPI
                     throw new PipeAPIException("The data length is invalid", PipeAPIResultCode.INVALID_ARGUMENT);
                 }
 
-                if (offset > dataLen)
+                if (offset + dataLen > data.Length)
                 {
-                    throw new PipeAPIException("The supplied offset is greater than the data length", PipeAPIResultCode.INVALID_ARGUMENT);
+                    throw new PipeAPIException("The supplied offset and length go past the end of the data", PipeAPIResultCode.INVALID_ARGUMENT);
                 }
  
-                if (_pipeClient?.IsConnected == false)
+                if (_pipeClient?.IsConnected != true)
                 {
                     throw new PipeAPIException("There is no active connection to the pipe " + _pipeName, PipeAPIResultCode.NOT_CONNECTED);
                 }

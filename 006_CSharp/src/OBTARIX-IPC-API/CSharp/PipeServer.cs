@@ -107,15 +107,16 @@ namespace HSIPCAPI
                 while (_isRunning) 
                 {   
                     _resetSignal = new ManualResetEvent(false);
+                    if (!_isRunning) break;
 
-                    // The following demonstrates how to create a security entity that will allow anyone to
+                    // The following creates a security entity that allows administrators (and the system account) to
                     // open a connection to the named pipe server.
                     // Pipe ACLs and message mode exist only on Windows: elsewhere the pipe is a byte stream without ACL.
                     PipeSecurity ps = null;
                     if (OperatingSystem.IsWindows())
                     {
                     ps = new PipeSecurity();
-                    PipeAccessRule par = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
+                    PipeAccessRule par = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
                     ps.AddAccessRule(par);
                     }
 
@@ -192,7 +193,7 @@ namespace HSIPCAPI
 
                     // We don't want active clients to block the access to pipe, but we do want to give clients a chance to 
                     // send a final request. Maybe to write out any last state of the client to file or database?
-                    _npssObj.Disconnect();
+                    if (_npssObj.IsConnected) _npssObj.Disconnect();
                     _npssObj.Close();
                 }
 
@@ -213,7 +214,7 @@ namespace HSIPCAPI
                 }
 
                 LogManager.GetCurrentClassLogger()?.Warn("Exception occurred: " + ex.Message);
-
+                _npssObj?.Dispose();
             }
 
             return pres;

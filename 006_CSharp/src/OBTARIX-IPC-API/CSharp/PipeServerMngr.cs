@@ -17,6 +17,7 @@ namespace HSIPCAPI
         private List<Thread>     _activeServerThreads;
         private List<PipeServer> _ServerStreams;
         private String _pipeName;
+        private readonly object _serverStreamsLock = new object();
 
         #endregion
 
@@ -94,20 +95,27 @@ namespace HSIPCAPI
 
                             if (string.IsNullOrWhiteSpace(name))
                             {
-                                throw new PipeAPIException("Invalid Pipe Name argument", PipeAPIResultCode.INTERNAL_ERROR);
+                                LogManager.GetCurrentClassLogger()?.Warn("Invalid Pipe Name argument");
+                                pRes = PipeAPIResultCode.INTERNAL_ERROR;
+                                return;
                             }
 
                             res = OnCreatePipeServer(name, numThreads, out ps);
                             if (res != PipeAPIResultCode.SUCCESS)
                             {
-                                throw new PipeAPIException("OnCreatePipeServer Failed.", res);
+                                LogManager.GetCurrentClassLogger()?.Warn("OnCreatePipeServer Failed. Error Code " + res);
+                                pRes = res;
+                                return;
                             }
-                            if (_ServerStreams == null)
+                            lock (_serverStreamsLock)
                             {
-                                _ServerStreams = new List<PipeServer>();
-                            }
+                                if (_ServerStreams == null)
+                                {
+                                    _ServerStreams = new List<PipeServer>();
+                                }
 
-                            _ServerStreams.Add(ps);
+                                _ServerStreams.Add(ps);
+                            }
                             
                             ps.StartListener();
                         });
