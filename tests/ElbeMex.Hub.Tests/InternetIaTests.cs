@@ -80,6 +80,8 @@ namespace ElbeMex.Hub.Tests
             Assert.Equal("Reader 1", (string)result["AnalyticsData"]["CardDetails"]["CardReader"]);
             Assert.Equal("Gemalto", (string)result["AnalyticsData"]["CardDetails"]["CardType"]);
             Assert.NotNull(result["AnalyticsData"]["Printers"] as JObject); // collected at start (Diagnostics)
+            Assert.Equal("", (string)result["AnalyticsData"]["JavaDetails"]["JRE_Version"]);     // no Java here
+            Assert.False((bool)result["AnalyticsData"]["Browser"]["Is_Chrome_Installed"]);      // nor this user's uninstall key
             Assert.False(agent.IsFaulted, agent.Exception?.ToString());
         }
 

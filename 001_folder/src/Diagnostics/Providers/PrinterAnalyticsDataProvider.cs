@@ -10,7 +10,11 @@ namespace Diagnostics.Providers
     {
         private readonly IRegistryAdapter _registryAdapter;
 
-        private Dictionary<string, object> _PrinterDetails = new Dictionary<string, object>();
+        private Dictionary<string, object> _PrinterDetails = new Dictionary<string, object>
+        {
+            { "Is_Magicard_Printer_Installed", false },
+            { "Is_Datacard_Printer_Installed", false }
+        };
 
         public PrinterAnalyticsDataProvider(IRegistryAdapter registryAdapter)
         {

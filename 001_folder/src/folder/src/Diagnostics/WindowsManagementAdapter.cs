@@ -14,8 +14,9 @@ namespace Diagnostics
 
         private static ManagementBaseObject GetManagementBaseObject(string managementResourceKey)
         {
-            var managementClass = new ManagementClass(managementResourceKey);
-            var managementClassEnumerator = managementClass.GetInstances().GetEnumerator();
+            using var managementClass = new ManagementClass(managementResourceKey);
+            using var managementInstances = managementClass.GetInstances();
+            using var managementClassEnumerator = managementInstances.GetEnumerator();
 
             if (!managementClassEnumerator.MoveNext())
             {

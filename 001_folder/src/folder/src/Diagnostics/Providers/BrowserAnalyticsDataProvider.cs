@@ -72,9 +72,9 @@ namespace Diagnostics.Providers
 
         public string getOperaSubKeyName()
         {
-            var RegKeyForMachine = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\uninstall");
+            using var RegKeyForMachine = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\uninstall");
 
-            string[] folders = RegKeyForMachine.GetSubKeyNames();
+            string[] folders = RegKeyForMachine?.GetSubKeyNames() ?? new string[0];
 
             var operaSubkey = "";
 

@@ -16,9 +16,9 @@ namespace Diagnostics.Providers
             var localProgramData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).Replace("Roaming", "");
             string cmsFileLocation = Path.Combine(Path.Combine(localProgramData, "local"), @"TELVAZA\CMS\spine\");
 
-            string[] cmsFiles = Directory.GetFiles(cmsFileLocation);
+            string[] cmsFiles = Directory.Exists(cmsFileLocation) ? Directory.GetFiles(cmsFileLocation) : new string[0];
 
-            return Task.FromResult(cmsFiles.ToDictionary<string, string, object>((file) => Path.GetFileNameWithoutExtension(file), (file) => FileHelper.GetFileVersion(file)));
+            return Task.FromResult(cmsFiles.GroupBy(Path.GetFileNameWithoutExtension).ToDictionary<IGrouping<string, string>, string, object>((files) => files.Key, (files) => FileHelper.GetFileVersion(files.First())));
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Diagnostics.Providers
         {
             var CardService = new Dictionary<string, object>();
             var entrustCardDetials = await InstalledSoftware.GetSoftwareDetails("Entrust");
-            CardService.Add("Is_Installed", entrustCardDetials.Values.First());
+            CardService.Add("Is_Installed", entrustCardDetials.TryGetValue("Is_Installed", out var isInstalled) ? isInstalled : false);
             return CardService;
         }
     }

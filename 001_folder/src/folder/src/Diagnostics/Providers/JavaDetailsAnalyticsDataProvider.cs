@@ -24,7 +24,8 @@ namespace Diagnostics.Providers
             var key64Bit = "Software\\Wow6432Node\\JavaSoft\\Java Runtime Environment";
             var key32Bit = "Software\\JavaSoft\\Java Runtime Environment";
 
-            Details.Add("JRE_Version", "Java " + GetAttributesValue(key64Bit, key32Bit, "CurrentVersion").ToString().Substring(2));
+            var currentVersion = GetAttributesValue(key64Bit, key32Bit, "CurrentVersion");
+            Details.Add("JRE_Version", currentVersion?.Length >= 2 ? "Java " + currentVersion.Substring(2) : string.Empty);
 
             return Task.FromResult(Details);
         }
