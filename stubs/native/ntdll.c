@@ -4,7 +4,7 @@
 
 typedef struct {
     unsigned int size, major, minor, build, platformId;
-    char csdVersion[128]; /* ByValTStr, Ansi */
+    unsigned short csdVersion[128]; /* WCHAR */
     unsigned short servicePackMajor, servicePackMinor, suiteMask;
     unsigned char productType, reserved;
 } os_version_info_ex;

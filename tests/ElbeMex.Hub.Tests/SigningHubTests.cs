@@ -135,6 +135,22 @@ namespace ElbeMex.Hub.Tests
         }
 
         [Fact]
+        public void A_basic_request_is_shown_and_signed_as_the_page_it_makes()
+        {
+            var type = typeof(ElbeMex.HubHost.Program).Assembly.GetType("ElbeMex.Signing.HubSignatureConfirmationUI");
+            using (var ui = (SignatureConfirmationUI)Activator.CreateInstance(type, new ElbeMex.Signing.SigningConfigData()))
+            {
+                Assert.True(ui.Initialize("Zoë's consent", new BasicContent()), ui.ResultMessage);
+                Assert.Equal("1: <html><body><p>Zoë's consent</p></body></html>", ui.Controls["contentTextBox"].Text);
+            }
+        }
+
+        private class BasicContent : SigningContentType
+        {
+            public override int GetContentType() => ContentTypes.Basic;
+        }
+
+        [Fact]
         public void A_packet_that_is_no_base64_JSON_is_refused()
         {
             Assert.Equal((int)SigUIErrors.UNKNOWN, (int)Sign("{not base64}", Listed)["status_code"]);

@@ -72,7 +72,7 @@ namespace CydaNix
                     throw new SignatureConfirmationUIException("The signing request is invalid", SigUIErrors.INVALID_ARG);
                 }
 
-                _sourceContent = Encoding.ASCII.GetBytes(content);
+                _sourceContent = Encoding.UTF8.GetBytes(content);
                 OnProcessSigningRequest(_sourceContent, _signingAlgorithm, type, out _dataToSign);
                 if (_dataToSign == null || _dataToSign.Count == 0)
                 {
@@ -192,7 +192,8 @@ namespace CydaNix
             foreach (SigningContentContainer item in _dataToSign)
             {
                 bool sha256 = item.Algorithm == SignatureAlgorithms.RSASSA_PKCS1_v1_5_SHA_256;
-                byte[] digest = item.CreateHash ? (sha256 ? (HashAlgorithm)SHA256.Create() : SHA1.Create()).ComputeHash(item.PayloadAsRawByteArray) : item.PayloadAsRawByteArray;
+                using HashAlgorithm hashAlgorithm = sha256 ? SHA256.Create() : SHA1.Create();
+                byte[] digest = item.CreateHash ? hashAlgorithm.ComputeHash(item.PayloadAsRawByteArray) : item.PayloadAsRawByteArray;
                 int result = api.SignHash(_card.ReaderName, _card.KeyContainer, pinTextBox.Text, digest, sha256 ? "SHA256" : "SHA1", out byte[] signature);
                 if (result == SCARD_W_WRONG_CHV)
                 {

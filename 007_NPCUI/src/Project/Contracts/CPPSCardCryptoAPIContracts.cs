@@ -486,7 +486,7 @@ namespace CydaNix
         [SecurityCritical]
         private static extern int RtlGetVersion(ref OSVERSIONINFOEX versionInfo);
 
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct OSVERSIONINFOEX
         {
             public UInt32 OSVersionInfoSize;

@@ -47,6 +47,7 @@ namespace CydaNix
         public SignatureConfirmationUIException(string message, int winErrorCode) : base(message)
         {
             _message = message;
+            ErrorCode = (SigUIErrors)winErrorCode;
         }
         #endregion
 

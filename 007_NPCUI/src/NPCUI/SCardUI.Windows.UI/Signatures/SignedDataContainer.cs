@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 
 namespace CydaNix
@@ -33,6 +34,7 @@ namespace CydaNix
 
             SignedDataResults = signedItems;
             SigningCertificate = inSigningCertificate;
+            SignatureAlgorithm = signedItems.FirstOrDefault()?.SigningRequest?.Algorithm ?? SignatureAlgorithms.NOT_SET;
             Base64SigningCertificate = Convert.ToBase64String(inSigningCertificate.RawData);
 
         }

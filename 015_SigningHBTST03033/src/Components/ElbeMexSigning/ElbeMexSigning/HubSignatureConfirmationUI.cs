@@ -120,7 +120,8 @@ namespace ElbeMex.Signing
                 {
                     case SigningContentType.ContentTypes.Basic:
                         {
-                            content = "<html><body><p>" + Encoding.ASCII.GetString(_sourceContent) + "</p></body></html>";
+                            content = "<html><body><p>" + Encoding.UTF8.GetString(sourceContent) + "</p></body></html>";
+                            dataToSign = new List<CydaNix.SigningContentContainer> { new CydaNix.SigningContentContainer { ID = "1", PayloadAsBase64String = Convert.ToBase64String(Encoding.UTF8.GetBytes(content)), Algorithm = signingAlgorithm, CreateHash = true } };
                         }
                         break;
                     case SigningContentType.ContentTypes.JSON:
@@ -166,7 +167,7 @@ namespace ElbeMex.Signing
             {
                 var sourceString = Encoding.ASCII.GetString(sourceContent);
                 var decodedInputBytes = Convert.FromBase64String(sourceString);
-                var jsonString = Encoding.ASCII.GetString(decodedInputBytes);
+                var jsonString = Encoding.UTF8.GetString(decodedInputBytes);
                 CydaNix.SigningRequestsContainer signingRequest = JsonConvert.DeserializeObject<CydaNix.SigningRequestsContainer>(jsonString);
 
                 SigUIErrors validationErr = validateJSON(signingRequest);
@@ -289,7 +290,7 @@ namespace ElbeMex.Signing
                     throw new AccessViolationException("Failed to verify the JWT Singature");
                 }
 
-                string algorithmString = securityToken.Payload["algorithm"]?.ToString();
+                string algorithmString = securityToken.Payload.TryGetValue("algorithm", out object algorithmClaim) ? algorithmClaim?.ToString() : null;
 
                 // If not supplied
                 SignatureAlgorithms sigAlgo = SignatureAlgorithms.Unknown;
@@ -396,7 +397,7 @@ namespace ElbeMex.Signing
         {
             try
             {
-                WebClient webClient = new WebClient();
+                using WebClient webClient = new WebClient();
 
                 // Get the Json Web Key Set string
                 string jwksString = webClient.DownloadString(jwkUrl);
