@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
@@ -81,6 +82,19 @@ namespace VALDEREN.PR.Api.Tests
             Assert.Equal("https://app.wild.example.test", allowed);
             Assert.Null(await AllowedOrigin("https://off.example.test"));
             Assert.Null(await AllowedOrigin("https://elsewhere.example.test"));
+        }
+
+        [Fact]
+        public async Task ARefreshThatFailsIsTriedAgainAfterTheInterval()
+        {
+            using var webHost = TestWebHost.Start(TestWebHost.FreePort());
+            new DomainListOperations().Write("not a domain list");
+            new StartUpEventsHelper().ServiceStarted(new object());
+            var timer = (System.Timers.Timer)typeof(StartUpEventsHelper).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+            await Task.Delay(2500);   // the first refresh, a second after the start, fails
+            Assert.True(timer.Enabled);
+            Assert.Equal(60 * 60 * 1000, timer.Interval);
         }
 
         [Theory]

@@ -73,6 +73,7 @@ namespace VALDEREN.PR.Api
             catch (Exception ex)
             {
                 Logger.Error("ActiveDomainList method failed due to exception : " + ex.Message + ".");
+                throw;
             }
             Logger.Info("PRS/ActiveDomainList: end.");
             return ActiveDomainList;

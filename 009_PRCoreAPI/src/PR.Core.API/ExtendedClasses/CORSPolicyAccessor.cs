@@ -30,7 +30,7 @@ namespace VALDEREN.PR.Api
             try
             {
                 IsOriginUpdating = true;
-                var policy = corsOptions?.Value?.GetPolicy(Resource.CorsPolicyName);
+                var policy = corsOptions?.Value?.GetPolicy(PolicyName);
                 if (Origin.Length > 0)
                 {
                     policy?.Origins?.Clear();

@@ -68,7 +68,7 @@ namespace VALDEREN.PR.Api
         {
             if (Convert.ToBoolean(Resource.AllowAllOrigin)) return true;
 
-            Uri requestOrigin = new Uri(origin);
+            if (!Uri.TryCreate(origin, UriKind.Absolute, out Uri requestOrigin)) return false;
             foreach (var policyOrigin in policy.Origins)
             {
                 if (IsWildcardMatch(requestOrigin, policyOrigin))
@@ -81,13 +81,14 @@ namespace VALDEREN.PR.Api
 
         private bool IsWildcardMatch(Uri actualOrigin, string wildcardUri)
         {
+            wildcardUri = wildcardUri.ToLowerInvariant();
             if (!wildcardUri.StartsWith(actualOrigin.Scheme))
                 return false;
 
             var wildcardOriginString = wildcardUri.Replace(actualOrigin.Scheme + "://", "");
             var pattern = wildcardOriginString.Replace(".", "\\.");
             var wildcardPattern = "^" + pattern.Replace("*", ".*") + "$";
-            var actualOriginString = actualOrigin.OriginalString.Replace(actualOrigin.Scheme + "://", "");
+            var actualOriginString = actualOrigin.OriginalString.ToLowerInvariant().Replace(actualOrigin.Scheme + "://", "");
             var result = Regex.IsMatch(actualOriginString, wildcardPattern);
 
             return result;

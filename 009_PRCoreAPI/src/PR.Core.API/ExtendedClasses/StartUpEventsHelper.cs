@@ -44,6 +44,7 @@ namespace VALDEREN.PR.Api
             catch (Exception ex)
             {
                 Logger.Error("RunTimer method failed due to exception : " + ex.Message + ".");
+                ReconfigureTimer();
             }
             finally
             {
