@@ -7,6 +7,7 @@ using VALDEREN.Common;
 using System.Text.Json;
 using System.IO;
 using System.Security.Cryptography;
+using System.Linq;
 
 namespace VALDEREN.PR.Core
 {
@@ -96,7 +97,8 @@ namespace VALDEREN.PR.Core
         {
             AESCryptHandler AESCryptInstance = AESCryptHandler.GetInstance;
             string decryptedData = string.Empty;
-            var paddingModes = Enum.GetValues(typeof(PaddingMode));
+            // the modes that check their padding first: None and Zeros take any block-aligned data
+            var paddingModes = Enum.GetValues(typeof(PaddingMode)).Cast<PaddingMode>().OrderBy(pm => pm == PaddingMode.None ? 2 : pm == PaddingMode.Zeros ? 1 : 0);
             foreach(var pm in paddingModes)
             {
                 try

@@ -124,12 +124,13 @@ namespace VALDEREN.PR.Hosting
                     };
     
                 Console.WriteLine(pipeName);
-                pMngr.StartPipeServer(pipeName, 1);
+                _rc = pMngr.StartPipeServer(pipeName, 1);
             } 
             catch (Exception e)
             {
                 Logger.Error($"Exception occurred whilst attempting to create pipe manager. Error Message: {e.Message}");
                 pMngr = null; 
+                _rc = (e as PipeAPIException)?.ReturnCode ?? PipeAPIResultCode.EXCEPTION;
             }
             finally 
             {
