@@ -190,6 +190,7 @@ namespace ExternalServices.CMS
                 };
             }
 
+            var operationTmp = _contextInfo.Operation;
             cardDetails.ContextInfo = _contextInfo;
             if (lifeCycleId != null)
             {
@@ -197,6 +198,7 @@ namespace ExternalServices.CMS
             }
 
             var jsonResponse = _cms.SendData(cardDetails, ConstantStrings.GET_SMARTCARD_DEVICE);
+            _contextInfo.Operation = operationTmp;
             if ( jsonResponse != null && !jsonResponse.Equals("") )
             {
                 jsonResponse = jsonResponse.Replace("[", "").Replace("]", "");
@@ -466,6 +468,7 @@ namespace ExternalServices.CMS
                 else
                 {
                     Logger.Debug("Can't parse CaName for CertificateType");
+                    response.IsSuccess = false;
                 }
             }
 
@@ -614,8 +617,8 @@ namespace ExternalServices.CMS
             }
 
             var remoteCancelResponse = _serializer.DeserializeCmsResponse<RemoteCancelResponse>(jsonResponse);
-            Logger.Info("remoteCancelResponse is: " + remoteCancelResponse.ResponseString);
-            if (!remoteCancelResponse.ResponseString.Contains("Revocation request submitted"))
+            Logger.Info("remoteCancelResponse is: " + remoteCancelResponse?.ResponseString);
+            if (!(remoteCancelResponse?.ResponseString?.Contains("Revocation request submitted") ?? false))
             {
                 Logger.Info("SubmitRemoteCancel failed.  Response string does not indicate success.");
                 throw new Exception("SubmitRemoteCancel failed.");
