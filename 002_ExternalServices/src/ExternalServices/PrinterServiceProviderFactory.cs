@@ -53,7 +53,7 @@ namespace ExternalServices
 
             try
             {
-                _sp35Adapter = resolver.Resolve<ISP35Adapter>();
+                _sp35Adapter = resolver.Resolve<ISP35Adapter>() ?? throw new InvalidOperationException("ISP35Adapter is not registered.");
                 Logger.Info("Successfully loaded SP35 library.");
             }
             catch (Exception)
@@ -71,7 +71,7 @@ namespace ExternalServices
 
             try
             {
-                _magicardAdapter = resolver.Resolve<IMagicardAdapter>();
+                _magicardAdapter = resolver.Resolve<IMagicardAdapter>() ?? throw new InvalidOperationException("IMagicardAdapter is not registered.");
                 Logger.Info("Successfully loaded Magicard library.");
             }
             catch (Exception)

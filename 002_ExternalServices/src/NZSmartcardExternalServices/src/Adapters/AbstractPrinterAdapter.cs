@@ -28,7 +28,7 @@ namespace ExternalServices.Adapters
             returnCode = _cmsPrinterDll.ReadLocalPrinters(out printerList, _logPath);
             if (returnCode != CommonReturnCode.SUCCESS)
             {
-                Logger.Info( "Failed to get list of printers", returnCode);
+                Logger.Info( "Failed to get list of printers. Return code: {0}", returnCode);
                 printerList = new List<string>();
                 response.IsSuccess = false;
             }

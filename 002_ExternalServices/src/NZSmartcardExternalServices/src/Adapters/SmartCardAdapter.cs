@@ -81,7 +81,12 @@ namespace ExternalServices.Adapters
                 var subject = SplitDn(cert.Subject);
                 if (wanted.All(subject.Contains) && (found == null || cert.NotBefore > found.NotBefore))
                 {
+                    found?.Dispose();
                     found = cert;
+                }
+                else
+                {
+                    cert.Dispose();
                 }
             }
 
@@ -91,7 +96,10 @@ namespace ExternalServices.Adapters
                 return Result<AuthCertData>(CommonReturnCode.NOT_FOUND, nameof(GetAuthCertificate), null);
             }
 
-            return Result(rc, nameof(GetAuthCertificate), new AuthCertData { Dn = found.Subject, CertificateBytes = found.RawData });
+            using (found)
+            {
+                return Result(rc, nameof(GetAuthCertificate), new AuthCertData { Dn = found.Subject, CertificateBytes = found.RawData });
+            }
         }
 
         public DataResponse<int> ValidateUserPin(string userPin)
