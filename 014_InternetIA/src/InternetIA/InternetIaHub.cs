@@ -107,7 +107,7 @@ namespace ElbeMex.InternetIA
 
         private void CheckStillRunning()
         {
-            if (InternetIAHubStateData.GetOrAdd("operationInProgress", false))
+            if (!InternetIAHubStateData.TryAdd("operationInProgress", true) && !InternetIAHubStateData.TryUpdate("operationInProgress", true, false))
             {
                 Logger.Info("Attempting to sign a new challenge when the previous attempt has not yet returned.  Returning to CM.");
                 throw new SignChallengeException($"Previous {nameof(SignChallenge)} operation still in progress.", ErrorCodes.ERR_SIGNCHALLENGE_INPROGRESS);

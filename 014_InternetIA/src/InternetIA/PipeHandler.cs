@@ -33,7 +33,7 @@ namespace ElbeMex.InternetIA
 
             var pipeName = GetPipeName();
 
-            var pipeClient = new PipeClient<IServerSigner>(new NetJsonPipeSerializer(), pipeName);
+            using var pipeClient = new PipeClient<IServerSigner>(new NetJsonPipeSerializer(), pipeName);
 
             // Create an instance of our config reader
             var reader = new ConfigReader();
