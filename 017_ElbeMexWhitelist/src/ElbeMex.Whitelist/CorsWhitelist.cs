@@ -62,9 +62,10 @@ namespace ElbeMex.Whitelist
 
         private List<string> GetActiveDomainListFromCache(string key)
         {
-            if (CacheManager.IsKeyExist(key))
+            var cachedList = CacheManager.Get<List<string>>(key);
+            if (cachedList != null)
             {
-                return CacheManager.Get<List<string>>(key);
+                return cachedList;
             }
             else
             {

@@ -7,6 +7,7 @@ namespace ElbeMex.Whitelist
     {
         public bool IsWildcardMatch(Uri actualOrigin, string wildcardUri)
         {
+            wildcardUri = wildcardUri.ToLowerInvariant();
             if (!wildcardUri.StartsWith(actualOrigin.Scheme))
             {
                 return false;
@@ -17,7 +18,7 @@ namespace ElbeMex.Whitelist
             var regex = "^" + expression.Replace(@"\*", @"[^/\\?#@]*") + "$";
 
             return Regex.IsMatch(
-                actualOrigin.OriginalString.Replace($"{actualOrigin.Scheme}://", ""),
+                actualOrigin.OriginalString.ToLowerInvariant().Replace($"{actualOrigin.Scheme}://", ""),
                 regex
             );
         }
