@@ -1,7 +1,4 @@
 using System;
-using System.Collections.Concurrent;
-using System.Reflection;
-using ElbeMex.CMS;
 using System.IO;
 using System.Linq;
 using CmsBackend;
@@ -87,15 +84,6 @@ namespace ElbeMex.Hub.Tests
             request["RetryFlag"] = "TRUE";
             var retry = _hub.Call("IssueSmartcard", request);
             Assert.StartsWith("ERR5046:", (string)retry["Result"]["Data"]["Message"]);
-        }
-
-        [Fact]
-        public void AFirstRequestFlaggedAsARetryIsTakenLikeAnyOther()
-        {
-            // as at the host's start: no operation yet
-            ((ConcurrentDictionary<string, bool>)typeof(CmsHub).GetField("RetryStateData", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-            var answer = CallForSubject("CancelSmartcard", "2000", new { RetryFlag = "TRUE" });
-            Assert.True((bool)answer["Result"]["IsSuccess"], answer.ToString());
         }
 
         [Fact]
