@@ -192,7 +192,7 @@ namespace CydaNix
             foreach (SigningContentContainer item in _dataToSign)
             {
                 bool sha256 = item.Algorithm == SignatureAlgorithms.RSASSA_PKCS1_v1_5_SHA_256;
-                using HashAlgorithm hashAlgorithm = sha256 ? SHA256.Create() : SHA1.Create();
+                using HashAlgorithm hashAlgorithm = item.CreateHash ? (sha256 ? SHA256.Create() : SHA1.Create()) : null;
                 byte[] digest = item.CreateHash ? hashAlgorithm.ComputeHash(item.PayloadAsRawByteArray) : item.PayloadAsRawByteArray;
                 int result = api.SignHash(_card.ReaderName, _card.KeyContainer, pinTextBox.Text, digest, sha256 ? "SHA256" : "SHA1", out byte[] signature);
                 if (result == SCARD_W_WRONG_CHV)
