@@ -1,6 +1,6 @@
 // Stand-in for the CMS back-end web service: the records it keeps and what each service does with them.
-// Written from what ExternalServices.CMS (003_backend, CmsAdapter/Cms) sends and reads; JSON names are those of the
-// client's models (004_Source .../Model/CmsData). Records are JObjects in memory, seeded from a JSON file and,
+// Written from what ExternalServices.CMS (src/ExternalServices.CMS, CmsAdapter/Cms) sends and reads; JSON names are those of the
+// client's models (src/ExternalServices.Model/CmsData). Records are JObjects in memory, seeded from a JSON file and,
 // when asked, written back to it after each change. Seed / persisted file format:
 //   { "devices": [ { "serialNumber": "...", "uuId": "0" (or the owner's uuid), "statusId": 1,
 //                    "initialSoPin": "<factory SO PIN, clear; PIV: base64 admin key>",

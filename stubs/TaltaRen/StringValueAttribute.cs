@@ -1,5 +1,5 @@
 // Stand-in for the vendor library TaltaRen: the StringValue attribute that gives an enum member its display text
-// (007_NPCUI/src/CydaNix/SigEnums.cs; read by CrossCutter.Crypto's ToStringValue).
+// (src/CydaNix/SigEnums.cs; read by CrossCutter.Crypto's ToStringValue).
 using System;
 
 namespace TaltaRen

@@ -1,4 +1,4 @@
-/* Stand-in for the vendor's TicketApiDLL.dll (016_TicketAPI/src/TicketAPI/NativeMethods.cs): a table of handles, each
+/* Stand-in for the vendor's TicketApiDLL.dll (src/ElbeMex.TicketAPI/NativeMethods.cs): a table of handles, each
  * holding its current ticket. _TcktApi_Initialize gives a new handle; getTicket gives the handle's ticket (issuing an
  * authenticated one when it has none or only an unauthenticated one); getNewTicket replaces it; getTicketNoAuth gives
  * the current ticket without authenticating (issuing an unauthenticated one when there is none); destroyTicket removes
