@@ -13,8 +13,8 @@ namespace Diagnostics.Providers
         public async Task<Dictionary<string, object>> GetData()
         {
             var CardService = new Dictionary<string, object>();
-            var entrustCardDetials = await InstalledSoftware.GetSoftwareDetails("Entrust");
-            CardService.Add("Is_Installed", entrustCardDetials.TryGetValue("Is_Installed", out var isInstalled) ? isInstalled : false);
+            var entrustCardDetails = await InstalledSoftware.GetSoftwareDetails("Entrust");
+            CardService.Add("Is_Installed", entrustCardDetails.TryGetValue("Is_Installed", out var isInstalled) ? isInstalled : false);
             return CardService;
         }
     }
