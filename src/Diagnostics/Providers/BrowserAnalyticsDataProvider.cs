@@ -72,9 +72,9 @@ namespace Diagnostics.Providers
 
         public string getOperaSubKeyName()
         {
-            using var RegKeyForMachine = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\uninstall");
+            using var RegKeyForUser = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\uninstall");
 
-            string[] folders = RegKeyForMachine?.GetSubKeyNames() ?? new string[0];
+            string[] folders = RegKeyForUser?.GetSubKeyNames() ?? new string[0];
 
             var operaSubkey = "";
 
