@@ -47,10 +47,10 @@ namespace Diagnostics.Providers
         {
             try
             {
-                var temp = _windowsManagementAdapter.GetManagementValue(Constants.ManagementOS_Name).Split('|');
+                var nameParts = _windowsManagementAdapter.GetManagementValue(Constants.ManagementOS_Name).Split('|');
 
-                if (temp != null && temp.Length > 0)
-                    return temp[0];
+                if (nameParts != null && nameParts.Length > 0)
+                    return nameParts[0];
                 else
                     return string.Empty;
             }
