@@ -22,11 +22,11 @@ namespace Diagnostics.Providers
 
         public Task<Dictionary<string,object>> GetData()
         {
-            Dictionary<string,object> _sessionType = new Dictionary<string,object>();
+            Dictionary<string,object> sessionType = new Dictionary<string,object>();
             bool isOSServer = IsOSServer();
 
             bool isRemoteSession = _user32.GetSystemMetrics(User32Constants.SystemMetrics.SM_REMOTESESSION);
-            _sessionType.Add("Running_Under_RDP", isRemoteSession);
+            sessionType.Add("Running_Under_RDP", isRemoteSession);
 
             string sessionName = Environment.GetEnvironmentVariable("SESSIONNAME");
 
@@ -35,26 +35,26 @@ namespace Diagnostics.Providers
                 switch (sessionName.ToUpper().Substring(0, 3))
                 {
                     case "ICA":
-                        _sessionType.Add("Running_Under_Citrix", true);
+                        sessionType.Add("Running_Under_Citrix", true);
                         break;
 
                     case "RDP":
                         if (isOSServer)
-                            _sessionType.Add("Running_Under_Terminal_Server", true);
+                            sessionType.Add("Running_Under_Terminal_Server", true);
                         break;
 
                     case "CON":
-                        _sessionType.Add("Running_On_Physical_Machine", true);
+                        sessionType.Add("Running_On_Physical_Machine", true);
                         break;
 
                     default:
-                         _sessionType.Add("Unable_To_Determine_Session_Type", true);
+                         sessionType.Add("Unable_To_Determine_Session_Type", true);
                         break;
 
                 }
             }
 
-            return Task.FromResult(_sessionType);
+            return Task.FromResult(sessionType);
         }
 
 
