@@ -36,12 +36,12 @@ namespace Diagnostics
         {
             try
             {
-                using (var subKey = root.OpenSubKey(subkey))
+                using (var registryKey = root.OpenSubKey(subkey))
                 {
-                    if (subKey != null)
+                    if (registryKey != null)
                     {
-                        subKey.GetValueNames();
-                        return subKey.GetValue(key, string.Empty).ToString();
+                        registryKey.GetValueNames();
+                        return registryKey.GetValue(key, string.Empty).ToString();
                     }
 
                     return string.Empty;
