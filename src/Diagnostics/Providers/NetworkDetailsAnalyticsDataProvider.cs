@@ -31,9 +31,9 @@ namespace Diagnostics.Providers
             return Task.FromResult(NetworkDetails);
         }
 
-        private string FormatMacAddress(string str)
+        private string FormatMacAddress(string macAddress)
         {
-            return string.Join(":", Regex.Split(str, @"(?<=\G.{" + 2 + "})(?!$)"));
+            return string.Join(":", Regex.Split(macAddress, @"(?<=\G.{" + 2 + "})(?!$)"));
         }
     }
 }
