@@ -323,7 +323,7 @@ namespace ExternalServices.CMS
             SetContextInfoForIssuanceTypeOperations(request.SerialNumber);
 
             var operationTmp = _contextInfo.Operation;
-            _contextInfo.Operation = "2000";
+            _contextInfo.Operation = LifeCycleIds.CANCEL;
 
             var response = new Response { IsSuccess = true };
 
