@@ -119,7 +119,7 @@ namespace ExternalServices.CMS
         #region Certificate operations
         public CsrStatus RetrieveCertificate(CmsData request)
         {
-            int count = 0;
+            int timeWaited = 0;
             int delayInterval = 1000;
             string stringResponse;
             CsrStatus response;
@@ -131,9 +131,9 @@ namespace ExternalServices.CMS
                 if (response?.CertificateString != null)
                     break;
                 Thread.Sleep(delayInterval);
-                count = count + delayInterval;
+                timeWaited = timeWaited + delayInterval;
                 delayInterval = delayInterval * 2;
-            } while (count < int.Parse(ConstantStrings.MAX_TIME_TO_POLL));
+            } while (timeWaited < int.Parse(ConstantStrings.MAX_TIME_TO_POLL));
 
             return response;
         }
