@@ -195,7 +195,7 @@ namespace CydaNix
 		/// </summary>
 		[StringValue("The supplied value is not a common return code")]
 		UNSUPPORTED = 0x53494715,
-		// the names the signing hub (015) uses
+		// the names the signing hub uses
 		[StringValue("Success")] SigErr_NoError = SUCCESS,
 		[StringValue("UI State not known")] SigErr_Unknown = UNKNOWN,
 		[StringValue("Content Type not supported")] SigErr_UnsupportedContentType = UNSUPPORTED_CONTENT,
