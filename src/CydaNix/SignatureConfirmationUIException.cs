@@ -13,7 +13,7 @@ namespace CydaNix
             get
             {
                 string exceptionStr = String.Empty;
-                if (((int)ErrorCode) < 0x53494715)
+                if (ErrorCode < SigUIErrors.MAX_VALUES)
                 {
                     exceptionStr = _message + ". Error Code: (0x" + ((int)ErrorCode).ToString("X8") + ") " + ErrorCode.ToStringValue();
                 }
