@@ -81,14 +81,14 @@ namespace CydaNix
             {
                 lock (_guard)
                 {
-                    return _algthm;
+                    return _algorithm;
                 }
             }
             set
             {
                 lock (_guard)
                 {
-                    _algthm = value;
+                    _algorithm = value;
                 }
             }
         }
@@ -120,7 +120,7 @@ namespace CydaNix
         private object _guard = new object();
         private byte[] _payloadRawArray;
         private string _payloadBase64String = string.Empty;
-        private SignatureAlgorithms _algthm;
+        private SignatureAlgorithms _algorithm;
         private bool _createHash;
         private string _id = string.Empty;
         #endregion
