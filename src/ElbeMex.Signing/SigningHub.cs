@@ -217,7 +217,7 @@ namespace ElbeMex.Signing
 
                 List<CydaNix.SignedDataResult> failedItems = signedDataCont.SignedDataResults.FindAll(delegate (CydaNix.SignedDataResult sigRes)
                 {
-                    return (uint)sigRes.ErrorCode != 0;
+                    return sigRes.ErrorCode != 0;
                 });
 
                 if (failedItems != null)
