@@ -507,7 +507,7 @@ namespace ElbeMex.Signing
         {
             get
             {
-                RequestToSignResponse resp = new RequestToSignResponse
+                return new RequestToSignResponse
                 {
                     Timestamp = DateTime.UtcNow.ToString("o"),
                     StatusCode = this._errorCode,
@@ -517,8 +517,6 @@ namespace ElbeMex.Signing
                     Signatures = null,
                     FailedSignatures = null
                 };
-
-                return resp;
             }
         }
     }
