@@ -359,7 +359,7 @@ namespace ElbeMex.Signing
 
                 // Get the Kid from the Header
                 object kidVal = null;
-                var retVal = decodedToken.Header.TryGetValue("kid", out kidVal);
+                decodedToken.Header.TryGetValue("kid", out kidVal);
                 if (kidVal == null)
                 {
                     throw new ApplicationException("Security token Argument is invalid");
