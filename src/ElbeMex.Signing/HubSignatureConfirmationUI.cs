@@ -21,7 +21,7 @@ namespace ElbeMex.Signing
 
         private bool _isServerEnvironment;
 
-        private readonly int _jsonMaxRequestType = 2;
+        private readonly int _jsonMaxRequestType = (int)HubJSONRequestType.RAW;
 
         private string _pkiurl = string.Empty;
 
@@ -179,7 +179,7 @@ namespace ElbeMex.Signing
 
                 if (signingRequest.RequestType > 0 && signingRequest.RequestType <= _jsonMaxRequestType)
                 {
-                    if (signingRequest.RequestType == 1) // CMS Request Type (Create Hash)
+                    if (signingRequest.RequestType == (int)HubJSONRequestType.EPS) // CMS Request Type (Create Hash)
                     {
                         if (signingRequest.Version == 1) // The Version of the request.  Only Version 1 is supported
                         {
@@ -197,7 +197,7 @@ namespace ElbeMex.Signing
                             throw new CydaNix.SignatureConfirmationUIException($"Version {signingRequest.Version} unsupported for Request Type: {signingRequest.RequestType}", SigUIErrors.SigErr_UnsupportedRequestVersion);
                         }
                     }
-                    else if (signingRequest.RequestType == 2) // Non CMS Request Type (Don't create Hash)
+                    else if (signingRequest.RequestType == (int)HubJSONRequestType.RAW) // Non CMS Request Type (Don't create Hash)
                     {
                         if (signingRequest.Version == 1) // The Version of the request.  Only Version 1 is supported
                         {
