@@ -284,7 +284,7 @@ namespace CydaNix
 	/// <summary>
 	/// Signing progress UI state.
 	/// </summary>
-	public enum SigningProgessImage
+	public enum SigningProgressImage
 	{
 		/// <summary>
 		/// No progress form.
