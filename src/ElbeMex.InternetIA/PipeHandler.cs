@@ -22,9 +22,7 @@ namespace ElbeMex.InternetIA
             var userName = NativeMethods.GetUserName();
             var sessionName = NativeMethods.GetSessionName();
 
-            var pipeName = PipeNamePrefix + userName + sessionName;
-            
-            return pipeName;
+            return PipeNamePrefix + userName + sessionName;
         }
 
         public async Task<IaSignChallengeResponse> SignChallengeWithIAAsync(string challenge)
