@@ -105,25 +105,25 @@ namespace ElbeMex.Whitelist
             }
         }
 
-        private void UpdateAllDomainListsInCache(List<IMApplication> _applications)
+        private void UpdateAllDomainListsInCache(List<IMApplication> applications)
         {
-            if (_applications != null)
+            if (applications != null)
             {
-                UpdateDomainListInCache(Resource.DomainKeyforCMS, _applications);
-                UpdateDomainListInCache(Resource.DomainKeyforTicketApi, _applications);
-                UpdateDomainListInCache(Resource.DomainKeyforSigning, _applications);
-                UpdateDomainListInCache(Resource.DomainKeyforInternetIA, _applications);
+                UpdateDomainListInCache(Resource.DomainKeyforCMS, applications);
+                UpdateDomainListInCache(Resource.DomainKeyforTicketApi, applications);
+                UpdateDomainListInCache(Resource.DomainKeyforSigning, applications);
+                UpdateDomainListInCache(Resource.DomainKeyforInternetIA, applications);
             }
         }
 
-        private void UpdateDomainListInCache(string key, List<IMApplication> _applications)
+        private void UpdateDomainListInCache(string key, List<IMApplication> applications)
         {
             if (CacheManager.IsKeyExist(key))
             {
                 CacheManager.Remove(key);
             }
 
-            var domainList = FilterDomainList(_applications, key);
+            var domainList = FilterDomainList(applications, key);
 
             if (domainList == null)
             {
@@ -133,20 +133,20 @@ namespace ElbeMex.Whitelist
             CacheManager.Add(key, domainList);
         }
 
-        private static List<string> FilterDomainList(List<IMApplication> _applications, string key)
+        private static List<string> FilterDomainList(List<IMApplication> applications, string key)
         {
-            if (_applications == null)
-            {
-                return null;
-            }
-
-            var applications = _applications.Where(application => application?.ID.ToLower() == key.ToLower());
             if (applications == null)
             {
                 return null;
             }
 
-            var application = applications.FirstOrDefault();
+            var matchingApplications = applications.Where(application => application?.ID.ToLower() == key.ToLower());
+            if (matchingApplications == null)
+            {
+                return null;
+            }
+
+            var application = matchingApplications.FirstOrDefault();
             if (application == null)
             {
                 return null;
