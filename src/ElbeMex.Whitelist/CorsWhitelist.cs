@@ -158,7 +158,7 @@ namespace ElbeMex.Whitelist
                 return null;
             }
 
-            var activeDomains = domainList.Where(domains => domains?.IsActive == true);
+            var activeDomains = domainList.Where(domain => domain?.IsActive == true);
             if (activeDomains == null)
             {
                 return null;
