@@ -31,12 +31,12 @@ namespace ExternalServices.Model.Constants
         public static readonly int CLIENT_LIB_LOAD_FAILED = 300;
         public static readonly int CLIENT_NO_SMARTCARD_READERS = 301;
         public static readonly int CLIENT_NO_SMARTCARD_PRESENT = 302;
-        public static readonly int INITIALIZE_SMARDCRAD_FAILED = 303;
-        public static readonly int SMARTCRAD_SET_SO_PIN_FAILED = 304;
+        public static readonly int INITIALIZE_SMARTCARD_FAILED = 303;
+        public static readonly int SMARTCARD_SET_SO_PIN_FAILED = 304;
         public static readonly int CREATE_TWO_RSA_1024_KEYPAIRS_FAILED = 305;
         public static readonly int CLIENT_INFO_LOG_SUCCESS = 400;
-        public static readonly int INITIALIZE_SMARD_CRAD = 401;
-        public static readonly int INITIALIZE_SMARD_CRAD_SET_SO_PIN = 402;
+        public static readonly int INITIALIZE_SMARTCARD = 401;
+        public static readonly int INITIALIZE_SMARTCARD_SET_SO_PIN = 402;
         public static readonly int CREATE_TWO_RSA_1024_KEYPAIRS = 403;
         public static readonly int CLIENT_INFO_ACCEPTED = 404;
         public static readonly int CLIENT_INFO_LOG_FAILURE = 500;
