@@ -95,7 +95,7 @@ namespace ExternalServices.CMS
 
             if (responseString.Contains(InternalErrors.CMS_SERVICE_ACCESS_DENIED))
             {
-                throw new Exception(InternalErrors.CMS_SERVICE_ACESS_DENIED_MESSAGE);
+                throw new Exception(InternalErrors.CMS_SERVICE_ACCESS_DENIED_MESSAGE);
             }
 
             if (SelfServiceUnlock && responseString.Contains(InternalErrors.CMS_SERVICE_TIMEOUT))

@@ -34,7 +34,7 @@ namespace ExternalServices.Model.Constants
         public static readonly string REGISTRY_SWITCH_FAILED_CODE = "5000";
 
         public static readonly string CMS_SERVICE_ACCESS_DENIED = "Access has been denied";
-        public static readonly string CMS_SERVICE_ACESS_DENIED_MESSAGE = "CMS Business Service - Access has been denied";
+        public static readonly string CMS_SERVICE_ACCESS_DENIED_MESSAGE = "CMS Business Service - Access has been denied";
 
         public static readonly string INVALID_APP_TYPE = "Invalid AppletType: {0}";
 
