@@ -96,7 +96,7 @@ namespace ExternalServices.Model.Constants
 
 		public static CardLayoutDetails FindCardLayoutDetails(string cardLayoutName)
 		{
-			CardLayoutDetails cardDetails = null;
+			CardLayoutDetails cardLayoutDetails = null;
 
 			try
 			{
@@ -104,7 +104,7 @@ namespace ExternalServices.Model.Constants
 				{
 					if (cardLayoutName == entry.CardLayoutName)
 					{
-						cardDetails = entry;
+						cardLayoutDetails = entry;
 						break;
 					}
 				}
@@ -114,12 +114,12 @@ namespace ExternalServices.Model.Constants
 				Logger.Error("Exception Occurred - " + ex.Message);
 			}
 
-			if (cardDetails == null)
+			if (cardLayoutDetails == null)
 			{
 				Logger.Error("Failed to find card layout details look up entry.");
 			}
 
-			return cardDetails;
+			return cardLayoutDetails;
 		}
 	}
 }
