@@ -40,15 +40,15 @@ namespace ExternalServices
                 {
                     Card card = new Card();
 
-                    var cardDetails = smartCardAdapter.GetCardHardwareDetails();
+                    var cardHardwareDetails = smartCardAdapter.GetCardHardwareDetails();
 
-                    if (cardDetails!= null)
+                    if (cardHardwareDetails!= null)
                     {
-                        card.ATR = cardDetails.ATR;
-                        card.Type = cardDetails.Type;
-                        card.cardType = cardDetails.CardType;
-                        card.factory_user_pin = cardDetails.Factory_user_pin;
-                        card.Applets = cardDetails.Applets;
+                        card.ATR = cardHardwareDetails.ATR;
+                        card.Type = cardHardwareDetails.Type;
+                        card.cardType = cardHardwareDetails.CardType;
+                        card.factory_user_pin = cardHardwareDetails.Factory_user_pin;
+                        card.Applets = cardHardwareDetails.Applets;
 
                         Logger.Info($"Card type is: {card.Type}");
 
