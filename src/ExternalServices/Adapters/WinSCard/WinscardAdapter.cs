@@ -16,7 +16,7 @@ namespace ExternalServices.Adapters.WinSCard
         {
             List<CardReader> cardReaders = new List<CardReader>();
             Dictionary<string, SCardReaderAttribs> readers = null;
-            SCardFunctionReturnCodes rv = 0;
+            SCardFunctionReturnCodes rv = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
             try
             {
                 // Get a list of supported smart card readers which also have a card in them.
