@@ -60,13 +60,11 @@ namespace ExternalServices.Helper
                 SubjectUuid = subjectUuid
             };
 
-            var wrappedCsrResponse = new DataResponse<CsrWrapper>
+            return new DataResponse<CsrWrapper>
             {
                 IsSuccess = true,
                 Data = csrWrapper
             };
-
-            return wrappedCsrResponse;
         }
 
         private void AddKeyDetails(CertificateType type, ICardCnFormatter cardCnFormatter, string containerNamePrefix, string caName, string certificateType)
