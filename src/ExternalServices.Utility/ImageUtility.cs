@@ -54,12 +54,12 @@ namespace ExternalServices.Utility
                 int startIndex = inputImageString.IndexOf(START_IDENTIFIER) + START_IDENTIFIER.Length;
                 using (MemoryStream ms = new MemoryStream(Convert.FromBase64String(inputImageString.Substring(startIndex))))
                 {
-                    using (Image i = Image.FromStream((ms)))
+                    using (Image image = Image.FromStream(ms))
                     {
                         int width = int.Parse(cardLayoutDetails.ImageWidth);
                         int height = int.Parse(cardLayoutDetails.ImageHeight);
 
-                        Bitmap resizedImage = ResizeImage(i, width, height);
+                        Bitmap resizedImage = ResizeImage(image, width, height);
                         response.Data = resizedImage;
                     }
                 }
