@@ -185,7 +185,7 @@ namespace ElbeMex.CMS
             IssueAndPrintHandler handler = null; 
             Stopwatch operationStopWatch = null;
             Logger.Info("IssueAndPrintSmartcard now starting.");
-            request.LifeCycleId = "1000";
+            request.LifeCycleId = LifeCycleIds.ISSUE;
             var response = new DataResponse<CmsProcessStatus>();
 
             try
@@ -258,7 +258,7 @@ namespace ElbeMex.CMS
             ICallbackWrapper callbackWrapper = null;
             PrintOnlyHandler handler = null;
             Stopwatch operationStopWatch = null;
-            request.LifeCycleId = "1500";
+            request.LifeCycleId = LifeCycleIds.PRINTONLY;
             Logger.Info("PrintIssuedSmartcard now starting.");
             var response = new DataResponse<CmsProcessStatus>();
 
@@ -797,7 +797,7 @@ namespace ElbeMex.CMS
              * SelfService Unlock is hard coded to lifecycle 3100.  It is unnecessary 
              * to have this in the config file as it can't be changed.
              */
-            request.LifeCycleId = "3100";
+            request.LifeCycleId = LifeCycleIds.SELFSERVICEUNLOCK;
             var response = new DataResponse<CmsProcessStatus>() { IsSuccess = true };
 
             try
@@ -852,7 +852,7 @@ namespace ElbeMex.CMS
             Stopwatch operationStopWatch = null;
             ICallbackWrapper callbackWrapper = null;
             RaUnlockHandler handler = null;
-            request.LifeCycleId = "3000";
+            request.LifeCycleId = LifeCycleIds.RAUNLOCK;
             Logger.Info("RA Unlock now starting.");
             var response = new DataResponse<CmsProcessStatus>() { IsSuccess = true };
 
@@ -901,7 +901,7 @@ namespace ElbeMex.CMS
             Stopwatch operationStopWatch = null;
             ICallbackWrapper callbackWrapper = null;
             RaChangePinHandler handler = null;
-            request.LifeCycleId = "3200";
+            request.LifeCycleId = LifeCycleIds.RACHANGEPIN;
             Logger.Info("RA Change Pin now starting.");
             var response = new DataResponse<CmsProcessStatus>() { IsSuccess = true };
 
@@ -950,7 +950,7 @@ namespace ElbeMex.CMS
             Stopwatch operationStopWatch = null;
             ICallbackWrapper callbackWrapper = null;
             SelfChangePinHandler handler = null;
-            request.LifeCycleId = "3300";
+            request.LifeCycleId = LifeCycleIds.SELFCHANGEPIN;
             Logger.Info("Self Change Pin now starting.");
             var response = new DataResponse<CmsProcessStatus>() { IsSuccess = true };
 
