@@ -77,7 +77,7 @@ namespace ElbeMex.CMS.Handlers
 
             _subjectCardService = raAndSubjectServiceProvider.GetSubjectCardService();
 
-            var cardDetailsResponse = _cmsService.GetSmartCardDevice((string)null,_subjectCardService.Card.SerialNumber, _subjectCardService.Card.ATR, true, null);
+            var cardDetailsResponse = _cmsService.GetSmartCardDevice(null,_subjectCardService.Card.SerialNumber, _subjectCardService.Card.ATR, true, null);
 
             if (!(cardDetailsResponse?.IsSuccess ?? false))
             {
@@ -107,8 +107,8 @@ namespace ElbeMex.CMS.Handlers
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.ERROR, ConstantStrings.UPDATE_SMARTCARD_DEVICE_STATUS_ERROR));
             }
 
-            var updatedtatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.INF1015_MESSAGE);
-            _callbackWrapper.ClientUpdate(updatedtatus);
+            var updatedStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.INF1015_MESSAGE);
+            _callbackWrapper.ClientUpdate(updatedStatus);
 
 
             // Set SoPin on subject card
