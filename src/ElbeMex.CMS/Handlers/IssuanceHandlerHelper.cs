@@ -175,7 +175,7 @@ namespace ElbeMex.CMS.Handlers
             {
                 string errorMessage = string.Empty;
 
-                if (cardDetailsResponse.Data.Uuid != null && cardDetailsResponse.Data.ErrorId == 501)
+                if (cardDetailsResponse.Data.Uuid != null && cardDetailsResponse.Data.ErrorId == Constants.SMART_CARD_ASSOCIATED_WITH_ANOTHER_USER)
                 {
                     errorMessage = ConstantStrings.ERR5006_MESSAGE.Replace(ConstantStrings.INSERTED_CARD_IS_NOT_BLANK_PARAMETER, cardDetailsResponse.Data.Uuid);
                 }
@@ -300,7 +300,7 @@ namespace ElbeMex.CMS.Handlers
                 throw new CmsProcessException(new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.FAIL, ConstantStrings.ERR5022_MESSAGE));
             }
 
-            if (response.Data.Uuid == "0")
+            if (response.Data.Uuid == ConstantStrings.STRING_ZERO)
             {
                 Logger.Info("All data retreived successfully for the blank card.");
             }
@@ -385,8 +385,8 @@ namespace ElbeMex.CMS.Handlers
 
             Logger.Info("\n***********************Retrieving certificates *********************** \n");
             string retrieveCertsMessage = UserMessageGenerator.RetrieveCertsMessage(_blankCardService.Card.Type, appletType);
-            var retreiveCertInitStatus = new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES, StatusType.INPROGRESS, retrieveCertsMessage);
-            _callbackWrapper.ClientUpdate(retreiveCertInitStatus);
+            var retrieveCertInitStatus = new CmsProcessStatus(ConstantStrings.RETRIEVING_CERTIFICATES, StatusType.INPROGRESS, retrieveCertsMessage);
+            _callbackWrapper.ClientUpdate(retrieveCertInitStatus);
 
             foreach (var csr in csrs)
             {
@@ -439,7 +439,7 @@ namespace ElbeMex.CMS.Handlers
                 using X509Certificate2 certificate = new X509Certificate2(Convert.FromBase64String(cert.Content));
                 string certSerialNumber = certificate.GetSerialNumberString().ToLower();
                 Logger.Info("Generated cert.  SubjectDN: " + certificate.Subject + ", Certificate Serial Number: " + certificate.GetSerialNumberString());
-                if (cert.CaName == "authca")
+                if (cert.CaName == ConstantStrings.AUTHCA_LOWER)
                 {
                     certExpiry = certificate.NotAfter;
                 }

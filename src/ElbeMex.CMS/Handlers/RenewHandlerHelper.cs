@@ -348,7 +348,7 @@ namespace ElbeMex.CMS.Handlers
                 var serialNumber = x509Certificate.GetSerialNumberString().ToLower();
                 Logger.Info("Generated cert.  SubjectDN: " + x509Certificate.Subject + ", Certificate Serial Number: " + x509Certificate.GetSerialNumberString());
 
-                if (newCertificate.CaName == "authca")
+                if (newCertificate.CaName == ConstantStrings.AUTHCA_LOWER)
                 {
                     authCertificateExpiry = x509Certificate.NotAfter;
                 }
