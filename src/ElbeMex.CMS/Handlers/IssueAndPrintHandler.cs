@@ -27,7 +27,7 @@ namespace ElbeMex.CMS.Handlers
         private string _imagePath;
         private string _printerName;
 
-        private new readonly IDependencyResolver resolver = GlobalHost.DependencyResolver;
+        private readonly IDependencyResolver resolver = GlobalHost.DependencyResolver;
 
         public IssueAndPrintHandler(
             IBaseRequestValidator issueAndPrintRequestValidator,
@@ -137,10 +137,10 @@ namespace ElbeMex.CMS.Handlers
         {
             Logger.Info("\n * ********************** IssueAndPrint - Initialising Smartcard Stage Start *********************** \n");
 
-            var rABlankCardService = _serviceProvider.GetSubjectCardService();
+            var blankCardService = _serviceProvider.GetSubjectCardService();
 
             // instantiate issuanceHelper with all required data
-            _issuanceHandlerHelper.BlankCardService = rABlankCardService;
+            _issuanceHandlerHelper.BlankCardService = blankCardService;
             _issuanceHandlerHelper.CallbackWrapper = _callbackWrapper;
             _issuanceHandlerHelper.CardLayout = CentralData.CentralData.Request.CardLayout;
             _issuanceHandlerHelper.RunIssuance(true);

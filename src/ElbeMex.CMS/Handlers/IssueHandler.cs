@@ -43,18 +43,18 @@ namespace ElbeMex.CMS.Handlers
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
             SetupBackEndCmsData(BackEndOpType.IssuanceCard);
-            var response = new CmsProcessStatus(
+            var initialisingStatus = new CmsProcessStatus(
                 ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS,
                 ConstantStrings.INF1001_MESSAGE);
-            _callbackWrapper.ClientUpdate(response);
+            _callbackWrapper.ClientUpdate(initialisingStatus);
             ValidateRequest();
 
             var checkUuid = true;
             GetCardInfo(checkUuid);
-            var response2 = new CmsProcessStatus(
+            var scanningStatus = new CmsProcessStatus(
                 ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS,
                 ConstantStrings.INF1014_MESSAGE);
-            _callbackWrapper.ClientUpdate(response2);
+            _callbackWrapper.ClientUpdate(scanningStatus);
             ValidateCards();
 
             CmsHub.RetryStateData.AddOrUpdate("retryAllowed", false, (key, oldValue) => false);
@@ -75,7 +75,7 @@ namespace ElbeMex.CMS.Handlers
         {
             Logger.Info("\n * ********************** Issuance - Initialising Smartcard Stage Start *********************** \n");
 
-            var raAndBlankServiceProvider = _serviceProvider as IBaseServiceProvider;
+            var raAndBlankServiceProvider = _serviceProvider;
             _issuanceHandlerHelper.BlankCardService = raAndBlankServiceProvider.GetSubjectCardService();
 
             _issuanceHandlerHelper.CallbackWrapper = _callbackWrapper;
