@@ -48,8 +48,8 @@ namespace ElbeMex.CMS.Handlers
             
             ValidateRequest();
 
-            var isForProfileUnblock = false;
-            GetCardInfo(isForProfileUnblock);
+            var checkUuid = false;
+            GetCardInfo(checkUuid);
 
             ValidateCards();
 

@@ -51,9 +51,9 @@ namespace ElbeMex.CMS.Handlers
             ValidateRequest();
 
             // at this point the device will have no enrolment status, as it's awaiting card insertion.
-            const bool hasDeviceBeenEnrolled = false;
+            const bool checkUuid = false;
             // Prompt device to insert smartcard
-            GetCardInfo(hasDeviceBeenEnrolled);
+            GetCardInfo(checkUuid);
 
             // This method actually validates the card info passed from the browser, not the actual card itself...
             ValidateCards();
@@ -64,8 +64,7 @@ namespace ElbeMex.CMS.Handlers
             Handle();
 
             var finalProgressStatus = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, ConstantStrings.INF1009_MESSAGE);
-            var response = ResponseBuilder.GetResponse(true, finalProgressStatus);
-            return response;
+            return ResponseBuilder.GetResponse(true, finalProgressStatus);
         }
 
         private void Handle()

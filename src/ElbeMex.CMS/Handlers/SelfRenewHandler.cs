@@ -49,7 +49,7 @@ namespace ElbeMex.CMS.Handlers
         public DataResponse<CmsProcessStatus> HandleRequest()
         {
             DataResponse<CmsProcessStatus> response = null;
-            bool isImportant = true;
+            bool restoreSpringCheck = true;
 
             try
             {
@@ -63,9 +63,9 @@ namespace ElbeMex.CMS.Handlers
                 ValidateRequest();
 
                 // at this point the device will have no enrolment status, as it's awaiting card insertion.
-                var hasDeviceBeenEnrolled = false;
+                var checkUuid = false;
                 // Prompt device to insert smartcard
-                GetCardInfo(hasDeviceBeenEnrolled);
+                GetCardInfo(checkUuid);
 
                 // This method actually validates the card info passed from the browser, not the actual card itself...
                 ValidateCards();
@@ -83,7 +83,7 @@ namespace ElbeMex.CMS.Handlers
                 // When the failure is the ERR5036 case, the broken spring check must not be turned back on,
                 // otherwise the process loops.
                 if (ex.CmsProcessStatus?.Message == ConstantStrings.ERR5036_MESSAGE)
-                    isImportant = false;
+                    restoreSpringCheck = false;
 
                 throw ex;
             }
@@ -96,7 +96,7 @@ namespace ElbeMex.CMS.Handlers
                 if (_serviceProvider.GetSubjectCardService()?.Card.Type == CardType.Oberthur)
                 {
                     Logger.Info("Subject card is an Oberthur card, so need to tidy up.");
-                    if (isImportant)
+                    if (restoreSpringCheck)
                     {
                         Logger.Info("Turning broken spring check back on.");
                         _platformService.SetIASpringCheck(true);

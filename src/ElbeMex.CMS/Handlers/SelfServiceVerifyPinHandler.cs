@@ -38,9 +38,9 @@ namespace ElbeMex.CMS.Handlers
             ValidateRequest();
 
             Logger.Info("Calling GetCardInfo.");
-            bool retryOnCardReset = true;
+            bool checkUuid = true;
 
-            GetCardInfo(retryOnCardReset);
+            GetCardInfo(checkUuid);
 
             Logger.Info("Calling ValidateCards.");
             ValidateCards();

@@ -43,9 +43,9 @@ namespace ElbeMex.CMS.Handlers
             ValidateRequest();
 
             // at this point the device will have no enrolment status, as it's awaiting card insertion.
-            const bool hasDeviceBeenEnrolled = false;
+            const bool checkUuid = false;
             // Prompt device to insert smartcard
-            GetCardInfo(hasDeviceBeenEnrolled);
+            GetCardInfo(checkUuid);
 
             // This method actually validates the card info passed from the browser, not the actual card itself...
             ValidateCards();
@@ -54,8 +54,7 @@ namespace ElbeMex.CMS.Handlers
             PinUtility.ValidateUserPin(_serviceProvider.GetSubjectCardService());                
 
             var finalProgressStatus = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, ConstantStrings.INF1011_MESSAGE);
-            var response = ResponseBuilder.GetResponse(true, finalProgressStatus);
-            return response;
+            return ResponseBuilder.GetResponse(true, finalProgressStatus);
         }
     }
 }
