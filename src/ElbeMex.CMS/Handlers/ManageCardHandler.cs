@@ -46,12 +46,12 @@ namespace ElbeMex.CMS.Handlers
             GetCardInfo(getCert);
             ValidateCards();
 
-            string subjectcardDetails = GetSubjectCardDetails();
+            string subjectCardDetails = GetSubjectCardDetails();
 
             CmsProcessStatus cmsProcessStatus =
                new CmsProcessStatus(ConstantStrings.PROCESS_DONE,
                                StatusType.SUCCESS,
-                               subjectcardDetails);
+                               subjectCardDetails);
 
             return ResponseBuilder.GetResponse(true, cmsProcessStatus);
         }

@@ -48,8 +48,8 @@ namespace ElbeMex.CMS.Handlers
             _callbackWrapper.ClientUpdate(cmsProcessStatus);
             ValidateRequest();
             GetCardInfo(false);
-            var cmsProcessStatus_1 = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1014_MESSAGE);
-            _callbackWrapper.ClientUpdate(cmsProcessStatus_1);
+            var scanningStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1014_MESSAGE);
+            _callbackWrapper.ClientUpdate(scanningStatus);
             ValidateCards();
             // As the repair involves multiple commands to the Platform, if a failure occurred mid-way, it would disrupt the
             // flow and would end up in some wrong state. So the retry should be disabled.
@@ -60,8 +60,8 @@ namespace ElbeMex.CMS.Handlers
             DeleteExistingContent();
             IssueCard();
 
-            var cmsProcessStatus_2 = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, ConstantStrings.INF1009_MESSAGE);
-            return ResponseBuilder.GetResponse(true, cmsProcessStatus_2);
+            var cmsProcessStatusDone = new CmsProcessStatus(ConstantStrings.PROCESS_DONE, StatusType.SUCCESS, ConstantStrings.INF1009_MESSAGE);
+            return ResponseBuilder.GetResponse(true, cmsProcessStatusDone);
         }
 
         private void DeleteExistingContent()
@@ -102,8 +102,8 @@ namespace ElbeMex.CMS.Handlers
             string soPin = _subjectCardService.Card.CardDetails.SoPin;
             string userPin = CentralData.CentralData.Request.UserPin;
 
-            var cmsProcessStatus_1 = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1016_MESSAGE);
-            _callbackWrapper.ClientUpdate(cmsProcessStatus_1);
+            var settingUserPinStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1016_MESSAGE);
+            _callbackWrapper.ClientUpdate(settingUserPinStatus);
 
             Response unblockSmartCardResponse = null;
             if (_subjectCardService.Card.Type == CardType.PIV)
@@ -125,8 +125,8 @@ namespace ElbeMex.CMS.Handlers
 
             Logger.Info("UnblockUserPin method call success");
 
-            var cmsProcessStatus_2 = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1003_MESSAGE);
-            _callbackWrapper.ClientUpdate(cmsProcessStatus_2);
+            var userPinSetStatus = new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD, StatusType.INPROGRESS, ConstantStrings.INF1003_MESSAGE);
+            _callbackWrapper.ClientUpdate(userPinSetStatus);
 
             if (!_subjectCardService.FormatCard(userPin)?.IsSuccess ?? true)
             {
@@ -152,8 +152,8 @@ namespace ElbeMex.CMS.Handlers
             {
                 Logger.Info("Updating database about cert deletion for cert that was in key container: " + certInfo.KeyContainerName);
 
-                certInfo.CollectedStatus = ExternalServices.Model.Constants.Constants.CERT_DELETED_FROM_SMARTCARD;
-                certInfo.KeyContainerStatus = ExternalServices.Model.Constants.Constants.CONTAINER_DELETED;
+                certInfo.CollectedStatus = Constants.CERT_DELETED_FROM_SMARTCARD;
+                certInfo.KeyContainerStatus = Constants.CONTAINER_DELETED;
 
                 var cmsUpdateCertStatusResponse = _cmsService.UpdateCertCollectionStatus(certInfo);
                 if (!cmsUpdateCertStatusResponse?.IsSuccess ?? true)
@@ -161,8 +161,8 @@ namespace ElbeMex.CMS.Handlers
                     Logger.Info("UpdateCertCollectionStatus method call failed.  Continuing with the repair process.");
                 }
 
-                var cmsProcessStatus_3 = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.INF1010_MESSAGE);
-                _callbackWrapper.ClientUpdate(cmsProcessStatus_3);
+                var deletingKeysStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.INF1010_MESSAGE);
+                _callbackWrapper.ClientUpdate(deletingKeysStatus);
             }
             Logger.Info("Deletion of keys and updating of old cert records completed.  Continuing with the repair process.");
         }

@@ -38,19 +38,19 @@ namespace ElbeMex.CMS.Handlers
         public void SetupForRequest()
         {
             // client updates
-            CmsProcessStatus CertificateCheck =
+            CmsProcessStatus certificateCheck =
                 new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
                                 StatusType.INPROGRESS,
                                 ConstantStrings.INITIALISE_PROCESS);
-            _callbackWrapper.SelfServiceClientUpdate(CertificateCheck);
+            _callbackWrapper.SelfServiceClientUpdate(certificateCheck);
 
-            _callbackWrapper.SelfServiceClientUpdate(CertificateCheck);
+            _callbackWrapper.SelfServiceClientUpdate(certificateCheck);
 
-            CmsProcessStatus DeviceIndictaor =
+            CmsProcessStatus deviceIndicator =
               new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
                    StatusType.INPROGRESS,
                    "Get Smartcard Reader List");
-            _callbackWrapper.SelfServiceClientUpdate(DeviceIndictaor);
+            _callbackWrapper.SelfServiceClientUpdate(deviceIndicator);
 
             bool getCert = true;
             GetCardInfo(getCert);

@@ -52,11 +52,11 @@ namespace ElbeMex.CMS.Handlers
                                 ConstantStrings.INITIALISE_UNLOCK_PROCESS);
             _callbackWrapper.SelfServiceClientUpdate(cmsProcessStatus);
 
-            CmsProcessStatus DeviceIndictaor =
+            CmsProcessStatus deviceIndicator =
               new CmsProcessStatus(ConstantStrings.INITIATING_SMARTCARD,
                    StatusType.INPROGRESS,
                    "Get Smartcard Reader List");
-            _callbackWrapper.SelfServiceClientUpdate(DeviceIndictaor);
+            _callbackWrapper.SelfServiceClientUpdate(deviceIndicator);
 
             bool getCert = true;
             GetCardInfo(getCert);
@@ -65,12 +65,12 @@ namespace ElbeMex.CMS.Handlers
             LogServerSideMessage = true;
             UnlockCard();
 
-            CmsProcessStatus returnedcmsProcessStatus =
+            CmsProcessStatus returnedCmsProcessStatus =
                new CmsProcessStatus(ConstantStrings.UNLOCK_SMART_CARD,
                                StatusType.SUCCESS,
                                "Unlock Completed Successfully");
 
-            return ResponseBuilder.GetResponse(true, returnedcmsProcessStatus);
+            return ResponseBuilder.GetResponse(true, returnedCmsProcessStatus);
         }
 
         private void UnlockCard()
@@ -103,8 +103,8 @@ namespace ElbeMex.CMS.Handlers
             SelfServiceCertificateChecker.VerifyCertificate(certificate);
 
             // Get and set certificate serial number - used for ViewSmartcard and other requests        
-            var _smartcardCertificateSerialNumber = certificate.GetSerialNumberString().ToLower();
-            _cmsService.CertSerialNumber = _smartcardCertificateSerialNumber;
+            var smartcardCertificateSerialNumber = certificate.GetSerialNumberString().ToLower();
+            _cmsService.CertSerialNumber = smartcardCertificateSerialNumber;
 
             // Check subject card is in database
             // and has proper SoPin to use for PUK unblock
