@@ -70,8 +70,8 @@ namespace ElbeMex.CMS.RequestValidation
 
 			if (!ValidatePasscode(CentralData.CentralData.Request.UserPin))
 			{
-				var rint = SecureRandomNext(ExternalServices.Model.Constants.Constants.RANDOM_PIN_LOW, ExternalServices.Model.Constants.Constants.RANDOM_PIN_HIGH);
-			    CentralData.CentralData.Request.UserPin = rint.ToString();
+				var number = SecureRandomNext(ExternalServices.Model.Constants.Constants.RANDOM_PIN_LOW, ExternalServices.Model.Constants.Constants.RANDOM_PIN_HIGH);
+			    CentralData.CentralData.Request.UserPin = number.ToString();
 				CentralData.CentralData.Request.IssuanceType = ExternalServices.Model.Constants.Constants.ISSUANCE_TYPE_LOCKED;
 			}
 
