@@ -126,19 +126,19 @@ public class RaAndBlankServiceProviderValidator : BaseServiceProviderValidator
         var subjectCard = _serviceProvider.GetSubjectCardService();
         if(subjectCard == null)
         {
-            var checkIfPairedWithOtherCard = string.Empty;
+            var pairedCardUuid = string.Empty;
             foreach (var cardService in _serviceProvider.GetCardServices())
             {
                 if(cardService.Card.Uuid != CentralData.CentralData.Request.UserUuid)
                 {
-                    checkIfPairedWithOtherCard = cardService.Card.Uuid;
+                    pairedCardUuid = cardService.Card.Uuid;
                 }
             }
 
-            if (checkIfPairedWithOtherCard != string.Empty)
+            if (pairedCardUuid != string.Empty)
             {
-                Logger.Info($"IssueServiceProvider validation failed: No blank card present - non RA card is already issued to {checkIfPairedWithOtherCard}");
-                response.ErrorMessage = ConstantStrings.ERR5006_MESSAGE.Replace(ConstantStrings.INSERTED_CARD_IS_NOT_BLANK_PARAMETER, checkIfPairedWithOtherCard);
+                Logger.Info($"IssueServiceProvider validation failed: No blank card present - non RA card is already issued to {pairedCardUuid}");
+                response.ErrorMessage = ConstantStrings.ERR5006_MESSAGE.Replace(ConstantStrings.INSERTED_CARD_IS_NOT_BLANK_PARAMETER, pairedCardUuid);
             }
             else
             {

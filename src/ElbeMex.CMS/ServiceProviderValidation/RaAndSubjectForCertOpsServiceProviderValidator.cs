@@ -37,8 +37,8 @@ public class RaAndSubjectForCertOpsServiceProviderValidator : BaseServiceProvide
 
         Logger.Debug("Successfully checked data from database");
 
-        var checkListenerCardResponse = _serviceProviderValidatorHelper.CheckIfBothAreRACards(_serviceProvider);
-        if (!checkListenerCardResponse.IsSuccess) return checkListenerCardResponse;
+        var bothAreRaCardsResponse = _serviceProviderValidatorHelper.CheckIfBothAreRACards(_serviceProvider);
+        if (!bothAreRaCardsResponse.IsSuccess) return bothAreRaCardsResponse;
 
         Logger.Debug("Successfully checked both cards do not have same Uuid");
 

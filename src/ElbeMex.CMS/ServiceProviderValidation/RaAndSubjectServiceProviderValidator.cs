@@ -36,8 +36,8 @@ public class RaAndSubjectServiceProviderValidator : BaseServiceProviderValidator
 
         Logger.Debug("Successfully checked data from database");
 
-        var checkListenerCardResponse = _serviceProviderValidatorHelper.CheckIfBothAreRACards(_serviceProvider);
-        if (!checkListenerCardResponse.IsSuccess) return checkListenerCardResponse;
+        var bothAreRaCardsResponse = _serviceProviderValidatorHelper.CheckIfBothAreRACards(_serviceProvider);
+        if (!bothAreRaCardsResponse.IsSuccess) return bothAreRaCardsResponse;
 
         Logger.Debug("Successfully checked both cards do not have same Uuid");
 

@@ -29,14 +29,14 @@ namespace ElbeMex.CMS.ServiceProviderValidation
             {
                 response.ErrorMessage = ConstantStrings.ERR5022_MESSAGE;
                 response.IsSuccess = false;
-                return response; ;
+                return response;
             }
 
             //If card is Cosmopolitan then we don't need to do these checks
             if (subjectCardService.Card.Type != CardType.Oberthur)
             {
                 Logger.Info("Subject card is not an Oberthur card, so don't need OT middleware.");
-                return response; ;
+                return response;
             }
 
             response = HandleIASpecificLogic(subjectCardService);
