@@ -150,10 +150,10 @@ namespace ElbeMex.CMS.Handlers
             if (_subjectCardService.Card.Type == CardType.PIV)
             {
                 //convert the base64 to bytes and provide to card write card management key
-                byte[] keyHex = Convert.FromBase64String(oldSoPin);
+                byte[] oldAdminKey = Convert.FromBase64String(oldSoPin);
                 byte[] newAdminKey = Convert.FromBase64String(newSoPin);
 
-                response = _subjectCardService.ChangePivAdminPin(keyHex, newAdminKey);
+                response = _subjectCardService.ChangePivAdminPin(oldAdminKey, newAdminKey);
             }
             else
             {
@@ -184,10 +184,10 @@ namespace ElbeMex.CMS.Handlers
             if (_subjectCardService.Card.Type == CardType.PIV)
             {
                 //convert the base64 to bytes and provide to card write card management key
-                byte[] keyHex = Convert.FromBase64String(newSoPin);
+                byte[] adminKey = Convert.FromBase64String(newSoPin);
                 byte[] userPinByte = System.Text.Encoding.ASCII.GetBytes(userPin);
 
-                response = _subjectCardService.UnblockPivUserPin(keyHex, userPinByte);
+                response = _subjectCardService.UnblockPivUserPin(adminKey, userPinByte);
             }
             else
             {
@@ -204,8 +204,8 @@ namespace ElbeMex.CMS.Handlers
 
             Logger.Info("Subject card user pin set successfully");
 
-            var unblockUserStatus2 = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.INF1003_MESSAGE);
-            _callbackWrapper.ClientUpdate(unblockUserStatus2);
+            var userPinSetStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.INF1003_MESSAGE);
+            _callbackWrapper.ClientUpdate(userPinSetStatus);
 
             var deleteSmartCardObjStatus = new CmsProcessStatus(ConstantStrings.DELETE_ALL, StatusType.INPROGRESS, ConstantStrings.DELETE_ALL_MSG);
             _callbackWrapper.ClientUpdate(deleteSmartCardObjStatus);
