@@ -15,9 +15,9 @@ namespace HSIPCAPI
 
         #region local_members
         private List<Thread>     _activeServerThreads;
-        private List<PipeServer> _ServerStreams;
+        private List<PipeServer> _pipeServers;
         private String _pipeName;
-        private readonly object _serverStreamsLock = new object();
+        private readonly object _pipeServersLock = new object();
 
         #endregion
 
@@ -37,7 +37,7 @@ namespace HSIPCAPI
         public PipeServerMngr()
         {
             this._activeServerThreads = null;
-            this._ServerStreams = null;
+            this._pipeServers = null;
             this.OnCreatePipeServer = null;   
         }
         #endregion
@@ -107,14 +107,14 @@ namespace HSIPCAPI
                                 pRes = res;
                                 return;
                             }
-                            lock (_serverStreamsLock)
+                            lock (_pipeServersLock)
                             {
-                                if (_ServerStreams == null)
+                                if (_pipeServers == null)
                                 {
-                                    _ServerStreams = new List<PipeServer>();
+                                    _pipeServers = new List<PipeServer>();
                                 }
 
-                                _ServerStreams.Add(ps);
+                                _pipeServers.Add(ps);
                             }
                             
                             ps.StartListener();
@@ -160,11 +160,11 @@ namespace HSIPCAPI
         {
             LogManager.GetCurrentClassLogger()?.Info("Request to shutdown server manager");
 
-            if (_ServerStreams?.Count > 0)
+            if (_pipeServers?.Count > 0)
             {
                 LogManager.GetCurrentClassLogger()?.Info(string.Format("Shutting down {0} Pipe Server{1}",
                                                             _activeServerThreads.Count, (_activeServerThreads.Count>1 ? "s.":".")));
-                foreach (var server in _ServerStreams)
+                foreach (var server in _pipeServers)
                 {
                     server.Shutdown();
                 }
