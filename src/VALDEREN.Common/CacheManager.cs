@@ -27,8 +27,7 @@ public static class CacheManager
 		CacheItem cacheItem = new CacheItem(key, value);
 		CacheItemPolicy cacheItemPolicy = new CacheItemPolicy();
 		cacheItemPolicy.SlidingExpiration = TimeSpan.FromMinutes(30.0);
-		CacheItemPolicy policy = cacheItemPolicy;
-		return cache.Add(cacheItem, policy);
+		return cache.Add(cacheItem, cacheItemPolicy);
 	}
 
 	public static bool Add(string key, object value, int cacheExpiration)
@@ -36,8 +35,7 @@ public static class CacheManager
 		CacheItem cacheItem = new CacheItem(key, value);
 		CacheItemPolicy cacheItemPolicy = new CacheItemPolicy();
 		cacheItemPolicy.AbsoluteExpiration = DateTimeOffset.UtcNow.AddMinutes(cacheExpiration);
-		CacheItemPolicy policy = cacheItemPolicy;
-		return cache.Add(cacheItem, policy);
+		return cache.Add(cacheItem, cacheItemPolicy);
 	}
 
 	public static bool IsKeyExist(string key)
