@@ -23,9 +23,9 @@ public static class ExtensionMethods
 
 	public static string MaskTillLastNChar(this string source, int start, char maskCharacter)
 	{
-		int num = Convert.ToInt32(Resource.StringLastUnMaskCharCount);
-		int maskLength = Math.Max(source.Length - start - num, 0);
-		return Mask(source.ToString(), start, maskLength, maskCharacter);
+		int unmaskedCharCount = Convert.ToInt32(Resource.StringLastUnMaskCharCount);
+		int maskLength = Math.Max(source.Length - start - unmaskedCharCount, 0);
+		return Mask(source, start, maskLength, maskCharacter);
 	}
 
 	private static string Mask(this string source, int start, int maskLength, char maskCharacter)
@@ -42,9 +42,9 @@ public static class ExtensionMethods
 		{
 			throw new ArgumentException("Start position and mask length imply more characters than are present");
 		}
-		string text3 = new string(maskCharacter, maskLength);
-		string text = source.Substring(0, start);
-		string text2 = source.Substring(start + maskLength);
-		return text + text3 + text2;
+		string mask = new string(maskCharacter, maskLength);
+		string prefix = source.Substring(0, start);
+		string suffix = source.Substring(start + maskLength);
+		return prefix + mask + suffix;
 	}
 }
