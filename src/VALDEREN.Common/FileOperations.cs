@@ -24,14 +24,14 @@ public sealed class FileOperations
 
 	public byte[] Read(FileStream fileStream)
 	{
-		byte[] array = null;
+		byte[] content = null;
 		if (fileStream.Length > 0)
 		{
 			fileStream.Seek(0L, SeekOrigin.Begin);
-			array = new byte[fileStream.Length];
-			fileStream.Read(array, 0, (int)fileStream.Length);
+			content = new byte[fileStream.Length];
+			fileStream.Read(content, 0, (int)fileStream.Length);
 		}
-		return array;
+		return content;
 	}
 
 	public bool Write(byte[] encryptedData, FileStream fileStream)
