@@ -53,16 +53,16 @@ public sealed class AESCryptHandler : ICryptHandler
 		return plainText;
 	}
 
-	public byte[] Decrypt(byte[] cipherString, byte[] IV, byte[] key, bool isPaddingModeEnabled = false, PaddingMode paddingMode = PaddingMode.None)
+	public byte[] Decrypt(byte[] cipherText, byte[] IV, byte[] key, bool isPaddingModeEnabled = false, PaddingMode paddingMode = PaddingMode.None)
 	{
 		if (Convert.ToBoolean(Resource.IsEncryptionEnabled))
 		{
-			int length = ((cipherString == null) ? 0 : cipherString.Length);
+			int length = ((cipherText == null) ? 0 : cipherText.Length);
 			using Aes aes = CreateAES(IV, key, isPaddingModeEnabled, paddingMode);
 			using ICryptoTransform decryptor = aes.CreateDecryptor();
-			return decryptor.TransformFinalBlock(cipherString, 0, length);
+			return decryptor.TransformFinalBlock(cipherText, 0, length);
 		}
-		return cipherString;
+		return cipherText;
 	}
 
 	private Aes CreateAES(byte[] IV, byte[] key, bool isPaddingModeEnabled = false, PaddingMode paddingMode = PaddingMode.None)

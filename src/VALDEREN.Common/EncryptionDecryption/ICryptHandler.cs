@@ -6,5 +6,5 @@ internal interface ICryptHandler
 {
 	byte[] Encrypt(byte[] plainText, byte[] IV, byte[] key, bool isPaddingModeEnabled = false, PaddingMode paddingMode = PaddingMode.None);
 
-	byte[] Decrypt(byte[] cipherString, byte[] IV, byte[] key, bool isPaddingModeEnabled = false, PaddingMode paddingMode = PaddingMode.None);
+	byte[] Decrypt(byte[] cipherText, byte[] IV, byte[] key, bool isPaddingModeEnabled = false, PaddingMode paddingMode = PaddingMode.None);
 }
