@@ -36,8 +36,8 @@ public sealed class AESCryptHandler : ICryptHandler
 
 	private AESCryptHandler()
 	{
-		string s = Environment.MachineName.PadRight(16, '*').Substring(0, 16);
-		encryptionKey = Encoding.UTF8.GetBytes(s);
+		string keyText = Environment.MachineName.PadRight(16, '*').Substring(0, 16);
+		encryptionKey = Encoding.UTF8.GetBytes(keyText);
 		ivKey = Encoding.UTF8.GetBytes(Resource.IVKey);
 	}
 
