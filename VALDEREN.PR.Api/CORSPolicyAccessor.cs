@@ -8,7 +8,7 @@ namespace VALDEREN.PR.Api
     public class CORSPolicyAccessor : ICORSPolicyAccessor
     {
         public static bool IsOriginUpdating = false;
-        public static IServiceProvider serviceCollection;
+        public static IServiceProvider serviceProvider;
 
         private readonly IOptions<CorsOptions> corsOptions;
         public CORSPolicyAccessor(IOptions<CorsOptions> options)
@@ -53,7 +53,7 @@ namespace VALDEREN.PR.Api
 
         public static ICORSPolicyAccessor GetInstance()
         {
-            ICORSPolicyAccessor CORSPolicyAccessorInstance = (ICORSPolicyAccessor)serviceCollection?.GetRequiredService(typeof(ICORSPolicyAccessor));
+            ICORSPolicyAccessor CORSPolicyAccessorInstance = (ICORSPolicyAccessor)serviceProvider?.GetRequiredService(typeof(ICORSPolicyAccessor));
             return CORSPolicyAccessorInstance;
 
         }

@@ -62,7 +62,7 @@ namespace VALDEREN.PR.Api
                 hostingService.Stopping += _serviceEvent.ServiceStopping;
                 hostingService.Stopped += _serviceEvent.ServiceStopped;
                 }
-                CORSPolicyAccessor.serviceCollection = webHost.Services;
+                CORSPolicyAccessor.serviceProvider = webHost.Services;
 
                 if (isService)
                 {

@@ -44,7 +44,7 @@ namespace VALDEREN.PR.Api.Tests
             var webHost = new WebHostBuilder().UseHttpSysOrKestrel().UseStartup<Startup>()
                 .UseUrls($"http://127.0.0.1:{port}/").Build();
             webHost.Start();
-            CORSPolicyAccessor.serviceCollection = webHost.Services;
+            CORSPolicyAccessor.serviceProvider = webHost.Services;
             return webHost;
         }
     }
