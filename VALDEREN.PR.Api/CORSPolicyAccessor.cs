@@ -25,17 +25,17 @@ namespace VALDEREN.PR.Api
             return corsOptions?.Value?.GetPolicy(Resource.CorsPolicyName);
         }
 
-        public void AddOrigin(string PolicyName, string[] Origin)
+        public void AddOrigin(string policyName, string[] origins)
         {
             try
             {
                 IsOriginUpdating = true;
-                var policy = corsOptions?.Value?.GetPolicy(PolicyName);
-                if (Origin.Length > 0)
+                var policy = corsOptions?.Value?.GetPolicy(policyName);
+                if (origins.Length > 0)
                 {
                     policy?.Origins?.Clear();
                 }
-                foreach(var item in Origin)
+                foreach(var item in origins)
                 {
                     if (!Convert.ToBoolean(policy?.Origins?.Contains(item)))
                     {

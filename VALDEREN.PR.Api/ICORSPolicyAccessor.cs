@@ -5,6 +5,6 @@ namespace VALDEREN.PR.Api
     public interface ICORSPolicyAccessor
     {
         CorsPolicy GetPolicy();
-        void AddOrigin(string PolicyName, string[] Origin);
+        void AddOrigin(string policyName, string[] origins);
     }
 }
