@@ -53,8 +53,7 @@ namespace VALDEREN.PR.Api
 
         public static ICORSPolicyAccessor GetInstance()
         {
-            ICORSPolicyAccessor CORSPolicyAccessorInstance = (ICORSPolicyAccessor)serviceProvider?.GetRequiredService(typeof(ICORSPolicyAccessor));
-            return CORSPolicyAccessorInstance;
+            return (ICORSPolicyAccessor)serviceProvider?.GetRequiredService(typeof(ICORSPolicyAccessor));
 
         }
     }

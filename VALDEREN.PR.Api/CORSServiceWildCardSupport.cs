@@ -89,9 +89,8 @@ namespace VALDEREN.PR.Api
             var pattern = wildcardOriginString.Replace(".", "\\.");
             var wildcardPattern = "^" + pattern.Replace("*", ".*") + "$";
             var actualOriginString = actualOrigin.OriginalString.ToLowerInvariant().Replace(actualOrigin.Scheme + "://", "");
-            var result = Regex.IsMatch(actualOriginString, wildcardPattern);
 
-            return result;
+            return Regex.IsMatch(actualOriginString, wildcardPattern);
         }
     }
 }

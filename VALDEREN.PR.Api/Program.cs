@@ -108,8 +108,7 @@ namespace VALDEREN.PR.Api
                 portList = _userConfiguredPortRangeKey;
             }
 
-            List<int> portNumbers = portList.Split(',').Select(x => Convert.ToInt32(x)).Distinct().ToList();
-            return portNumbers;
+            return portList.Split(',').Select(x => Convert.ToInt32(x)).Distinct().ToList();
         }
 
         private static int GetServicePortNumber()
