@@ -95,17 +95,17 @@ namespace VALDEREN.PR.Api
         private static List<int> GetServicePortNumberList()
         {
             string? portNumberRange = Resource.ServicePortNumberRange;
-            string _userConfiguredPortRangeKey = ConfigurationManager.AppSettings.Get(Resource.UserConfiguredPortRangeKey);
+            string userConfiguredPortRange = ConfigurationManager.AppSettings.Get(Resource.UserConfiguredPortRangeKey);
 
             string portList = string.Empty;
 
-            if (string.IsNullOrEmpty(_userConfiguredPortRangeKey))
+            if (string.IsNullOrEmpty(userConfiguredPortRange))
             {
                 portList = portNumberRange;
             }
             else
             {
-                portList = _userConfiguredPortRangeKey;
+                portList = userConfiguredPortRange;
             }
 
             return portList.Split(',').Select(x => Convert.ToInt32(x)).Distinct().ToList();
