@@ -34,10 +34,10 @@ namespace VALDEREN.PR.Api
             try
             {
                 CORSPolicyAccessor.IsOriginUpdating = true;
-                var CORSPolicyAccessorInstance = CORSPolicyAccessor.GetInstance();
+                var corsPolicyAccessor = CORSPolicyAccessor.GetInstance();
                 Logger.Info("Getting the domain urls for the CORS");
                 ClearCache();
-                CORSPolicyAccessorInstance.AddOrigin(Resource.CorsPolicyName, CORSHelper.DomainURLList?.Split(','));
+                corsPolicyAccessor.AddOrigin(Resource.CorsPolicyName, CORSHelper.DomainURLList?.Split(','));
                 ReconfigureTimer();
                 Logger.Info("CORS policy is updated.");
             }
