@@ -56,14 +56,14 @@ namespace VALDEREN.PR.Api
         [IsRequestFromElbeMex]
         public TrustedDomain ActiveDomainList()
         {
-            TrustedDomain ActiveDomainList = null;
+            TrustedDomain activeDomainList = null;
             try
             {
                 Logger.Info("PRS/ActiveDomainList start.");
                 lock (ActiveDomainListLock)
                 {
                     Logger.Info("ActiveDomainList: acquired lock.");
-                    ActiveDomainList = new TrustedDomain
+                    activeDomainList = new TrustedDomain
                     {
                         IMApplications = CORSHelper.DomainURLs,
                         IsAllowOrigin = Convert.ToBoolean(Resource.AllowAllOrigin)
@@ -76,7 +76,7 @@ namespace VALDEREN.PR.Api
                 throw;
             }
             Logger.Info("PRS/ActiveDomainList: end.");
-            return ActiveDomainList;
+            return activeDomainList;
         }
 
         /// <summary>
