@@ -31,9 +31,9 @@ namespace VALDEREN.PR.Core
 
                 FileOperations.GetInstance.Write(encryptedContent, PortRedirectionFileStream.DomainListFileStream);
             }
-            catch(CryptographicException exce)
+            catch(CryptographicException ex)
             {
-                Logger.Error("Code=PR10015 Message=" + string.Format(ExceptionMessages.PR10015, exce.Message));
+                Logger.Error("Code=PR10015 Message=" + string.Format(ExceptionMessages.PR10015, ex.Message));
                 throw;
             }
             catch
@@ -71,8 +71,8 @@ namespace VALDEREN.PR.Core
         {
             try
             {
-                AESCryptHandler AESCryptInstance = AESCryptHandler.GetInstance;
-                byte[] decryptedData = AESCryptInstance.Decrypt(data, GetIVKey(), GetEncryptionKey());
+                AESCryptHandler aesCryptInstance = AESCryptHandler.GetInstance;
+                byte[] decryptedData = aesCryptInstance.Decrypt(data, GetIVKey(), GetEncryptionKey());
                 return Encoding.UTF8.GetString(decryptedData);
             }
             catch (CryptographicException ex)
@@ -95,7 +95,7 @@ namespace VALDEREN.PR.Core
         #region Helper Methods
         public string TryDecryptingWithDiffPaddingMode(byte[] data)
         {
-            AESCryptHandler AESCryptInstance = AESCryptHandler.GetInstance;
+            AESCryptHandler aesCryptInstance = AESCryptHandler.GetInstance;
             string decryptedData = string.Empty;
             // the modes that check their padding first: None and Zeros take any block-aligned data
             var paddingModes = Enum.GetValues(typeof(PaddingMode)).Cast<PaddingMode>().OrderBy(pm => pm == PaddingMode.None ? 2 : pm == PaddingMode.Zeros ? 1 : 0);
@@ -103,8 +103,8 @@ namespace VALDEREN.PR.Core
             {
                 try
                 {
-                    var dc = AESCryptInstance.Decrypt(data, GetIVKey(), GetEncryptionKey(), true, (PaddingMode)pm);
-                    decryptedData = Encoding.UTF8.GetString(dc);
+                    var decryptedBytes = aesCryptInstance.Decrypt(data, GetIVKey(), GetEncryptionKey(), true, pm);
+                    decryptedData = Encoding.UTF8.GetString(decryptedBytes);
                     break;
                 }
                 catch
