@@ -303,7 +303,7 @@ namespace VALDEREN.PR.Core
                 return Convert.ToInt32(GetAllTCPv6Connections().FirstOrDefault(x => x.LocalPort == portNumber).ProcessId);
 
             // how much memory do we need?
-            var ret = GetExtendedTcpTable(IntPtr.Zero, ref buffSize, true, ipVersion, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
+            GetExtendedTcpTable(IntPtr.Zero, ref buffSize, true, ipVersion, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
             IntPtr tcpTablePtr = Marshal.AllocHGlobal(buffSize);
             try
             {
