@@ -48,14 +48,14 @@ namespace VALDEREN.PR.Hosting
                 // Message on pipe should be formatted as Json so that it can be 
                 // parsed into a dictionary as easily as possible
                 state.flags = PipeSessionState.READING;
-                Dictionary<string, object> _d;
-                _d = JsonSerializer.Deserialize<Dictionary<string, object>>
+                Dictionary<string, object> _message;
+                _message = JsonSerializer.Deserialize<Dictionary<string, object>>
                 (Encoding.ASCII.GetString(state.buffer, 0, state.bytesRead));
                    
-                if (Convert.ToInt32(_d["Version"].ToString()) == 1) 
+                if (Convert.ToInt32(_message["Version"].ToString()) == 1) 
                 {
                     string _messageRequest;
-                    _messageRequest = _d["MessageRequest"].ToString().ToUpper();
+                    _messageRequest = _message["MessageRequest"].ToString().ToUpper();
                     if (_messageRequest == "SHUTDOWN") 
                     {
                         Logger.Info("Pipe Session received Shutdown request...");
