@@ -46,21 +46,21 @@ namespace VALDEREN.PR.Hosting
 
 
                 pMngr = new PRSPipeServerMngr();
-                pMngr.OnServerWaitCompleted = delegate (in PipeServerMngr psmngr, int tn) 
+                pMngr.OnServerWaitCompleted = delegate (in PipeServerMngr psmngr, int numOfThreads) 
                 {
-                    Logger.Info($"Pipe Server '{psmngr.PipeName}' shutdown. Number of threads joined {tn}.");
+                    Logger.Info($"Pipe Server '{psmngr.PipeName}' shutdown. Number of threads joined {numOfThreads}.");
                     return;
                 };
 
                 pMngr.OnCreatePipeServer = 
-                    delegate (in string pName, int tNumb, out PipeServer oPipeServer)
+                    delegate (in string pName, int numThreads, out PipeServer oPipeServer)
                     {
                         // I want the delegates to be object level but not 
                         // based on the existence of a PipeServerMngr object
                         PipeAPIResultCode _retVal = PipeAPIResultCode.SUCCESS;
 
                         // Delegate passed in to create the PipeServer object 
-                        oPipeServer = new PipeServer(pName, tNumb);
+                        oPipeServer = new PipeServer(pName, numThreads);
                         oPipeServer.OnCreatePipeServerSession = delegate (NamedPipeServerStream npss, out PipeSession outps) 
                         {
                             outps = new PipeSessionMsgHandler(npss);
