@@ -8,7 +8,7 @@ namespace VALDEREN.PR.Api
     public class CORSPolicyAccessor : ICORSPolicyAccessor
     {
         public static bool IsOriginUpdating = false;
-        public static IServiceProvider serviceCollection;
+        public static IServiceProvider serviceProvider;
 
         private readonly IOptions<CorsOptions> corsOptions;
         public CORSPolicyAccessor(IOptions<CorsOptions> options)
@@ -25,17 +25,17 @@ namespace VALDEREN.PR.Api
             return corsOptions?.Value?.GetPolicy(Resource.CorsPolicyName);
         }
 
-        public void AddOrigin(string PolicyName, string[] Origin)
+        public void AddOrigin(string policyName, string[] origins)
         {
             try
             {
                 IsOriginUpdating = true;
-                var policy = corsOptions?.Value?.GetPolicy(PolicyName);
-                if (Origin.Length > 0)
+                var policy = corsOptions?.Value?.GetPolicy(policyName);
+                if (origins.Length > 0)
                 {
                     policy?.Origins?.Clear();
                 }
-                foreach(var item in Origin)
+                foreach(var item in origins)
                 {
                     if (!Convert.ToBoolean(policy?.Origins?.Contains(item)))
                     {
@@ -53,8 +53,7 @@ namespace VALDEREN.PR.Api
 
         public static ICORSPolicyAccessor GetInstance()
         {
-            ICORSPolicyAccessor CORSPolicyAccessorInstance = (ICORSPolicyAccessor)serviceCollection?.GetRequiredService(typeof(ICORSPolicyAccessor));
-            return CORSPolicyAccessorInstance;
+            return (ICORSPolicyAccessor)serviceProvider?.GetRequiredService(typeof(ICORSPolicyAccessor));
 
         }
     }

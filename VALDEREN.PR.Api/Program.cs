@@ -62,7 +62,7 @@ namespace VALDEREN.PR.Api
                 hostingService.Stopping += _serviceEvent.ServiceStopping;
                 hostingService.Stopped += _serviceEvent.ServiceStopped;
                 }
-                CORSPolicyAccessor.serviceCollection = webHost.Services;
+                CORSPolicyAccessor.serviceProvider = webHost.Services;
 
                 if (isService)
                 {
@@ -95,21 +95,20 @@ namespace VALDEREN.PR.Api
         private static List<int> GetServicePortNumberList()
         {
             string? portNumberRange = Resource.ServicePortNumberRange;
-            string _userConfiguredPortRangeKey = ConfigurationManager.AppSettings.Get(Resource.UserConfiguredPortRangeKey);
+            string userConfiguredPortRange = ConfigurationManager.AppSettings.Get(Resource.UserConfiguredPortRangeKey);
 
             string portList = string.Empty;
 
-            if (string.IsNullOrEmpty(_userConfiguredPortRangeKey))
+            if (string.IsNullOrEmpty(userConfiguredPortRange))
             {
                 portList = portNumberRange;
             }
             else
             {
-                portList = _userConfiguredPortRangeKey;
+                portList = userConfiguredPortRange;
             }
 
-            List<int> portNumbers = portList.Split(',').Select(x => Convert.ToInt32(x)).Distinct().ToList();
-            return portNumbers;
+            return portList.Split(',').Select(x => Convert.ToInt32(x)).Distinct().ToList();
         }
 
         private static int GetServicePortNumber()
